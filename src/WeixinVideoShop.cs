@@ -8,10 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
 using System.Linq;
-using Torvoza.Kingshop.Dal.Tool;
-using Torvoza.Fgs.DAL.Common;
 using System.Text.RegularExpressions;
 
 namespace Torvoza.Kingshop.SafeController

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Text.RegularExpressions;
 using R2 = Torvoza.Kingshop.Api.CentralSafe;
