@@ -15,6 +15,15 @@ namespace PlatformStubs
     /// </summary>
     public static class PlatformCipher
     {
+        /// <summary>Regex fragment matching what Index returns (16 base64 characters).</summary>
+        public const string IndexPattern = "[A-Za-z0-9+/]{16}";
+
+        /// <summary>
+        /// Regex fragment matching what Seal returns: base64 of 44 characters or more, with its
+        /// length a multiple of 4.
+        /// </summary>
+        public const string SealedPattern = "(?:[A-Za-z0-9+/]{4}){10,}(?:[A-Za-z0-9+/]{2}==|[A-Za-z0-9+/]{3}=|[A-Za-z0-9+/]{4})";
+
         public static string Index(string platform, string plain)
         {
             byte[] mac = Mac("index|" + platform, plain ?? "");
