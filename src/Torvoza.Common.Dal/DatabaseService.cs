@@ -14,8 +14,6 @@ namespace Torvoza.Common.Dal
     /// </summary>
     public static class DatabaseService
     {
-        private static string _connectionString;
-
         /// <summary>
         /// 默认连接字符串：环境变量 KINGSHOP_DB，未设置时为 "Data Source=kingshop.db"
         /// </summary>
@@ -23,12 +21,9 @@ namespace Torvoza.Common.Dal
         {
             get
             {
-                if (_connectionString != null)
-                    return _connectionString;
                 string value = Environment.GetEnvironmentVariable("KINGSHOP_DB");
                 return string.IsNullOrWhiteSpace(value) ? "Data Source=kingshop.db" : value;
             }
-            set { _connectionString = value; }
         }
 
         /// <summary>
