@@ -138,9 +138,8 @@ namespace Torvoza.Kingshop.SafeController
             int length = address.Length;
             if (address.LastIndexOf('[') > 0)
             {
-                // The suffix takes everything from the last "[" but drops the final character, so
-                // "[1234]" becomes "[1234" when appended.
-                suffix = address.Substring(address.LastIndexOf('['), length - address.LastIndexOf('[') - 1);
+                // The suffix takes everything from the last "[", so "[1234]" is appended whole.
+                suffix = address.Substring(address.LastIndexOf('['));
                 length = address.Substring(0, address.LastIndexOf('[')).Length;
             }
 

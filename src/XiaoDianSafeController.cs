@@ -756,18 +756,18 @@ namespace Torvoza.Kingshop.SafeController
                     string mobileStr = ConvertService.ConvertToString(dr["ReceiverMobile"]);
                     var isRightOrderNoMatch = Regex.IsMatch(mobileStr, orderNoRegular);
                     // For a mobile such as "13800000000-1234", the suffix "[1234]" is added to a
-                    // non-blank name and address. Running this twice on the same row adds the
-                    // suffix twice.
+                    // non-blank name and address that do not end with it yet; the rows of earlier
+                    // batches pass here again.
                     if (isRightOrderNoMatch)
                     {
                         string mobileLast = mobileStr.Split(new Char[] { '-' }).LastOrDefault();
                         if (mobileLast.Length == 4)
                         {
-                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverName"])))
+                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverName"])) && !ConvertService.ConvertToString(dr["ReceiverName"]).EndsWith("[" + mobileLast + "]"))
                             {
                                 dr["ReceiverName"] = ConvertService.ConvertToString(dr["ReceiverName"]) + "[" + mobileLast + "]";
                             }
-                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddress"])))
+                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddress"])) && !ConvertService.ConvertToString(dr["ReceiverAddress"]).EndsWith("[" + mobileLast + "]"))
                             {
                                 dr["ReceiverAddress"] = ConvertService.ConvertToString(dr["ReceiverAddress"]) + "[" + mobileLast + "]";
                             }

@@ -596,11 +596,11 @@ namespace Torvoza.Kingshop.SafeController
                         var lastMobileSplit = replaceMobile.Split('-').LastOrDefault();
                         if (lastMobileSplit.Length == 4)
                         {
-                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverName"])))
+                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverName"])) && !ConvertService.ConvertToString(dr["ReceiverName"]).EndsWith("[" + lastMobileSplit + "]"))
                             {
                                 dr["ReceiverName"] = ConvertService.ConvertToString(dr["ReceiverName"]) + "[" + lastMobileSplit + "]";
                             }
-                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddress"])))
+                            if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddress"])) && !ConvertService.ConvertToString(dr["ReceiverAddress"]).EndsWith("[" + lastMobileSplit + "]"))
                             {
                                 dr["ReceiverAddress"] = ConvertService.ConvertToString(dr["ReceiverAddress"]) + "[" + lastMobileSplit + "]";
                             }

@@ -42,7 +42,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         public virtual DbConnection CreateConnection()
         {
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder(ConnectionString) { Pooling = false };
-            SqliteConnection conn = new SqliteConnection(builder.ToString());
+            SqliteConnection conn = new StandInConnection(builder.ToString());
             conn.CreateFunction<string, string>("GetEOrderIDByRetailOrderID", retailOrderID =>
             {
                 // CreateCommand joins the connection's open transaction, if any.
@@ -55,6 +55,34 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 }
             });
             return conn;
+        }
+
+        /// <summary>
+        /// SQL Server locks rows and tables, SQLite the whole file: a transaction begun on these
+        /// connections is deferred and the file is in WAL mode, so a caller's open transaction that
+        /// has only read does not block what other connections write meanwhile (as on SQL Server).
+        /// </summary>
+        private sealed class StandInConnection : SqliteConnection
+        {
+            public StandInConnection(string connectionString)
+                : base(connectionString)
+            {
+            }
+
+            public override void Open()
+            {
+                base.Open();
+                using (SqliteCommand cmd = CreateCommand())
+                {
+                    cmd.CommandText = "PRAGMA journal_mode=WAL";
+                    cmd.ExecuteNonQuery();
+                }
+            }
+
+            public override SqliteTransaction BeginTransaction(IsolationLevel isolationLevel, bool deferred)
+            {
+                return base.BeginTransaction(isolationLevel, true);
+            }
         }
 
         /// <summary>

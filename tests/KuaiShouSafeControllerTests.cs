@@ -1,0 +1,213 @@
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using PlatformStubs;
+using Torvoza.Common.Dal;
+using Torvoza.Kingshop.Api.CentralSafe;
+using Xunit;
+using K = Torvoza.Kingshop.SafeController.KuaiShouSafeController;
+
+namespace Torvoza.Kingshop.SafeController.Tests
+{
+    public class KuaiShouSafeControllerTests
+    {
+        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+
+        private static string P(int f, string e) => new[] { "张" + e, "138" + e.PadLeft(8, '0'), "010-" + e, "北京市朝阳路" + e + "号" }[f];
+
+        private static void Shop(string id, int platform, int oms = 0) =>
+            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, IsOMSEncryption) VALUES (@p0,@p1,@p2)", id, platform, oms);
+
+        /// <summary>Caller table of plain orders "R"+e (also stored in KS2_RetailOrder, without receiver fields).</summary>
+        private static DataTable Make(string shop, params string[] eOrderIds)
+        {
+            DataTable t = TestDb.Orders(new[] { "KSCustomer_ID", "EOrderID", "PlatformID" });
+            foreach (string f in F)
+            {
+                t.Columns.Add(f); t.Columns.Add(f + "Encrypt"); t.Columns.Add(f + "StringIndex");
+            }
+            foreach (string e in eOrderIds)
+            {
+                DataRow r = t.Rows.Add("R" + e, shop, e, "39");
+                for (int f = 0; f < 4; f++) r[F[f]] = P(f, e);
+                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", "R" + e, shop, e);
+            }
+            return t;
+        }
+
+        private static void Store(DataTable enc)
+        {
+            foreach (DataRow r in enc.Rows)
+                TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p1,ReceiverMobileEncrypt=@p2,ReceiverPhoneEncrypt=@p3,ReceiverAddressEncrypt=@p4 WHERE RetailOrderID=@p0",
+                    r["RetailOrderID"], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"]);
+        }
+
+        private static DataTable Seed(string shop, params string[] eOrderIds)
+        {
+            DataTable t = Make(shop, eOrderIds);
+            Store(K.EncryptReceiverInfo(t));
+            return Blank(t);
+        }
+
+        private static DataTable Blank(DataTable t)
+        {
+            DataTable c = t.Copy();
+            foreach (DataRow r in c.Rows) foreach (string f in F) r[f] = "";
+            return c;
+        }
+
+        private static void AssertPlain(DataTable t, int fields = 4)
+        {
+            foreach (DataRow r in t.Rows)
+                for (int f = 0; f < fields; f++)
+                    Assert.Equal(P(f, r["RetailOrderID"].ToString().Substring(1)), r[F[f]].ToString());
+        }
+
+        [Fact]
+        public void Decrypt_AllOverloads_GiveThePlainValues()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            DataTable a = Seed("KS1", "1001", "1002"), b = a.Copy(), c = a.Copy(), d = a.Copy();
+
+            K.DecryptDataTableReceiverInfo(a);
+            AssertPlain(a);
+            AssertPlain(K.DecryptReceiverInfo(b));
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    AssertPlain(K.DecryptReceiverInfo(c, db, conn, trans));
+                    K.DecryptDataTableReceiverInfo(d, true, db, conn, trans);
+                    trans.Commit();
+                }
+            }
+            AssertPlain(d, 3);
+            Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
+        }
+
+        [Fact]
+        public void Encrypt_GivesCiphertextAndIndex_ThatDecryptTurnsBack()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            DataTable t = Make("KS1", "1001", "1002");
+            t.Rows[1]["ReceiverPhone"] = "";
+
+            DataTable enc = K.EncryptReceiverInfo(t);
+
+            Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
+            foreach (DataRow r in enc.Rows)
+                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                {
+                    string index = PlatformCipher.Index("Central39", r[f].ToString());
+                    Assert.Matches("^#" + System.Text.RegularExpressions.Regex.Escape(index) + "#" + PlatformCipher.SealedPattern + "#$", r[f + "Encrypt"].ToString());
+                    Assert.Equal(index, r[f + "StringIndex"]);
+                }
+            Assert.Equal("", enc.Rows[1]["ReceiverPhoneEncrypt"].ToString());
+            Store(enc);
+            DataTable back = Blank(t);
+            K.DecryptDataTableReceiverInfo(back);
+            Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
+            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+        }
+
+        [Fact]
+        public void CalculateStringIndex_EqualsTheStoredIndex_AlsoWithoutShopId()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            DataRow stored = K.EncryptReceiverInfo(Make("KS1", "1001")).Rows[0];
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverMobile = P(1, "1001") };
+
+            foreach (orderSensitiveInfo i in new[] { K.CalculateStringIndex("KS1", q), K.CalculateStringIndex(" ", q) })
+            {
+                Assert.Equal(stored["ReceiverNameStringIndex"], i.ReceiverName);
+                Assert.Equal(stored["ReceiverMobileStringIndex"], i.ReceiverMobile);
+            }
+        }
+
+        [Fact]
+        public void TenPerBatch_23Orders_AllEncryptedAndDecrypted()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            string[] ids = Enumerable.Range(1001, 23).Select(i => i.ToString()).ToArray();
+            DataTable t = Seed("KS1", ids);
+
+            Assert.Equal(23, TestDb.Query("SELECT 1 FROM KS2_RetailOrder WHERE ReceiverAddressEncrypt LIKE '#%#'").Rows.Count);
+            K.DecryptDataTableReceiverInfo(t);
+            AssertPlain(t);
+        }
+
+        [Fact]
+        public void Decrypt_MergedAndExchangeOrders_UseTheParentsCiphertext()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            Seed("KS1", "2002", "3001");
+            // Merged (first id has no order, the second has), exchange (OrderType 1, OldEOrderID), non-numeric id
+            DataTable t = Seed("KS1", "9999,2002", "X3001", "ABC");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='3001,3002' WHERE RetailOrderID='RX3001'");
+
+            K.DecryptDataTableReceiverInfo(t);
+
+            for (int f = 0; f < 4; f++)
+            {
+                Assert.Equal(P(f, "2002"), t.Rows[0][F[f]]);
+                Assert.Equal(P(f, "3001"), t.Rows[1][F[f]]);
+                Assert.Equal("", t.Rows[2][F[f]].ToString());
+            }
+        }
+
+        [Fact]
+        public void Encrypt_KeepsOriginalFlaggedFields_AndSkipsOmsShops()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            Shop("KS2", 39, 1);
+            DataTable t = Make("KS1", "1001");
+            t.Merge(Make("KS2", "1002"));
+            t.Columns.Add("IsOriginalReceiverName");
+            t.Columns.Add("IsOriginalAddress");
+            t.Rows[0]["IsOriginalReceiverName"] = "1";
+            t.Rows[0]["IsOriginalAddress"] = "true";
+
+            DataTable enc = K.EncryptReceiverInfo(t);
+
+            Assert.Equal(new[] { false, true, true, false }, F.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
+            Assert.All(F, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString()));
+        }
+
+        [Fact]
+        public void EarlyReturns_OtherPlatform_EmptyTable_NoShop_EmptyAnswer()
+        {
+            TestDb.Fresh();
+            Shop("KS1", 39);
+            Shop("XD1", 36);
+            DataTable t = Seed("KS1", "1001");
+            t.Rows[0]["PlatformID"] = "1";
+            K.DecryptDataTableReceiverInfo(t);
+            Assert.Equal("", t.Rows[0]["ReceiverName"]);
+
+            DataTable empty = Make("KS1");
+            K.DecryptDataTableReceiverInfo(empty);
+            Assert.Empty(K.EncryptReceiverInfo(empty).Rows);
+            Assert.Equal("", K.EncryptReceiverInfo(Make("XD1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
+
+            // The service cannot open the stored value: the stored plain value stays
+            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
+            t.Rows[0]["PlatformID"] = "39";
+            K.DecryptDataTableReceiverInfo(t);
+            Assert.Equal("张*", t.Rows[0]["ReceiverName"]);
+            Assert.Equal(P(1, "1001"), t.Rows[0]["ReceiverMobile"]);
+
+            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='KS1'");
+            orderSensitiveInfo none = K.CalculateStringIndex("", new orderSensitiveInfo { ReceiverName = "张三" });
+            Assert.Null(none.ReceiverName);
+        }
+    }
+}

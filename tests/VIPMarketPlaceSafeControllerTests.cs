@@ -1,0 +1,201 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Torvoza.Common.Dal;
+using Torvoza.Kingshop.Api.VIPMarketPlaceSafe;
+using Xunit;
+
+namespace Torvoza.Kingshop.SafeController.Tests
+{
+    public class VIPMarketPlaceSafeControllerTests
+    {
+        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+
+        private static void Shop(string id, string key, int platform = 35)
+        {
+            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, KS2_VIPMarketPlaceAppKey, KS2_VIPMarketPlaceAppSecret, KS2_VIPMarketPlaceServiceUrl)"
+                + " VALUES (@p0, @p1, @p2, 'vk', 'vs', 'https://vip.example/api')", id, platform, key);
+        }
+
+        /// <summary>Encrypts {RetailOrderID, EOrderID, name, mobile, phone, address} through the controller and stores the orders (plain columns masked "*").</summary>
+        private static DataTable Store(string shop, string key, params string[][] orders)
+        {
+            DataTable t = TestDb.Orders(F, orders.Select(o => new object[] { o[0], o[2], o[3], o[4], o[5] }).ToArray());
+            VIPMarketPlaceSafeController.EncryptReceiverInfo(key, t);
+            for (int i = 0; i < orders.Length; i++)
+            {
+                DataRow r = t.Rows[i];
+                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+                    + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex, ReceiverMobileStringIndex)"
+                    + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7, @p8)",
+                    orders[i][0], shop, orders[i][1], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"],
+                    r["ReceiverNameStringIndex"], r["ReceiverMobileStringIndex"]);
+            }
+            return t;
+        }
+
+        private static DataTable Caller(params string[] ids)
+        {
+            return TestDb.Orders(F, ids.Select(id => new object[] { id, "", "", "", "" }).ToArray());
+        }
+
+        private static void AssertRow(DataRow r, params string[] values)
+        {
+            Assert.Equal(values, F.Select(f => r[f].ToString()).ToArray());
+        }
+
+        [Fact]
+        public void Decrypt_PlainAndConnectionOverloads_ReturnPlainText()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
+                new[] { "R2", "E2", "李四", "13900139000", "", "上海市浦东新区世纪大道100号" });
+
+            DataTable t = Caller("R1", "R2");
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
+            AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
+            AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
+
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    DataTable t2 = Caller("R1");
+                    VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
+                    AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                    DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
+                    Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void Encrypt_FillsCipherAndIndex_AndDecryptTurnsItBack()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            DataTable t = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市朝阳区建国路88号" });
+            DataRow r = t.Rows[0];
+            Assert.Equal(DBNull.Value, r["ReceiverName"]);
+            Assert.Equal("", r["ReceiverPhone"]);
+            Assert.Equal(DBNull.Value, r["ReceiverPhoneEncrypt"]);
+            Assert.Matches("^~[A-Za-z0-9+/]{16}~[A-Za-z0-9+/=]{44,}~$", r["ReceiverAddressEncrypt"].ToString());
+            orderSensitiveInfo q = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_name = "张三", receiver_mobile = "13800138000" });
+            Assert.Equal(q.receiver_name, r["ReceiverNameStringIndex"]);
+            Assert.Equal(q.receiver_mobile, r["ReceiverMobileStringIndex"]);
+
+            DataTable back = Caller("R1");
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(back);
+            AssertRow(back.Rows[0], "张三", "13800138000", "*", "北京市朝阳区建国路88号");
+        }
+
+        [Fact]
+        public void StringIndexAndCipherHelpers_FindStoredOrder()
+        {
+            TestDb.Fresh();
+            Shop("V0", " ");
+            Shop("V1", "VK1");
+            DataTable t = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2", "李四", "13900139000", "", "上海市" });
+            string cipher = t.Rows[1]["ReceiverMobileEncrypt"].ToString();
+            Assert.True(VIPMarketPlaceSafeController.isEncryptData(cipher));
+            Assert.Equal(cipher.Split('~')[1], VIPMarketPlaceSafeController.GetIndexData(cipher));
+            foreach (string bad in new[] { "13900139000", "#" + cipher.Trim('~').Replace('~', '#') + "#", null })
+            {
+                Assert.False(VIPMarketPlaceSafeController.isEncryptData(bad));
+                Assert.Equal("", VIPMarketPlaceSafeController.GetIndexData(bad));
+            }
+
+            // the first shop with a session key answers; the blank-key shop V0 is passed over
+            orderSensitiveInfo q = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000" }, "vk", "vs", "");
+            Assert.Equal(VIPMarketPlaceSafeController.GetIndexData(cipher), q.receiver_mobile);
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", q.receiver_mobile));
+
+            // no shop of the platform with a session key: empty answer
+            TestDb.Exec("UPDATE KS2_Customer SET SessionKey=NULL");
+            Assert.Null(VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000" }).receiver_mobile);
+        }
+
+        [Fact]
+        public void Batches_Of100_WithMoreOrders_AllEncryptedAndDecrypted()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            string[][] orders = Enumerable.Range(1, 205).Select(n => new[] { "R" + n, "E" + n, "收件人" + n, "138" + n.ToString("D8"), "", "地址" + n }).ToArray();
+            DataTable enc = Store("V1", "VK1", orders);
+            Assert.All(enc.Rows.Cast<DataRow>(), r => Assert.True(VIPMarketPlaceSafeController.isEncryptData(r["ReceiverNameEncrypt"].ToString())));
+
+            DataTable t = Caller(orders.Select(o => o[0]).ToArray());
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
+            for (int n = 0; n < orders.Length; n++)
+            {
+                AssertRow(t.Rows[n], orders[n][2], orders[n][3], "*", orders[n][5]);
+            }
+        }
+
+        [Fact]
+        public void OldEOrderIDAndMergedEOrderIDs_DecryptTheOriginalOrdersCipher()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2-new", "李四", "13900139000", "", "上海市" },
+                new[] { "R3", "E7,E1", "王五", "13700137000", "", "广州市" }, new[] { "R4", "E4-new", "赵六", "13600136000", "", "深圳市" });
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='E1', OrderType=1 WHERE RetailOrderID='R2'");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R4'");
+
+            DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2", "R3", "R4"), null, null, null);
+            DataRow[] rows = back.Rows.Cast<DataRow>().OrderBy(r => r["RetailOrderID"]).ToArray();
+            // exchange (R2) and merged (R3) orders: the cipher of the original order E1
+            Assert.Equal(new object[] { "张三", "E1" }, new[] { rows[0]["ReceiverName"], rows[0]["EOrderID"] });
+            Assert.Equal(new object[] { "张三", "E1" }, new[] { rows[1]["ReceiverName"], rows[1]["EOrderID"] });
+            // old number without a row of its own: the order's own cipher
+            Assert.Equal(new object[] { "赵六", "E9" }, new[] { rows[2]["ReceiverName"], rows[2]["EOrderID"] });
+        }
+
+        [Fact]
+        public void EarlyReturns_LeaveRowsAsTheyAre()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            Shop("V2", "");
+            Shop("P1", "VK1", 29);
+            Store("V1", "VK1", new[] { "R1", "H100", "张三", "138", "", "北京市" }, new[] { "R2", "o200", "李四", "139", "", "上海市" }, new[] { "R3", "E3", "王五", "137", "", "广州市" });
+            Store("V2", "VK1", new[] { "R4", "E4", "赵六", "136", "", "深圳市" });
+            Store("P1", "VK1", new[] { "R5", "E5", "钱七", "135", "", "杭州市" });
+            TestDb.Exec("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
+
+            Assert.Empty(VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller(), null, null, null).Rows);
+            DataTable t = TestDb.Orders(F, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
+                new object[] { "R3", "a", "a", "a", "a" }, new object[] { "R4", "a", "a", "a", "a" }, new object[] { "R5", "d", "d", "d", "d" });
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
+            // H/O-prefixed, manual and key-less orders keep the stored (masked) value; other platforms are not touched
+            for (int n = 0; n < 4; n++)
+            {
+                AssertRow(t.Rows[n], "*", "*", "*", "*");
+            }
+            AssertRow(t.Rows[4], "d", "d", "d", "d");
+
+            DataTable plain = TestDb.Orders(new[] { "ReceiverName" }, new object[] { "R9", "张三" });
+            VIPMarketPlaceSafeController.EncryptReceiverInfo("", plain);
+            Assert.Equal("张三", plain.Rows[0]["ReceiverName"]);
+            Assert.True(plain.Columns.Contains("ReceiverAddressStringIndex"));
+            Assert.Equal(DBNull.Value, plain.Rows[0]["ReceiverNameEncrypt"]);
+        }
+
+        [Fact]
+        public void Decrypt_EmptyAnswerForWrongKey_FieldStays()
+        {
+            TestDb.Fresh();
+            Shop("V1", "VK1");
+            Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
+            TestDb.Exec("UPDATE KS2_Customer SET SessionKey='VK2'");
+            DataTable t = Caller("R1");
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
+            AssertRow(t.Rows[0], "*", "*", "*", "*");
+        }
+    }
+}

@@ -1,0 +1,258 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using PlatformStubs;
+using Torvoza.Common.Dal;
+using Torvoza.Kingshop.Api.CentralSafe;
+using Xunit;
+using X = Torvoza.Kingshop.SafeController.XiaoDianSafeController;
+
+namespace Torvoza.Kingshop.SafeController.Tests
+{
+    public class XiaoDianSafeControllerTests
+    {
+        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+
+        private static string P(int f, string e) => new[] { "张" + e, "138" + e.PadLeft(8, '0'), "010-" + e, "北京市朝阳路" + e + "号" }[f];
+
+        private static void Shop(string id, int platform, int oms = 0) =>
+            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, IsOMSEncryption) VALUES (@p0,@p1,@p2)", id, platform, oms);
+
+        /// <summary>Caller table of plain orders "R"+e (also stored in KS2_RetailOrder, without receiver fields).</summary>
+        private static DataTable Make(string shop, params string[] eOrderIds)
+        {
+            DataTable t = TestDb.Orders(new[] { "KSCustomer_ID", "EOrderID", "PlatformID" });
+            foreach (string f in F)
+            {
+                t.Columns.Add(f); t.Columns.Add(f + "Encrypt"); t.Columns.Add(f + "StringIndex");
+            }
+            foreach (string e in eOrderIds)
+            {
+                DataRow r = t.Rows.Add("R" + e, shop, e, "36");
+                for (int f = 0; f < 4; f++) r[F[f]] = P(f, e);
+                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", "R" + e, shop, e);
+            }
+            return t;
+        }
+
+        private static void Store(DataTable enc)
+        {
+            foreach (DataRow r in enc.Rows)
+                TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p1,ReceiverMobileEncrypt=@p2,ReceiverPhoneEncrypt=@p3,ReceiverAddressEncrypt=@p4 WHERE RetailOrderID=@p0",
+                    r["RetailOrderID"], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"]);
+        }
+
+        private static DataTable Seed(string shop, params string[] eOrderIds)
+        {
+            DataTable t = Make(shop, eOrderIds);
+            Store(X.EncryptReceiverInfo(t));
+            return Blank(t);
+        }
+
+        private static DataTable Blank(DataTable t)
+        {
+            DataTable c = t.Copy();
+            foreach (DataRow r in c.Rows) foreach (string f in F) r[f] = "";
+            return c;
+        }
+
+        private static void AssertPlain(DataTable t, int fields = 4)
+        {
+            foreach (DataRow r in t.Rows)
+                for (int f = 0; f < fields; f++)
+                    Assert.Equal(P(f, r["RetailOrderID"].ToString().Substring(1)), r[F[f]].ToString());
+        }
+
+        /// <summary>The EOrderID lists of the XiaoDianOrdeReportList reports received, each checked for shop XD1 and type 5.</summary>
+        private static List<List<string>> Reports()
+        {
+            List<List<string>> all = new List<List<string>>();
+            foreach (var kv in PlatformOrderStore.Received.Where(kv => kv.Key == "XiaoDianOrdeReportList"))
+            {
+                var (shop, ids, type) = ((string, List<string>, int))kv.Value;
+                Assert.Equal(("XD1", 5), (shop, type));
+                all.Add(ids);
+            }
+            PlatformOrderStore.Received.Clear();
+            return all;
+        }
+
+        [Fact]
+        public void Decrypt_AllOverloads_ReportOnlyRealDecrypts()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            DataTable a = Seed("XD1", "1001", "1002"), b = a.Copy(), c = a.Copy(), d = a.Copy(), e = a.Copy();
+
+            X.DecryptDataTableReceiverInfo(a);
+            AssertPlain(a);
+            Assert.Equal(new[] { new List<string> { "1001", "1002" } }, Reports());
+            X.DecryptDataTableReceiverInfo(b, false, false, new Dictionary<string, object> { { "isrealdecrypt", "0" } });
+            AssertPlain(b);
+            AssertPlain(X.DecryptReceiverInfo(c, true));
+            Assert.Empty(Reports());
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    X.DecryptDataTableReceiverInfo(d, true, false, db, conn, trans);
+                    AssertPlain(X.DecryptReceiverInfo(e, false, null, db, conn, trans));
+                    trans.Commit();
+                }
+            }
+            AssertPlain(d, 3);
+            Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
+            Assert.Equal(2, Reports().Count);
+        }
+
+        [Fact]
+        public void Encrypt_GivesCiphertextAndIndex_ThatDecryptTurnsBack()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            DataTable t = Make("XD1", "1001", "1002");
+            t.Rows[1]["ReceiverPhone"] = "";
+
+            DataTable enc = X.EncryptReceiverInfo(t);
+
+            Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
+            foreach (DataRow r in enc.Rows)
+                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                {
+                    string index = PlatformCipher.Index("Central36", r[f].ToString());
+                    Assert.Matches("^#" + System.Text.RegularExpressions.Regex.Escape(index) + "#" + PlatformCipher.SealedPattern + "#$", r[f + "Encrypt"].ToString());
+                    Assert.Equal(index, r[f + "StringIndex"]);
+                }
+            Assert.Equal("", enc.Rows[1]["ReceiverPhoneEncrypt"].ToString());
+            Store(enc);
+            DataTable back = Blank(t);
+            X.DecryptDataTableReceiverInfo(back);
+            Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
+            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+        }
+
+        [Fact]
+        public void CalculateStringIndex_AndGetIndexData_GiveTheStoredIndex()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            DataRow stored = X.EncryptReceiverInfo(Make("XD1", "1001")).Rows[0];
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverAddress = P(3, "1001") };
+
+            foreach (orderSensitiveInfo i in new[] { X.CalculateStringIndex("XD1", q), X.CalculateStringIndex("", q) })
+            {
+                Assert.Equal(stored["ReceiverNameStringIndex"], i.ReceiverName);
+                Assert.Equal(stored["ReceiverAddressStringIndex"], i.ReceiverAddress);
+            }
+            Assert.Equal(stored["ReceiverNameStringIndex"], X.GetIndexData(stored["ReceiverNameEncrypt"].ToString()));
+            Assert.Equal(new[] { "abc", "", "", "" }, new[] { "$abc$def$", "##x#", "#abc", "" }.Select(X.GetIndexData));
+        }
+
+        [Fact]
+        public void TenPerBatch_11Orders_ReportedAs10And1_AllDecrypted_ExtensionAddedOnce()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            string[] ids = Enumerable.Range(1001, 11).Select(i => i.ToString()).ToArray();
+            DataTable t = Make("XD1", ids);
+            t.Rows[0]["ReceiverMobile"] = "13800001001-1234";
+            Store(X.EncryptReceiverInfo(t));
+            t = Blank(t);
+            Assert.Equal(11, TestDb.Query("SELECT 1 FROM KS2_RetailOrder WHERE ReceiverMobileEncrypt LIKE '#%#'").Rows.Count);
+
+            X.DecryptDataTableReceiverInfo(t);
+
+            // the extension is added once, also for an order of the first batch
+            Assert.Equal(P(0, "1001") + "[1234]", t.Rows[0]["ReceiverName"]);
+            Assert.Equal(P(3, "1001") + "[1234]", t.Rows[0]["ReceiverAddress"]);
+            t.Rows.RemoveAt(0);
+            AssertPlain(t);
+            Assert.Equal(new[] { ids.Take(10).ToList(), ids.Skip(10).ToList() }, Reports());
+        }
+
+        [Fact]
+        public void Decrypt_ParentOrders_CancelledSkipped_ReShipment_Repair_Extension()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            DataTable parents = Make("XD1", "6001", "6002", "5001", "7000", "7001");
+            parents.Rows[4]["ReceiverAddress"] = "";
+            Store(X.EncryptReceiverInfo(parents));
+            DataTable t = Make("XD1", "6001,6002", "S5001", "7001,A", "7001,B", "1888");
+            t.Rows[4]["ReceiverMobile"] = "13800001888-1234";
+            Store(X.EncryptReceiverInfo(t));
+            t = Blank(t);
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderStatusID=9 WHERE RetailOrderID='R6001'");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='5001' WHERE RetailOrderID='RS5001'");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='7000' WHERE RetailOrderID='R7001'");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=2 WHERE RetailOrderID='R7001,B'");
+            PlatformOrderStore.Received.Clear();
+
+            X.DecryptDataTableReceiverInfo(t);
+
+            for (int f = 0; f < 4; f++)
+            {
+                Assert.Equal(P(f, "6002"), t.Rows[0][F[f]]);
+                Assert.Equal(P(f, "5001"), t.Rows[1][F[f]]);
+                Assert.Equal(P(f, "7000"), t.Rows[2][F[f]]);
+                Assert.Equal(f < 3 ? P(f, "7001") : P(f, "7001,B"), t.Rows[3][F[f]]);
+            }
+            Assert.Equal(P(0, "1888") + "[1234]", t.Rows[4]["ReceiverName"]);
+            Assert.Equal(P(3, "1888") + "[1234]", t.Rows[4]["ReceiverAddress"]);
+            Assert.Equal(new[] { new List<string> { "6002", "5001", "7000", "7001", "1888" } }, Reports());
+        }
+
+        [Fact]
+        public void Encrypt_KeepsOriginalFlaggedFields_SkipsOmsShops_BlanksSplitChildren()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            Shop("XD2", 36, 1);
+            DataTable t = Make("XD1", "1001", "1003");
+            t.Merge(Make("XD2", "1002"));
+            t.Columns.Add("IsOriginalReceiverName");
+            t.Columns.Add("IsOriginalAddress");
+            t.Rows[0]["IsOriginalReceiverName"] = "1";
+            t.Rows[0]["IsOriginalAddress"] = "true";
+            t.Rows[1]["ReceiverNameEncrypt"] = t.Rows[1]["ReceiverNameStringIndex"] = "#old#old#";
+            TestDb.Exec("UPDATE KS2_RetailOrder SET SplitRetailOrderID='R1001' WHERE RetailOrderID='R1003'");
+
+            DataTable enc = X.EncryptReceiverInfo(t);
+
+            Assert.Equal(new[] { false, true, true, false }, F.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
+            Assert.All(F, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString() + enc.Rows[1][f + "StringIndex"]));
+            Assert.All(F, f => Assert.Equal("", enc.Rows[2][f + "Encrypt"].ToString()));
+        }
+
+        [Fact]
+        public void EarlyReturns_OtherPlatform_EmptyTable_NoShop_EmptyAnswer()
+        {
+            TestDb.Fresh();
+            Shop("XD1", 36);
+            Shop("KS1", 39);
+            DataTable t = Seed("XD1", "1001");
+            t.Rows[0]["PlatformID"] = "39";
+            X.DecryptDataTableReceiverInfo(t);
+            Assert.Equal("", t.Rows[0]["ReceiverName"]);
+
+            DataTable empty = Make("XD1");
+            X.DecryptDataTableReceiverInfo(empty);
+            Assert.Empty(X.EncryptReceiverInfo(empty).Rows);
+            Assert.Equal("", X.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
+
+            // The service cannot open the stored value: the stored plain value stays
+            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
+            t.Rows[0]["PlatformID"] = "36";
+            X.DecryptDataTableReceiverInfo(t);
+            Assert.Equal("张*", t.Rows[0]["ReceiverName"]);
+            Assert.Equal(P(1, "1001"), t.Rows[0]["ReceiverMobile"]);
+
+            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='XD1'");
+            Assert.Null(X.CalculateStringIndex("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
+        }
+    }
+}

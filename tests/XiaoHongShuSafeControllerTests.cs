@@ -1,0 +1,163 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using PlatformStubs;
+using Torvoza.Common.Dal;
+using Torvoza.Kingshop.Api.XiaoHongShuSafe;
+using Torvoza.Kingshop.Entity.XiaoHongShu;
+using Xunit;
+
+namespace Torvoza.Kingshop.SafeController.Tests
+{
+    public class XiaoHongShuSafeControllerTests
+    {
+        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly Dictionary<string, object> Para = new Dictionary<string, object> { { "ACTIONTYPE", "1" }, { "appUserId", "u1" } };
+
+        private static string Cipher(string key, string plain)
+        {
+            return "#" + PlatformCipher.Index("XiaoHongShu", plain) + "#" + PlatformCipher.Seal("XiaoHongShu", key, plain) + "#";
+        }
+
+        /// <summary>Stores {RetailOrderID, EOrderID, name, mobile, phone, address} of the shop as XiaoHongShu ciphertext keyed by the shop id (plain columns masked "*").</summary>
+        private static void Store(string shop, int platform, params string[][] orders)
+        {
+            TestDb.Exec("INSERT OR IGNORE INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES (@p0, @p1)", shop, platform);
+            foreach (string[] o in orders)
+            {
+                string[] c = o.Skip(2).Select(v => v == "" ? null : Cipher(shop, v)).ToArray();
+                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+                    + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex)"
+                    + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7)",
+                    o[0], shop, o[1], c[0], c[1], c[2], c[3], XiaoHongShuSafeController.GetIndexData(c[0]));
+            }
+        }
+
+        private static DataTable Caller(params string[] ids)
+        {
+            return TestDb.Orders(F, ids.Select(id => new object[] { id, "", "", "", "" }).ToArray());
+        }
+
+        private static void AssertRow(DataRow r, params string[] values)
+        {
+            Assert.Equal(values, F.Select(f => r[f].ToString()).ToArray());
+        }
+
+        [Fact]
+        public void Decrypt_AllOverloads_ReturnPlainText()
+        {
+            TestDb.Fresh();
+            Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" }, new[] { "R2", "P2", "李四", "13900139000", "", "上海市" });
+
+            DataTable t = Caller("R1", "R2");
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t, false, true, Para);
+            AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
+            AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市");
+            Assert.Equal("李四", XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), false, null).Rows[0]["ReceiverName"]);
+
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    DataTable t2 = Caller("R1");
+                    XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t2, true, true, Para, db, conn, trans);
+                    AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                    DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), true, Para, db, conn, trans);
+                    Assert.Equal("上海市", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverAddress"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void SingOrderDesensitise_DecryptsWithAccessToken_WrongTokenGivesNothing()
+        {
+            TestDb.Fresh();
+            OrderDetail d = new OrderDetail
+            {
+                package_id = "P1",
+                receiver_name = Cipher("AT1", "张三"),
+                receiver_phone = "138****8000",
+                receiver_address = Cipher("AT1", "北京市朝阳区建国路88号")
+            };
+            OrderDetail plain = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT1", d, Para);
+            Assert.Equal("张三", plain.receiver_name);
+            Assert.Equal("北京市朝阳区建国路88号", plain.receiver_address);
+            Assert.Null(plain.receiver_phone);
+
+            OrderDetail none = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT2", d, Para);
+            Assert.Null(none.receiver_name);
+            Assert.Null(none.receiver_address);
+        }
+
+        [Fact]
+        public void StringIndexAndCipherHelpers_FindStoredOrder()
+        {
+            TestDb.Fresh();
+            Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "P2", "李四", "13900139000", "", "上海市" });
+            DataTable shops = TestDb.Query("SELECT KSCustomer_ID FROM KS2_Customer");
+            orderSensitiveInfo q = XiaoHongShuSafeController.CalculateStringIndex(new orderSensitiveInfo { ReceiverName = "李四" }, shops);
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverNameStringIndex=@p0", q.ReceiverName));
+            Assert.Null(q.ReceiverMobile);
+
+            string cipher = Cipher("X1", "李四");
+            Assert.True(XiaoHongShuSafeController.IsEncryptData(cipher));
+            Assert.Equal(cipher.Split('#')[1], XiaoHongShuSafeController.GetIndexData(cipher));
+            foreach (string bad in new[] { "李四", cipher + "1##", cipher.Replace('#', '~'), null })
+            {
+                Assert.False(XiaoHongShuSafeController.IsEncryptData(bad));
+            }
+            Assert.Equal("abc", XiaoHongShuSafeController.GetIndexData("#abc#def"));
+            Assert.Equal("abc", XiaoHongShuSafeController.GetIndexData("abc"));
+            Assert.Null(XiaoHongShuSafeController.GetIndexData(null));
+        }
+
+        [Fact]
+        public void OldEOrderIDAndMergedEOrderIDs_DecryptTheOriginalOrdersCipher()
+        {
+            TestDb.Fresh();
+            Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "P2-new", "李四", "13900139000", "", "上海市" },
+                new[] { "R3", "P7,P1", "王五", "13700137000", "", "广州市" }, new[] { "R4", "P4-new", "赵六", "13600136000", "", "深圳市" });
+            // exchange order of P1 (OrderType 1: 整单退款转货单); R4 has an old number but is no exchange order
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='P1,P5', OrderType=1 WHERE RetailOrderID='R2'");
+            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='P1', OrderType=0 WHERE RetailOrderID='R4'");
+
+            DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2", "R3", "R4"), true, Para);
+            DataRow[] rows = back.Rows.Cast<DataRow>().OrderBy(r => r["RetailOrderID"]).ToArray();
+            Assert.Equal(new object[] { "张三", "P1" }, new[] { rows[0]["ReceiverName"], rows[0]["EOrderID"] });
+            Assert.Equal(new object[] { "张三", "P1" }, new[] { rows[1]["ReceiverName"], rows[1]["EOrderID"] });
+            Assert.Equal(new object[] { "赵六", "P4-new" }, new[] { rows[2]["ReceiverName"], rows[2]["EOrderID"] });
+        }
+
+        [Fact]
+        public void EarlyReturns_AndWrongKey_LeaveRowsAsTheyAre()
+        {
+            TestDb.Fresh();
+            Store("X1", 23, new[] { "R1", "H100", "张三", "138", "", "北京市" }, new[] { "R2", "P2", "李四", "139", "", "上海市" },
+                new[] { "R3", "P8,P9", "王五", "137", "", "广州市" }, new[] { "R6", "P6", "孙八", "133", "", "南京市" });
+            Store("K1", 39, new[] { "R5", "P5", "钱七", "135", "", "杭州市" });
+            TestDb.Exec("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R2'");
+            // R6 holds ciphertext of another shop: the platform answers empty fields
+            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R6'", Cipher("X2", "孙八"));
+
+            Assert.Empty(XiaoHongShuSafeController.DecryptReceiverInfo(Caller(), true, Para).Rows);
+            DataTable other = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R2", "39", "a" });
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(other, false, true, Para);
+            Assert.Equal("a", other.Rows[0]["ReceiverName"]);
+
+            DataTable t = TestDb.Orders(F, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
+                new object[] { "R3", "a", "a", "a", "a" }, new object[] { "R5", "d", "d", "d", "d" }, new object[] { "R6", "a", "a", "a", "a" });
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t, false, true, Para);
+            // H-prefixed, manual and merged orders without a sub-order row keep the stored (masked) value; other platforms are not touched
+            for (int n = 0; n < 3; n++)
+            {
+                AssertRow(t.Rows[n], "*", "*", "*", "*");
+            }
+            AssertRow(t.Rows[3], "d", "d", "d", "d");
+            AssertRow(t.Rows[4], "*", "133", "*", "南京市");
+        }
+    }
+}
