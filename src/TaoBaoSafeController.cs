@@ -542,7 +542,7 @@ namespace Torvoza.Kingshop.SafeController
                             // outside the switch below still mark the row as changed but set no
                             // query field.
                             var receiverInfoEncrypt = orderInfo[fieldName + "Encrypt"].ToString();
-                            if (!string.IsNullOrWhiteSpace(receiverInfoEncrypt) && isEncryptData(receiverInfoEncrypt, "simple"))
+                            if (!string.IsNullOrWhiteSpace(receiverInfoEncrypt) && isEncryptData(receiverInfoEncrypt, fieldName.ToLower() == "receivermobile" ? "phone" : "simple"))
                             {
                                 hasReceiverChanged = true;
                                 switch (fieldName.ToLower())
@@ -664,7 +664,7 @@ namespace Torvoza.Kingshop.SafeController
                                             var eOrderIdLong = ConvertService.ConvertToInt64(item.EOrderId);
                                             if (eOrderIdLong == 0
                                             || (item.IsManualUpdateReceiverInfo && (item.OrderType == 1 || item.IsSplit)))
-                                                break;
+                                                continue;
                                             var fullinfo = new { trade_fullinfo_get_response = new { trade = new { oaid = "" } } };
                                             item.OAID = convert.Fullinfo(strSessionKey, eOrderIdLong, fullinfo)?.trade_fullinfo_get_response?.trade?.oaid;
                                         }
@@ -690,7 +690,7 @@ namespace Torvoza.Kingshop.SafeController
                                             var eOrderIdLong = ConvertService.ConvertToInt64(item.EOrderId);
                                             if (eOrderIdLong == 0
                                                 || (item.IsManualUpdateReceiverInfo && (item.OrderType == 1 || item.IsSplit))) //修改收货人或者换货订单(大换货或者小换货)不获取OAID
-                                                break;
+                                                continue;
                                             var fullinfo = new { trade_fullinfo_get_response = new { trade = new { oaid = "", status = "" } } };
                                             var fullinfoRsp = convert.Fullinfo(strSessionKey, eOrderIdLong, fullinfo);
                                             item.OAID = fullinfoRsp?.trade_fullinfo_get_response?.trade?.oaid;
@@ -773,7 +773,7 @@ namespace Torvoza.Kingshop.SafeController
                                     var eOrderIdLong = ConvertService.ConvertToInt64(item.EOrderId);
                                     if (eOrderIdLong == 0
                                                 || (item.IsManualUpdateReceiverInfo && (item.OrderType == 1 || item.IsSplit)))
-                                        break;
+                                        continue;
                                     var fullinfo = new { trade_fullinfo_get_response = new { trade = new { oaid = "", status = "" } } };
                                     var fullinfoRsp = convert.Fullinfo(strSessionKey, eOrderIdLong, fullinfo);
                                     item.OAID = fullinfoRsp?.trade_fullinfo_get_response?.trade?.oaid ?? "";
@@ -805,7 +805,7 @@ namespace Torvoza.Kingshop.SafeController
                                     var eOrderIdLong = ConvertService.ConvertToInt64(item.EOrderId);
                                     if (eOrderIdLong == 0
                                                 || (item.IsManualUpdateReceiverInfo && (item.OrderType == 1 || item.IsSplit)))
-                                        break;
+                                        continue;
                                     var fullinfo = new { trade_fullinfo_get_response = new { trade = new { oaid = "", status = "" } } };
                                     var fullinfoRsp = convert.Fullinfo(strSessionKey, eOrderIdLong, fullinfo);
                                     item.OAID = fullinfoRsp?.trade_fullinfo_get_response?.trade?.oaid;
@@ -946,7 +946,7 @@ namespace Torvoza.Kingshop.SafeController
                         strRetailOrderID = ConvertService.ConvertToString(dtOldEOID.Rows[0]["RetailOrderID"]);
                         // The recursion passes IsMerge false and isHasOaid false, so each step
                         // follows only the split or exchange rules.
-                        findEorderID = GetRealEOrderID(db, conn, trans, findEorderID, strOldEOrderID, IsSplit, false, OrderType, strRetailOrderID, false);
+                        findEorderID = GetRealEOrderID(db, conn, trans, strOldEOrderID, strOldEOrderID, IsSplit, false, OrderType, strRetailOrderID, false);
                     }
                 }
             }
