@@ -15,7 +15,7 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         /// </summary>
         public static bool IsEncryptData(string value)
         {
-            return Parts(value) != null;
+            return PlatformCipher.WrappedIndex('#', value) != null;
         }
 
         /// <summary>
@@ -23,15 +23,8 @@ namespace Torvoza.Kingshop.Api.AiKuCunSafe
         /// </summary>
         internal static string Open(string ksCustomerID, string value)
         {
-            string[] parts = Parts(value);
-            string plain = parts == null ? null : PlatformCipher.Open("AiKuCun", ksCustomerID, parts[2]);
-            return plain != null && PlatformCipher.Index("AiKuCun", plain) == parts[1] ? plain : "";
+            return PlatformCipher.Unwrap('#', "AiKuCun", ksCustomerID, value) ?? "";
         }
 
-        private static string[] Parts(string value)
-        {
-            string[] parts = (value ?? "").Split('#');
-            return parts.Length == 4 && parts[0] == "" && parts[1].Length == 16 && parts[2].Length >= 44 && parts[3] == "" ? parts : null;
-        }
     }
 }

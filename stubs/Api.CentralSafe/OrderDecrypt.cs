@@ -132,16 +132,12 @@ namespace Torvoza.Kingshop.Api.CentralSafe
                 return plain;
             }
             string platform = "Central" + platformID;
-            string body = PlatformCipher.Index(platform, plain) + PlatformCipher.Seal(platform, ksCustomerID, plain);
-            switch (platformID)
+            if (platformID != 20 && platformID != 42)
             {
-                case 20:
-                    return "$" + body + "$1$";
-                case 42:
-                    return body;
-                default:
-                    return "#" + body.Substring(0, 16) + "#" + body.Substring(16) + "#";
+                return PlatformCipher.Wrap('#', platform, ksCustomerID, plain);
             }
+            string body = PlatformCipher.Index(platform, plain) + PlatformCipher.Seal(platform, ksCustomerID, plain);
+            return platformID == 20 ? "$" + body + "$1$" : body;
         }
 
         private static string Open(string ksCustomerID, int platformID, string cipher)
@@ -150,25 +146,21 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             {
                 return cipher;
             }
-            string body = null;
-            string[] parts = cipher.Split(cipher[0]);
+            string platform = "Central" + platformID;
+            if (platformID != 20 && platformID != 42)
+            {
+                return PlatformCipher.Unwrap('#', platform, ksCustomerID, cipher) ?? "";
+            }
+            string body = cipher;
             if (platformID == 20)
             {
+                string[] parts = cipher.Split('$');
                 body = parts.Length == 4 && parts[0] == "" && parts[2] == "1" && parts[3] == "" ? parts[1] : null;
-            }
-            else if (platformID == 42)
-            {
-                body = cipher;
-            }
-            else
-            {
-                body = parts.Length == 4 && parts[0] == "" && parts[1].Length == 16 && parts[3] == "" ? parts[1] + parts[2] : null;
             }
             if (body == null || body.Length <= 16)
             {
                 return "";
             }
-            string platform = "Central" + platformID;
             string plain = PlatformCipher.Open(platform, ksCustomerID, body.Substring(16));
             return plain != null && PlatformCipher.Index(platform, plain) == body.Substring(0, 16) ? plain : "";
         }

@@ -16,8 +16,7 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
         /// </summary>
         public static string GetIndexData(string encryptCode)
         {
-            string[] parts = Parts(encryptCode);
-            return parts == null ? string.Empty : parts[1];
+            return PlatformCipher.WrappedIndex('~', encryptCode) ?? string.Empty;
         }
 
         /// <summary>
@@ -25,7 +24,7 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
         /// </summary>
         public static bool isEncryptData(string encryptCode)
         {
-            return Parts(encryptCode) != null;
+            return PlatformCipher.WrappedIndex('~', encryptCode) != null;
         }
 
         /// <summary>
@@ -33,7 +32,7 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
         /// </summary>
         internal static string Seal(string sessionKey, string plain)
         {
-            return string.IsNullOrWhiteSpace(plain) ? plain : "~" + PlatformCipher.Index("VIPMarketPlace", plain) + "~" + PlatformCipher.Seal("VIPMarketPlace", sessionKey, plain) + "~";
+            return string.IsNullOrWhiteSpace(plain) ? plain : PlatformCipher.Wrap('~', "VIPMarketPlace", sessionKey, plain);
         }
 
         /// <summary>
@@ -41,15 +40,8 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
         /// </summary>
         internal static string Open(string sessionKey, string encryptCode)
         {
-            string[] parts = Parts(encryptCode);
-            string plain = parts == null ? null : PlatformCipher.Open("VIPMarketPlace", sessionKey, parts[2]);
-            return plain != null && PlatformCipher.Index("VIPMarketPlace", plain) == parts[1] ? plain : null;
+            return PlatformCipher.Unwrap('~', "VIPMarketPlace", sessionKey, encryptCode);
         }
 
-        private static string[] Parts(string encryptCode)
-        {
-            string[] parts = (encryptCode ?? "").Split('~');
-            return parts.Length == 4 && parts[0] == "" && parts[1].Length == 16 && parts[2].Length >= 44 && parts[3] == "" ? parts : null;
-        }
     }
 }

@@ -16,7 +16,7 @@ namespace Torvoza.Kingshop.Api.XiaoHongShuSafe
         /// </summary>
         public static bool IsEncryptData(string value)
         {
-            return Parts(value) != null;
+            return PlatformCipher.WrappedIndex('#', value) != null;
         }
 
         /// <summary>
@@ -24,15 +24,8 @@ namespace Torvoza.Kingshop.Api.XiaoHongShuSafe
         /// </summary>
         internal static string Open(string key, string value)
         {
-            string[] parts = Parts(value);
-            string plain = parts == null ? null : PlatformCipher.Open("XiaoHongShu", key, parts[2]);
-            return plain != null && PlatformCipher.Index("XiaoHongShu", plain) == parts[1] ? plain : "";
+            return PlatformCipher.Unwrap('#', "XiaoHongShu", key, value) ?? "";
         }
 
-        private static string[] Parts(string value)
-        {
-            string[] parts = (value ?? "").Split('#');
-            return parts.Length == 4 && parts[0] == "" && parts[1].Length == 16 && parts[2].Length >= 44 && parts[3] == "" ? parts : null;
-        }
     }
 }

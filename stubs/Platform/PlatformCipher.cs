@@ -3,6 +3,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace PlatformStubs
 {
@@ -23,6 +24,33 @@ namespace PlatformStubs
         /// length a multiple of 4.
         /// </summary>
         public const string SealedPattern = "(?:[A-Za-z0-9+/]{4}){10,}(?:[A-Za-z0-9+/]{2}==|[A-Za-z0-9+/]{3}=|[A-Za-z0-9+/]{4})";
+
+        /// <summary>
+        /// The shape most platform stand-ins write: mark + Index + mark + Seal + mark.
+        /// </summary>
+        public static string Wrap(char mark, string platform, string key, string plain)
+        {
+            return mark + Index(platform, plain) + mark + Seal(platform, key, plain) + mark;
+        }
+
+        /// <summary>
+        /// The index part of a value of Wrap's shape with this mark, or null for any other value.
+        /// </summary>
+        public static string WrappedIndex(char mark, string value)
+        {
+            string[] parts = (value ?? "").Split(mark);
+            return parts.Length == 4 && parts[0] == "" && parts[3] == "" && Regex.IsMatch(parts[1], "^" + IndexPattern + "$") && Regex.IsMatch(parts[2], "^" + SealedPattern + "$") ? parts[1] : null;
+        }
+
+        /// <summary>
+        /// The plain text of a value of Wrap's shape, or null for another shape, platform or key.
+        /// </summary>
+        public static string Unwrap(char mark, string platform, string key, string value)
+        {
+            string index = WrappedIndex(mark, value);
+            string plain = index == null ? null : Open(platform, key, value.Split(mark)[2]);
+            return plain != null && Index(platform, plain) == index ? plain : null;
+        }
 
         public static string Index(string platform, string plain)
         {

@@ -2,7 +2,6 @@
 // cannot be reached from here. Its cipher text is "<m><index><m><sealed><m>": the 16-character
 // search index of the plain text (PlatformCipher.Index) and the keyed PlatformCipher.Seal of it,
 // with the mark m = '$' for the "phone" type and '~' for every other ("simple") type.
-using System.Text.RegularExpressions;
 using PlatformStubs;
 
 namespace Top.Api.Security
@@ -19,7 +18,7 @@ namespace Top.Api.Security
         /// </summary>
         public static bool IsEncryptData(string data, string type)
         {
-            return Sealed(data, type) != null;
+            return PlatformCipher.WrappedIndex(Mark(type), data) != null;
         }
 
         /// <summary>
@@ -27,8 +26,7 @@ namespace Top.Api.Security
         /// </summary>
         internal static string Encrypt(string key, string plain, string type)
         {
-            string mark = Mark(type);
-            return mark + PlatformCipher.Index(Platform, plain) + mark + PlatformCipher.Seal(Platform, key, plain) + mark;
+            return PlatformCipher.Wrap(Mark(type), Platform, key, plain);
         }
 
         /// <summary>
@@ -36,23 +34,12 @@ namespace Top.Api.Security
         /// </summary>
         internal static string Decrypt(string key, string data, string type)
         {
-            string sealedText = Sealed(data, type);
-            return sealedText == null ? "" : PlatformCipher.Open(Platform, key, sealedText) ?? "";
+            return PlatformCipher.Unwrap(Mark(type), Platform, key, data) ?? "";
         }
 
-        /// <summary>
-        /// The sealed part of cipher text of the type, or null.
-        /// </summary>
-        private static string Sealed(string data, string type)
+        private static char Mark(string type)
         {
-            string mark = Regex.Escape(Mark(type));
-            Match match = Regex.Match(data ?? "", "^" + mark + PlatformCipher.IndexPattern + mark + "(" + PlatformCipher.SealedPattern + ")" + mark + "$");
-            return match.Success ? match.Groups[1].Value : null;
-        }
-
-        private static string Mark(string type)
-        {
-            return type == "phone" ? "$" : "~";
+            return type == "phone" ? '$' : '~';
         }
     }
 }
