@@ -6,63 +6,16 @@ using PlatformStubs;
 using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.CentralSafe;
 using Xunit;
+using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
 using K = Torvoza.Kingshop.SafeController.KuaiShouSafeController;
 
 namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class KuaiShouSafeControllerTests
     {
-        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static DataTable Make(string shop, params string[] eOrderIds) => CentralOrders.Make("39", shop, eOrderIds);
 
-        private static string P(int f, string e) => new[] { "张" + e, "138" + e.PadLeft(8, '0'), "010-" + e, "北京市朝阳路" + e + "号" }[f];
-
-        private static void Shop(string id, int platform, int oms = 0) =>
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, IsOMSEncryption) VALUES (@p0,@p1,@p2)", id, platform, oms);
-
-        /// <summary>Caller table of plain orders "R"+e (also stored in KS2_RetailOrder, without receiver fields).</summary>
-        private static DataTable Make(string shop, params string[] eOrderIds)
-        {
-            DataTable t = TestDb.Orders(new[] { "KSCustomer_ID", "EOrderID", "PlatformID" });
-            foreach (string f in F)
-            {
-                t.Columns.Add(f); t.Columns.Add(f + "Encrypt"); t.Columns.Add(f + "StringIndex");
-            }
-            foreach (string e in eOrderIds)
-            {
-                DataRow r = t.Rows.Add("R" + e, shop, e, "39");
-                for (int f = 0; f < 4; f++) r[F[f]] = P(f, e);
-                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", "R" + e, shop, e);
-            }
-            return t;
-        }
-
-        private static void Store(DataTable enc)
-        {
-            foreach (DataRow r in enc.Rows)
-                TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p1,ReceiverMobileEncrypt=@p2,ReceiverPhoneEncrypt=@p3,ReceiverAddressEncrypt=@p4 WHERE RetailOrderID=@p0",
-                    r["RetailOrderID"], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"]);
-        }
-
-        private static DataTable Seed(string shop, params string[] eOrderIds)
-        {
-            DataTable t = Make(shop, eOrderIds);
-            Store(K.EncryptReceiverInfo(t));
-            return Blank(t);
-        }
-
-        private static DataTable Blank(DataTable t)
-        {
-            DataTable c = t.Copy();
-            foreach (DataRow r in c.Rows) foreach (string f in F) r[f] = "";
-            return c;
-        }
-
-        private static void AssertPlain(DataTable t, int fields = 4)
-        {
-            foreach (DataRow r in t.Rows)
-                for (int f = 0; f < fields; f++)
-                    Assert.Equal(P(f, r["RetailOrderID"].ToString().Substring(1)), r[F[f]].ToString());
-        }
+        private static DataTable Seed(string shop, params string[] eOrderIds) => CentralOrders.Seed("39", K.EncryptReceiverInfo, shop, eOrderIds);
 
         [Fact]
         public void Decrypt_AllOverloads_GiveThePlainValues()
