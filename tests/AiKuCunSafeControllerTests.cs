@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.AiKuCunSafe;
 using Xunit;
 
@@ -49,20 +46,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AiKuCunSafeController.DecryptDataTableReceiverInfo(orders, true, null);
             Assert.Equal(new object[] { "R1", "30", "张三", "13800138000", "", "kept" }, orders.Rows[0].ItemArray);
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    orders = Caller("R1");
-                    AiKuCunSafeController.DecryptDataTableReceiverInfo(orders, false, new Dictionary<string, object>(), db, conn, trans);
-                    Assert.Equal("北京市朝阳区建国路88号", orders.Rows[0]["ReceiverAddress"]);
-                    DataTable result = AiKuCunSafeController.DecryptReceiverInfo(Caller("R1"), null, db, conn, trans);
-                    Assert.Equal("13800138000", result.Rows[0]["ReceiverMobile"]);
-                    trans.Commit();
-                }
-            }
+                orders = Caller("R1");
+                AiKuCunSafeController.DecryptDataTableReceiverInfo(orders, false, new Dictionary<string, object>(), db, conn, trans);
+                Assert.Equal("北京市朝阳区建国路88号", orders.Rows[0]["ReceiverAddress"]);
+                DataTable result = AiKuCunSafeController.DecryptReceiverInfo(Caller("R1"), null, db, conn, trans);
+                Assert.Equal("13800138000", result.Rows[0]["ReceiverMobile"]);
+            });
             Assert.Equal("张三", AiKuCunSafeController.DecryptReceiverInfo(Caller("R1"), null).Rows[0]["ReceiverName"]);
         }
 

@@ -83,19 +83,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal(99, report.type);
             Assert.Equal("K1", report.key);
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    DataTable t2 = Caller("R1");
-                    PDDSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
-                    AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
-                    DataTable back = PDDSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
-                    Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
-                }
-            }
+                DataTable t2 = Caller("R1");
+                PDDSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
+                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable back = PDDSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
+                Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
+            });
         }
 
         [Fact]

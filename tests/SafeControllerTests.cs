@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text;
 using Jd.ACES;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Core;
 using Torvoza.Kingshop.Commons;
 using Xunit;
@@ -82,20 +79,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertPlain(t, 0);
             AssertPlain(t, 1);
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    Assert.Equal(P(1, "R1"), J.DecryptReceiverInfo(Table("R1"), db, conn, trans).Rows[0]["ReceiverMobile"]);
-                    DataTable t2 = Table("R2");
-                    t2.Rows[0]["ReceiverAddress"] = "原地址";
-                    J.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
-                    AssertPlain(t2, 0, 3);
-                    Assert.Equal("原地址", V(t2, 0, 3)); // notProcessAddress
-                }
-            }
+                Assert.Equal(P(1, "R1"), J.DecryptReceiverInfo(Table("R1"), db, conn, trans).Rows[0]["ReceiverMobile"]);
+                DataTable t2 = Table("R2");
+                t2.Rows[0]["ReceiverAddress"] = "原地址";
+                J.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
+                AssertPlain(t2, 0, 3);
+                Assert.Equal("原地址", V(t2, 0, 3)); // notProcessAddress
+            });
         }
 
         [Fact]

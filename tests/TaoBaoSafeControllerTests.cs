@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.TaoBaoSafe;
 using Xunit;
 using T = Torvoza.Kingshop.SafeController.TaoBaoSafeController;
@@ -119,19 +116,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertPlain(t.Rows[1]);
             AssertPlain(T.FinalDecryptReceiverInfo(t2, new Dictionary<string, string>()).Select("RetailOrderID='R202'")[0]);
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    AssertPlain(T.DecryptReceiverInfo(t2, db, conn, trans).Select("RetailOrderID='R201'")[0]);
-                    t3.Rows[0]["ReceiverAddress"] = "原地址";
-                    T.DecryptDataTableReceiverInfo(t3, true, db, conn, trans);
-                    Assert.Equal("原地址", t3.Rows[0]["ReceiverAddress"]); // notProcessAddress
-                    Assert.Equal(P(0, "201"), t3.Rows[0]["ReceiverName"]);
-                }
-            }
+                AssertPlain(T.DecryptReceiverInfo(t2, db, conn, trans).Select("RetailOrderID='R201'")[0]);
+                t3.Rows[0]["ReceiverAddress"] = "原地址";
+                T.DecryptDataTableReceiverInfo(t3, true, db, conn, trans);
+                Assert.Equal("原地址", t3.Rows[0]["ReceiverAddress"]); // notProcessAddress
+                Assert.Equal(P(0, "201"), t3.Rows[0]["ReceiverName"]);
+            });
         }
 
         [Fact]

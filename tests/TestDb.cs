@@ -1,8 +1,11 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using Microsoft.Data.Sqlite;
+using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
+using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Commons;
 using Xunit;
 
@@ -27,6 +30,21 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Exec(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
             PlatformOrderStore.Clear();
             SingleInstanceVariable.ApiLogs.Clear();
+        }
+
+        /// <summary>Runs work on a new connection of the library's database, inside a transaction that is then committed.</summary>
+        public static void InTransaction(Action<Database, DbConnection, DbTransaction> work)
+        {
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    work(db, conn, trans);
+                    trans.Commit();
+                }
+            }
         }
 
         /// <summary>Runs SQL with the values as @p0, @p1, ...</summary>

@@ -1,9 +1,6 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.VIPMarketPlaceSafe;
 using Xunit;
 
@@ -59,19 +56,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
             AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    DataTable t2 = Caller("R1");
-                    VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
-                    AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
-                    DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
-                    Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
-                }
-            }
+                DataTable t2 = Caller("R1");
+                VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
+                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
+                Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
+            });
         }
 
         [Fact]

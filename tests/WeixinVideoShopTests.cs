@@ -1,9 +1,6 @@
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Xunit;
 
 namespace Torvoza.Kingshop.SafeController.Tests
@@ -47,19 +44,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             WeixinVideoShop.DecryptDataTableReceiverInfo(orders, true, false, null);
             Assert.Equal(new object[] { "张三", "13800138000", "", "北京市朝阳区****" }, Row(orders, 0));
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    orders = Caller(masked);
-                    WeixinVideoShop.DecryptDataTableReceiverInfo(orders, false, false, null, db, conn, trans);
-                    Assert.Equal(new object[] { "张三", "13800138000", "", "北京市朝阳区建国路88号" }, Row(orders, 0));
-                    Assert.Equal("张三", WeixinVideoShop.DecryptReceiverInfo(Caller(masked), false, null, db, conn, trans).Rows[0]["ReceiverName"]);
-                    trans.Commit();
-                }
-            }
+                orders = Caller(masked);
+                WeixinVideoShop.DecryptDataTableReceiverInfo(orders, false, false, null, db, conn, trans);
+                Assert.Equal(new object[] { "张三", "13800138000", "", "北京市朝阳区建国路88号" }, Row(orders, 0));
+                Assert.Equal("张三", WeixinVideoShop.DecryptReceiverInfo(Caller(masked), false, null, db, conn, trans).Rows[0]["ReceiverName"]);
+            });
             // isSensitive: no decryption, the stored (masked) values come back
             Assert.Equal("张*", WeixinVideoShop.DecryptReceiverInfo(Caller(masked), true, null).Rows[0]["ReceiverName"]);
         }

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.CentralSafe;
 using Xunit;
 using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
@@ -46,17 +43,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertPlain(b);
             AssertPlain(X.DecryptReceiverInfo(c, true));
             Assert.Empty(Reports());
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    X.DecryptDataTableReceiverInfo(d, true, false, db, conn, trans);
-                    AssertPlain(X.DecryptReceiverInfo(e, false, null, db, conn, trans));
-                    trans.Commit();
-                }
-            }
+                X.DecryptDataTableReceiverInfo(d, true, false, db, conn, trans);
+                AssertPlain(X.DecryptReceiverInfo(e, false, null, db, conn, trans));
+            });
             AssertPlain(d, 3);
             Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
             Assert.Equal(2, Reports().Count);

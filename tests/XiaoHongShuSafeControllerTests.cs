@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.XiaoHongShuSafe;
 using Torvoza.Kingshop.Entity.XiaoHongShu;
 using Xunit;
@@ -57,19 +54,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市");
             Assert.Equal("李四", XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), false, null).Rows[0]["ReceiverName"]);
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    DataTable t2 = Caller("R1");
-                    XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t2, true, true, Para, db, conn, trans);
-                    AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
-                    DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), true, Para, db, conn, trans);
-                    Assert.Equal("上海市", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverAddress"]);
-                }
-            }
+                DataTable t2 = Caller("R1");
+                XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t2, true, true, Para, db, conn, trans);
+                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), true, Para, db, conn, trans);
+                Assert.Equal("上海市", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverAddress"]);
+            });
         }
 
         [Fact]

@@ -1,9 +1,6 @@
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.CentralSafe;
 using Xunit;
 using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
@@ -27,17 +24,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Y.DecryptDataTableReceiverInfo(a);
             AssertPlain(a);
             AssertPlain(Y.DecryptReceiverInfo(b));
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    AssertPlain(Y.DecryptReceiverInfo(c, db, conn, trans));
-                    Y.DecryptDataTableReceiverInfo(d, true, db, conn, trans);
-                    trans.Commit();
-                }
-            }
+                AssertPlain(Y.DecryptReceiverInfo(c, db, conn, trans));
+                Y.DecryptDataTableReceiverInfo(d, true, db, conn, trans);
+            });
             AssertPlain(d, 3);
             Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
         }

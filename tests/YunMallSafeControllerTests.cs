@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Api.CentralSafe;
 using Xunit;
 using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
@@ -28,17 +25,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
             M.DecryptDataTableReceiverInfo(a, false, false, null);
             AssertPlain(a);
             AssertPlain(M.DecryptReceiverInfo(b, false, null));
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    AssertPlain(M.DecryptReceiverInfo(c, false, null, db, conn, trans));
-                    M.DecryptDataTableReceiverInfo(d, true, false, null, db, conn, trans);
-                    trans.Commit();
-                }
-            }
+                AssertPlain(M.DecryptReceiverInfo(c, false, null, db, conn, trans));
+                M.DecryptDataTableReceiverInfo(d, true, false, null, db, conn, trans);
+            });
             AssertPlain(d, 3);
             Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
 

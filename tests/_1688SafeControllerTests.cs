@@ -1,9 +1,6 @@
 using System.Data;
-using System.Data.Common;
 using System.Linq;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using PlatformStubs;
-using Torvoza.Common.Dal;
 using Xunit;
 
 namespace Torvoza.Kingshop.SafeController.Tests
@@ -52,19 +49,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             _1688SafeController.DecryptDataTableReceiverInfo(orders);
             Assert.Equal(plain, Row(orders, 0));
 
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
+            TestDb.InTransaction((db, conn, trans) =>
             {
-                conn.Open();
-                using (DbTransaction trans = conn.BeginTransaction())
-                {
-                    orders = Caller("14", "R1");
-                    _1688SafeController.DecryptDataTableReceiverInfo(orders, db, conn, trans);
-                    Assert.Equal(plain, Row(orders, 0));
-                    Assert.Equal(plain, Row(_1688SafeController.DecryptReceiverInfo(Caller("14", "R1"), db, conn, trans), 0));
-                    trans.Commit();
-                }
-            }
+                orders = Caller("14", "R1");
+                _1688SafeController.DecryptDataTableReceiverInfo(orders, db, conn, trans);
+                Assert.Equal(plain, Row(orders, 0));
+                Assert.Equal(plain, Row(_1688SafeController.DecryptReceiverInfo(Caller("14", "R1"), db, conn, trans), 0));
+            });
             Assert.Equal(plain, Row(_1688SafeController.DecryptReceiverInfo(Caller("14", "R1")), 0));
         }
 
