@@ -19,7 +19,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         /// <summary>An AiKuCun order: ciphertext of the name/mobile/address (sealed under sealShop) and masked plain columns.</summary>
         private static void Order(string rid, string eOrderID, string name, string mobile, string address, int status = 1, int orderType = 0, string oldEOrderID = null, string sealShop = "AKC1")
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OldEOrderID, OrderType, OrderStatusID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OldEOrderID, OrderType, OrderStatusID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                 + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverAddressEncrypt) VALUES (@p0, 'AKC1', @p1, @p2, @p3, @p4, '*', '***', '', '**', @p5, @p6, @p7)",
                 rid, eOrderID, oldEOrderID, orderType, status, Cipher(sealShop, name), Cipher(sealShop, mobile), Cipher(sealShop, address));
         }
@@ -32,7 +32,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         private static void Shop()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('AKC1', 30)");
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('AKC1', 30)");
         }
 
         [Fact]

@@ -156,13 +156,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void DecryptToRefuseOrderSelectByID_DecryptsYunMallAndXiaoDianRows_WeixinStaysMasked()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, IsOMSEncryption) VALUES ('YM1', 42, 0), ('XD1', 36, 0), ('WX1', 44, 0)");
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, IsOMSEncryption) VALUES ('YM1', 42, 0), ('XD1', 36, 0), ('WX1', 44, 0)");
             string[] ym = { "王五", "13700137000", "021-66668888", "上海市浦东新区世纪大道100号" };
             string[] xd = { "赵六", "13600136000", "", "广州市天河区体育西路1号" };
             string[] wx = { "钱七", "13500135000", "", "深圳市南山区科技园2号" };
             Store("R1", "YM1", "4200001", ym, YunMallSafeController.EncryptReceiverInfo);
             Store("R2", "XD1", "3600001", xd, XiaoDianSafeController.EncryptReceiverInfo);
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OrderStatusID, ReceiverName, ReceiverAddress, ReceiverMobileEncrypt)"
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OrderStatusID, ReceiverName, ReceiverAddress, ReceiverMobileEncrypt)"
                 + " VALUES ('R3', 'WX1', 'WX0001', 1, '钱*', '深圳市****', '135****5000')");
             PlatformOrderStore.Add(new PlatformOrder { PlatformID = 44, OrderNo = "WX0001", KSCustomerID = "WX1", ReceiverName = wx[0], ReceiverMobile = wx[1], ReceiverPhone = wx[2], ReceiverAddress = wx[3] });
 
@@ -181,7 +181,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         /// <summary>Encrypts the plain fields with the platform's own encrypt and stores only the ciphertext.</summary>
         private static void Store(string rid, string shop, string eOrderID, string[] plain, Func<DataTable, DataTable> encrypt)
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OrderStatusID) VALUES (@p0, @p1, @p2, 1)", rid, shop, eOrderID);
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OrderStatusID) VALUES (@p0, @p1, @p2, 1)", rid, shop, eOrderID);
             DataTable t = TestDb.Orders(new[] { "KSCustomer_ID", "EOrderID" }.Concat(Fields).Concat(Fields.Select(f => f + "Encrypt")).Concat(Fields.Select(f => f + "StringIndex")).ToArray(),
                 new object[] { rid, shop, eOrderID }.Concat(plain).Concat(new object[8]).ToArray());
             DataRow row = encrypt(t).Rows[0];
@@ -191,7 +191,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
                 {
                     Assert.NotEqual("", row[f + "Encrypt"].ToString());
                 }
-                TestDb.Exec("UPDATE KS2_RetailOrder SET " + f + "Encrypt = @p0 WHERE RetailOrderID = @p1", row[f + "Encrypt"], rid);
+                TestDb.Execute("UPDATE KS2_RetailOrder SET " + f + "Encrypt = @p0 WHERE RetailOrderID = @p1", row[f + "Encrypt"], rid);
             }
         }
     }

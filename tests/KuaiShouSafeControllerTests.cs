@@ -45,7 +45,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
             foreach (DataRow r in enc.Rows)
-                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                foreach (string f in ReceiverFields.Where(f => r[f].ToString() != ""))
                 {
                     string index = PlatformCipher.Index("Central39", r[f].ToString());
                     Assert.Matches("^#" + System.Text.RegularExpressions.Regex.Escape(index) + "#" + PlatformCipher.SealedPattern + "#$", r[f + "Encrypt"].ToString());
@@ -56,7 +56,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable back = Blank(t);
             K.DecryptDataTableReceiverInfo(back);
             Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
-            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+            Assert.Equal(new[] { PlainValue(0, "1002"), PlainValue(1, "1002"), PlainValue(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][ReceiverFields[f]].ToString()));
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("KS1", 39);
             DataRow stored = K.EncryptReceiverInfo(Make("KS1", "1001")).Rows[0];
-            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverMobile = P(1, "1001") };
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverMobile = PlainValue(1, "1001") };
 
             foreach (orderSensitiveInfo i in new[] { K.CalculateStringIndex("KS1", q), K.CalculateStringIndex(" ", q) })
             {
@@ -95,15 +95,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Seed("KS1", "2002", "3001");
             // Merged (first id has no order, the second has), exchange (OrderType 1, OldEOrderID), non-numeric id
             DataTable t = Seed("KS1", "9999,2002", "X3001", "ABC");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='3001,3002' WHERE RetailOrderID='RX3001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='3001,3002' WHERE RetailOrderID='RX3001'");
 
             K.DecryptDataTableReceiverInfo(t);
 
             for (int f = 0; f < 4; f++)
             {
-                Assert.Equal(P(f, "2002"), t.Rows[0][F[f]]);
-                Assert.Equal(P(f, "3001"), t.Rows[1][F[f]]);
-                Assert.Equal("", t.Rows[2][F[f]].ToString());
+                Assert.Equal(PlainValue(f, "2002"), t.Rows[0][ReceiverFields[f]]);
+                Assert.Equal(PlainValue(f, "3001"), t.Rows[1][ReceiverFields[f]]);
+                Assert.Equal("", t.Rows[2][ReceiverFields[f]].ToString());
             }
         }
 
@@ -122,8 +122,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             DataTable enc = K.EncryptReceiverInfo(t);
 
-            Assert.Equal(new[] { false, true, true, false }, F.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
-            Assert.All(F, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString()));
+            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
+            Assert.All(ReceiverFields, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString()));
         }
 
         [Fact]
@@ -143,13 +143,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal("", K.EncryptReceiverInfo(Make("XD1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
 
             // The service cannot open the stored value: the stored plain value stays
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
             t.Rows[0]["PlatformID"] = "39";
             K.DecryptDataTableReceiverInfo(t);
             Assert.Equal("张*", t.Rows[0]["ReceiverName"]);
-            Assert.Equal(P(1, "1001"), t.Rows[0]["ReceiverMobile"]);
+            Assert.Equal(PlainValue(1, "1001"), t.Rows[0]["ReceiverMobile"]);
 
-            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='KS1'");
+            TestDb.Execute("DELETE FROM KS2_Customer WHERE KSCustomer_ID='KS1'");
             orderSensitiveInfo none = K.CalculateStringIndex("", new orderSensitiveInfo { ReceiverName = "张三" });
             Assert.Null(none.ReceiverName);
         }

@@ -19,7 +19,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
         private static void Shop(string id, string key, int platform = 29)
         {
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SellerNo) VALUES (@p0, @p1, @p2, @p3)", id, platform, key, "nick-" + id);
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SellerNo) VALUES (@p0, @p1, @p2, @p3)", id, platform, key, "nick-" + id);
         }
 
         /// <summary>Encrypts {RetailOrderID, EOrderID, name, mobile, phone, address} through the controller and stores the orders (plain columns masked "*").</summary>
@@ -30,7 +30,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             for (int i = 0; i < orders.Length; i++)
             {
                 DataRow r = t.Rows[i];
-                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+                TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex, ReceiverMobileStringIndex,"
                     + " ReceiverPhoneStringIndex, ReceiverAddressStringIndex) VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
                     orders[i][0], shop, orders[i][1], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"],
@@ -171,12 +171,12 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void DoSendWms_PushesCipherGoodsAndCustomerId_AndSavesSendIndex()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
+            TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
             Shop("S1", "K1");
             DataTable t = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
                 new[] { "R2", "E2", "李四", "13900139000", "", "上海市" }, new[] { "R3", "E3", "王五", "13700137000", "", "广州市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET Warehouse_No='W1', PaymentAmount=88, ReceiverState='北京', ReceiverCity='北京市' WHERE RetailOrderID='R1'");
-            TestDb.Exec("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R1','B1',2,10), ('R1','B2',1,5), ('R2','B3',1,1), ('R3','B4',3,2)");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET Warehouse_No='W1', PaymentAmount=88, ReceiverState='北京', ReceiverCity='北京市' WHERE RetailOrderID='R1'");
+            TestDb.Execute("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R1','B1',2,10), ('R1','B2',1,5), ('R2','B3',1,1), ('R3','B4',3,2)");
 
             PDDSafeController.DoSendWms(Caller("R1"));
             var w = Assert.Single(Pushes());
@@ -221,7 +221,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal(0L, TestDb.Scalar("SELECT COUNT(*) FROM KS2_RetailOrderSendIndex"));
 
             // no goods lines: order_line_list (10th required field) is missing
-            TestDb.Exec("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES (NULL, 'SystemCustomerID', 'C100')");
+            TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES (NULL, 'SystemCustomerID', 'C100')");
             PDDSafeController.DoSendWms(Caller("R1"));
             Assert.Empty(Assert.Single(Pushes()).order_line_list);
             string text = File.ReadAllText(log);
@@ -237,7 +237,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("S1", "K1");
             DataTable enc = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverAddress) VALUES ('R2','S1','E2','李四','139','上海市')");
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverAddress) VALUES ('R2','S1','E2','李四','139','上海市')");
 
             DataTable t = TestDb.Orders(new string[0], new object[] { "R1" }, new object[] { "R2" });
             Assert.Same(t, PDDSafeController.GetOrderInfo(t));
@@ -278,12 +278,12 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void OldEOrderIDAndMergedEOrderIDs_UsedForDecryptAndPush()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
+            TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
             Shop("S1", "K1");
             DataTable enc = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" },
                 new[] { "R2", "E2-new", "李四", "13900139000", "", "上海市" }, new[] { "R3", "E7,E1", "王五", "13700137000", "", "广州市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R2'");
-            TestDb.Exec("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R2','B1',1,1), ('R3','B1',1,1)");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R2'");
+            TestDb.Execute("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R2','B1',1,1), ('R3','B1',1,1)");
 
             DataTable t = Caller("R2", "R3");
             PDDSafeController.DecryptDataTableReceiverInfo(t);
@@ -310,7 +310,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
                 new[] { "R3", "E3", "王五", "137", "", "广州市" });
             Store("S2", "K1", new[] { "R4", "E4", "赵六", "136", "", "深圳市" });
             Store("J1", "K1", new[] { "R5", "E5", "钱七", "135", "", "杭州市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
 
             Assert.Empty(PDDSafeController.DecryptReceiverInfo(Caller(), null, null, null).Rows);
             DataTable t = TestDb.Orders(F, new object[] { "R2", "a", "a", "a", "a" }, new object[] { "R3", "b", "b", "b", "b" },
@@ -336,7 +336,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("S1", "K1");
             Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKey='K2' WHERE KSCustomer_ID='S1'");
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKey='K2' WHERE KSCustomer_ID='S1'");
             DataTable t = Caller("R1");
             PDDSafeController.DecryptDataTableReceiverInfo(t);
             AssertRow(t.Rows[0], "*", "*", "*", "*");

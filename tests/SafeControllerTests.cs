@@ -35,19 +35,19 @@ namespace Torvoza.Kingshop.SafeController.Tests
         private static void Shop(string id, int platform, string key, int always = 0)
         {
             bool dy = platform == 43;
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, AppKey, AppSecret, SessionKey, SellerNo, KS2_JDAlwaysDecryptMobile) VALUES (@p0,@p1,@p2,@p3,@p4,'seller',@p5)",
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, AppKey, AppSecret, SessionKey, SellerNo, KS2_JDAlwaysDecryptMobile) VALUES (@p0,@p1,@p2,@p3,@p4,'seller',@p5)",
                 id, platform, dy ? Enc("ak") : "ak", dy ? Enc("as") : "as", dy ? Enc(key) : key, always);
         }
 
         /// <summary>Order with its four receiver fields stored as ciphertext under key (none when null), then SET extras.</summary>
         private static void Order(string id, string shop, string eOrder, string key, string set = null, params object[] p)
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", id, shop, eOrder);
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", id, shop, eOrder);
             if (key != null)
-                TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p1,ReceiverMobileEncrypt=@p2,ReceiverPhoneEncrypt=@p3,ReceiverAddressEncrypt=@p4 WHERE RetailOrderID=@p0",
+                TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p1,ReceiverMobileEncrypt=@p2,ReceiverPhoneEncrypt=@p3,ReceiverAddressEncrypt=@p4 WHERE RetailOrderID=@p0",
                     id, C(key, P(0, id)), C(key, P(1, id)), C(key, P(2, id)), C(key, P(3, id)));
             if (set != null)
-                TestDb.Exec("UPDATE KS2_RetailOrder SET " + set + " WHERE RetailOrderID='" + id + "'", p);
+                TestDb.Execute("UPDATE KS2_RetailOrder SET " + set + " WHERE RetailOrderID='" + id + "'", p);
         }
 
         private static DataTable Table(params string[] ids)

@@ -19,15 +19,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
         private static string Day(double days) => DateTime.Now.AddDays(days).ToString("yyyy-MM-dd HH:mm:ss");
 
         private static void Shop(string id, string key, double days = 30, int oms = 0) =>
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SessionKeyOverdue, SellerNo, IsOMSEncryption) VALUES (@p0,1,@p1,@p2,'nick',@p3)", id, key, Day(days), oms);
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SessionKeyOverdue, SellerNo, IsOMSEncryption) VALUES (@p0,1,@p1,@p2,'nick',@p3)", id, key, Day(days), oms);
 
         private static void Ins(string id, string shop, string eOrder, string set = null)
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", id, shop, eOrder);
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID) VALUES (@p0,@p1,@p2)", id, shop, eOrder);
             if (set != null) Set(id, set);
         }
 
-        private static void Set(string id, string set) => TestDb.Exec("UPDATE KS2_RetailOrder SET " + set + " WHERE RetailOrderID=@p0", id);
+        private static void Set(string id, string set) => TestDb.Execute("UPDATE KS2_RetailOrder SET " + set + " WHERE RetailOrderID=@p0", id);
 
         /// <summary>Caller table of orders "R"+e (EOrderID e) with plain values; stored without receiver fields.</summary>
         private static DataTable Make(string shop, params string[] es)
@@ -51,7 +51,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
                 string id = r["RetailOrderID"].ToString(), a = r["ReceiverAddress"].ToString();
                 foreach (string f in F) Set(id, f + "Encrypt='" + r[f + "Encrypt"] + "'");
                 string key = TestDb.Scalar("SELECT SessionKey FROM KS2_Customer WHERE KSCustomer_ID=@p0", r["KSCustomer_ID"]).ToString();
-                TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverAddressEncrypt=@p0 WHERE RetailOrderID=@p1", "~" + PlatformCipher.Index("taobao", a) + "~" + PlatformCipher.Seal("taobao", key, a) + "~", id);
+                TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverAddressEncrypt=@p0 WHERE RetailOrderID=@p1", "~" + PlatformCipher.Index("taobao", a) + "~" + PlatformCipher.Seal("taobao", key, a) + "~", id);
             }
             return enc;
         }
@@ -131,7 +131,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("O1", "ok", oms: 1);
-            TestDb.Exec("INSERT INTO KS2_Options (KSCustomer_ID,[Key],[Data]) VALUES ('O1','KS2_AccessThridPartType','2')");
+            TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID,[Key],[Data]) VALUES ('O1','KS2_AccessThridPartType','2')");
             DataTable t = Make("O1", "301", "302");
             DataTable enc = T.EncryptReceiverInfo(t);
             Assert.Equal(P(0, "301"), enc.Rows[0]["ReceiverName"]); // OMS shops are not encrypted here
@@ -197,9 +197,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             foreach (string k in new[] { "1", "2", "3", "4" }) Shop("K" + k, k == "1" ? "1" : "k" + k);
             DataTable t = Seed("K1", "601");
             foreach (string k in new[] { "2", "3", "4" }) t.Merge(Seed("K" + k, "60" + k));
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKey=NULL WHERE KSCustomer_ID='K2'");
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKeyOverdue=@p0 WHERE KSCustomer_ID='K3'", Day(-79));
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKeyOverdue=@p0 WHERE KSCustomer_ID='K4'", Day(-81));
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKey=NULL WHERE KSCustomer_ID='K2'");
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKeyOverdue=@p0 WHERE KSCustomer_ID='K3'", Day(-79));
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKeyOverdue=@p0 WHERE KSCustomer_ID='K4'", Day(-81));
             T.DecryptDataTableReceiverInfo(t);
             Assert.Equal(new[] { "", "", P(0, "603"), "" }, Col(t, "ReceiverName"));
 
@@ -258,7 +258,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("B1", "bk");
             DataTable t = Seed("T1", "901");
             DataTable b = Seed("B1", "902");
-            TestDb.Exec("UPDATE KS2_Customer SET KSCustomer_ID=' ' WHERE KSCustomer_ID='B1'");
+            TestDb.Execute("UPDATE KS2_Customer SET KSCustomer_ID=' ' WHERE KSCustomer_ID='B1'");
             Set("R902", "KSCustomer_ID=' '");
             Ins("R903", "T1", "903", "OAID='gone', ReceiverName='原名'");
 
@@ -301,7 +301,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("O1", "ok", oms: 1);
-            TestDb.Exec("INSERT INTO KS2_Options (KSCustomer_ID,[Key],[Data]) VALUES ('O1','KS2_AccessThridPartType','1')");
+            TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID,[Key],[Data]) VALUES ('O1','KS2_AccessThridPartType','1')");
             foreach (string[] o in new[] { new[] { "121", "O1", "张三" }, new[] { "122", "O1", "李四" }, new[] { "123", "O2", "张三" } })
                 PlatformOrderStore.Add(new PlatformOrder { PlatformID = 1, OrderNo = o[0], KSCustomerID = o[1], ReceiverName = o[2], ReceiverMobile = "13500000000" });
             Assert.Equal(new[] { "121", "122" }, T.CentralCalculateStringIndex("O1", new orderSensitiveInfo { ReceiverMobile = "13500000000" }));

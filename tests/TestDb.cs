@@ -27,7 +27,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             connectionString = "Data Source=" + path;
             Environment.SetEnvironmentVariable("KINGSHOP_DB", connectionString);
             Environment.SetEnvironmentVariable("KINGSHOP_LOG", Path.Combine(Path.GetTempPath(), "kingshop-test.log"));
-            Exec(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
+            Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
             PlatformOrderStore.Clear();
             SingleInstanceVariable.ApiLogs.Clear();
         }
@@ -48,7 +48,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         }
 
         /// <summary>Runs SQL with the values as @p0, @p1, ...</summary>
-        public static void Exec(string sql, params object[] values)
+        public static void Execute(string sql, params object[] values)
         {
             using (SqliteConnection conn = Open())
             using (SqliteCommand cmd = Command(conn, sql, values))

@@ -12,7 +12,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
         private static void Shop(string id, string key, int platform = 35)
         {
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, KS2_VIPMarketPlaceAppKey, KS2_VIPMarketPlaceAppSecret, KS2_VIPMarketPlaceServiceUrl)"
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, KS2_VIPMarketPlaceAppKey, KS2_VIPMarketPlaceAppSecret, KS2_VIPMarketPlaceServiceUrl)"
                 + " VALUES (@p0, @p1, @p2, 'vk', 'vs', 'https://vip.example/api')", id, platform, key);
         }
 
@@ -24,7 +24,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             for (int i = 0; i < orders.Length; i++)
             {
                 DataRow r = t.Rows[i];
-                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+                TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex, ReceiverMobileStringIndex)"
                     + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7, @p8)",
                     orders[i][0], shop, orders[i][1], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"],
@@ -108,7 +108,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", q.receiver_mobile));
 
             // no shop of the platform with a session key: empty answer
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKey=NULL");
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKey=NULL");
             Assert.Null(VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000" }).receiver_mobile);
         }
 
@@ -136,8 +136,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("V1", "VK1");
             Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2-new", "李四", "13900139000", "", "上海市" },
                 new[] { "R3", "E7,E1", "王五", "13700137000", "", "广州市" }, new[] { "R4", "E4-new", "赵六", "13600136000", "", "深圳市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='E1', OrderType=1 WHERE RetailOrderID='R2'");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R4'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='E1', OrderType=1 WHERE RetailOrderID='R2'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R4'");
 
             DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2", "R3", "R4"), null, null, null);
             DataRow[] rows = back.Rows.Cast<DataRow>().OrderBy(r => r["RetailOrderID"]).ToArray();
@@ -158,7 +158,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store("V1", "VK1", new[] { "R1", "H100", "张三", "138", "", "北京市" }, new[] { "R2", "o200", "李四", "139", "", "上海市" }, new[] { "R3", "E3", "王五", "137", "", "广州市" });
             Store("V2", "VK1", new[] { "R4", "E4", "赵六", "136", "", "深圳市" });
             Store("P1", "VK1", new[] { "R5", "E5", "钱七", "135", "", "杭州市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
 
             Assert.Empty(VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller(), null, null, null).Rows);
             DataTable t = TestDb.Orders(F, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
@@ -184,7 +184,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("V1", "VK1");
             Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
-            TestDb.Exec("UPDATE KS2_Customer SET SessionKey='VK2'");
+            TestDb.Execute("UPDATE KS2_Customer SET SessionKey='VK2'");
             DataTable t = Caller("R1");
             VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
             AssertRow(t.Rows[0], "*", "*", "*", "*");

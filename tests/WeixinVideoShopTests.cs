@@ -12,7 +12,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         /// <summary>An order as stored: masked name/address, the (masked or virtual) mobile in ReceiverMobileEncrypt.</summary>
         private static void Order(string rid, string eOrderID, string name, string mobile, string address)
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverPhone, ReceiverAddress, ReceiverMobileEncrypt)"
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverPhone, ReceiverAddress, ReceiverMobileEncrypt)"
                 + " VALUES (@p0, 'WX1', @p1, @p2, '', @p3, @p4)", rid, eOrderID, name, address, mobile);
         }
 
@@ -35,7 +35,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void Decrypt_PlainAndTransactionOverloads_GiveThePlatformsReceiver()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('WX1', 44)");
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('WX1', 44)");
             Order("R1", "WX1001", "张*", "138****8000", "北京市朝阳区****");
             Platform("WX1001", "张三", "13800138000", "北京市朝阳区建国路88号");
             object[] masked = { "R1", "44", "张*", "138****8000", "", "北京市朝阳区****" };
@@ -59,7 +59,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void Decrypt_UnknownOrder_NextNumber_EditedReceiver_VirtualNumber_OtherPlatform()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('WX1', 44)");
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('WX1', 44)");
             Order("R1", "WX9999", "张*", "138****8000", "北京市****");
             Order("R2", "WX9999,WX2002", "李*", "139****9000", "上海市****");
             Order("R3", "WX3003", "王五", "13700137000", "广州市天河路1号");

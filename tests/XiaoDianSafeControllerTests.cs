@@ -65,7 +65,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
             foreach (DataRow r in enc.Rows)
-                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                foreach (string f in ReceiverFields.Where(f => r[f].ToString() != ""))
                 {
                     string index = PlatformCipher.Index("Central36", r[f].ToString());
                     Assert.Matches("^#" + System.Text.RegularExpressions.Regex.Escape(index) + "#" + PlatformCipher.SealedPattern + "#$", r[f + "Encrypt"].ToString());
@@ -76,7 +76,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable back = Blank(t);
             X.DecryptDataTableReceiverInfo(back);
             Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
-            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+            Assert.Equal(new[] { PlainValue(0, "1002"), PlainValue(1, "1002"), PlainValue(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][ReceiverFields[f]].ToString()));
         }
 
         [Fact]
@@ -85,7 +85,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("XD1", 36);
             DataRow stored = X.EncryptReceiverInfo(Make("XD1", "1001")).Rows[0];
-            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverAddress = P(3, "1001") };
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverAddress = PlainValue(3, "1001") };
 
             foreach (orderSensitiveInfo i in new[] { X.CalculateStringIndex("XD1", q), X.CalculateStringIndex("", q) })
             {
@@ -111,8 +111,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
             X.DecryptDataTableReceiverInfo(t);
 
             // the extension is added once, also for an order of the first batch
-            Assert.Equal(P(0, "1001") + "[1234]", t.Rows[0]["ReceiverName"]);
-            Assert.Equal(P(3, "1001") + "[1234]", t.Rows[0]["ReceiverAddress"]);
+            Assert.Equal(PlainValue(0, "1001") + "[1234]", t.Rows[0]["ReceiverName"]);
+            Assert.Equal(PlainValue(3, "1001") + "[1234]", t.Rows[0]["ReceiverAddress"]);
             t.Rows.RemoveAt(0);
             AssertPlain(t);
             Assert.Equal(new[] { ids.Take(10).ToList(), ids.Skip(10).ToList() }, Reports());
@@ -130,23 +130,23 @@ namespace Torvoza.Kingshop.SafeController.Tests
             t.Rows[4]["ReceiverMobile"] = "13800001888-1234";
             Store(X.EncryptReceiverInfo(t));
             t = Blank(t);
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderStatusID=9 WHERE RetailOrderID='R6001'");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='5001' WHERE RetailOrderID='RS5001'");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='7000' WHERE RetailOrderID='R7001'");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OrderType=2 WHERE RetailOrderID='R7001,B'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OrderStatusID=9 WHERE RetailOrderID='R6001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OrderType=1, OldEOrderID='5001' WHERE RetailOrderID='RS5001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='7000' WHERE RetailOrderID='R7001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OrderType=2 WHERE RetailOrderID='R7001,B'");
             PlatformOrderStore.Received.Clear();
 
             X.DecryptDataTableReceiverInfo(t);
 
             for (int f = 0; f < 4; f++)
             {
-                Assert.Equal(P(f, "6002"), t.Rows[0][F[f]]);
-                Assert.Equal(P(f, "5001"), t.Rows[1][F[f]]);
-                Assert.Equal(P(f, "7000"), t.Rows[2][F[f]]);
-                Assert.Equal(f < 3 ? P(f, "7001") : P(f, "7001,B"), t.Rows[3][F[f]]);
+                Assert.Equal(PlainValue(f, "6002"), t.Rows[0][ReceiverFields[f]]);
+                Assert.Equal(PlainValue(f, "5001"), t.Rows[1][ReceiverFields[f]]);
+                Assert.Equal(PlainValue(f, "7000"), t.Rows[2][ReceiverFields[f]]);
+                Assert.Equal(f < 3 ? PlainValue(f, "7001") : PlainValue(f, "7001,B"), t.Rows[3][ReceiverFields[f]]);
             }
-            Assert.Equal(P(0, "1888") + "[1234]", t.Rows[4]["ReceiverName"]);
-            Assert.Equal(P(3, "1888") + "[1234]", t.Rows[4]["ReceiverAddress"]);
+            Assert.Equal(PlainValue(0, "1888") + "[1234]", t.Rows[4]["ReceiverName"]);
+            Assert.Equal(PlainValue(3, "1888") + "[1234]", t.Rows[4]["ReceiverAddress"]);
             Assert.Equal(new[] { new List<string> { "6002", "5001", "7000", "7001", "1888" } }, Reports());
         }
 
@@ -163,13 +163,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             t.Rows[0]["IsOriginalReceiverName"] = "1";
             t.Rows[0]["IsOriginalAddress"] = "true";
             t.Rows[1]["ReceiverNameEncrypt"] = t.Rows[1]["ReceiverNameStringIndex"] = "#old#old#";
-            TestDb.Exec("UPDATE KS2_RetailOrder SET SplitRetailOrderID='R1001' WHERE RetailOrderID='R1003'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET SplitRetailOrderID='R1001' WHERE RetailOrderID='R1003'");
 
             DataTable enc = X.EncryptReceiverInfo(t);
 
-            Assert.Equal(new[] { false, true, true, false }, F.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
-            Assert.All(F, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString() + enc.Rows[1][f + "StringIndex"]));
-            Assert.All(F, f => Assert.Equal("", enc.Rows[2][f + "Encrypt"].ToString()));
+            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => enc.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
+            Assert.All(ReceiverFields, f => Assert.Equal("", enc.Rows[1][f + "Encrypt"].ToString() + enc.Rows[1][f + "StringIndex"]));
+            Assert.All(ReceiverFields, f => Assert.Equal("", enc.Rows[2][f + "Encrypt"].ToString()));
         }
 
         [Fact]
@@ -189,13 +189,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal("", X.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
 
             // The service cannot open the stored value: the stored plain value stays
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='#bad#bad#' WHERE RetailOrderID='R1001'");
             t.Rows[0]["PlatformID"] = "36";
             X.DecryptDataTableReceiverInfo(t);
             Assert.Equal("张*", t.Rows[0]["ReceiverName"]);
-            Assert.Equal(P(1, "1001"), t.Rows[0]["ReceiverMobile"]);
+            Assert.Equal(PlainValue(1, "1001"), t.Rows[0]["ReceiverMobile"]);
 
-            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='XD1'");
+            TestDb.Execute("DELETE FROM KS2_Customer WHERE KSCustomer_ID='XD1'");
             Assert.Null(X.CalculateStringIndex("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
         }
     }

@@ -21,11 +21,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
         /// <summary>Stores {RetailOrderID, EOrderID, name, mobile, phone, address} of the shop as XiaoHongShu ciphertext keyed by the shop id (plain columns masked "*").</summary>
         private static void Store(string shop, int platform, params string[][] orders)
         {
-            TestDb.Exec("INSERT OR IGNORE INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES (@p0, @p1)", shop, platform);
+            TestDb.Execute("INSERT OR IGNORE INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES (@p0, @p1)", shop, platform);
             foreach (string[] o in orders)
             {
                 string[] c = o.Skip(2).Select(v => v == "" ? null : Cipher(shop, v)).ToArray();
-                TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
+                TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex)"
                     + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7)",
                     o[0], shop, o[1], c[0], c[1], c[2], c[3], XiaoHongShuSafeController.GetIndexData(c[0]));
@@ -114,8 +114,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "P2-new", "李四", "13900139000", "", "上海市" },
                 new[] { "R3", "P7,P1", "王五", "13700137000", "", "广州市" }, new[] { "R4", "P4-new", "赵六", "13600136000", "", "深圳市" });
             // exchange order of P1 (OrderType 1: 整单退款转货单); R4 has an old number but is no exchange order
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='P1,P5', OrderType=1 WHERE RetailOrderID='R2'");
-            TestDb.Exec("UPDATE KS2_RetailOrder SET OldEOrderID='P1', OrderType=0 WHERE RetailOrderID='R4'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='P1,P5', OrderType=1 WHERE RetailOrderID='R2'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='P1', OrderType=0 WHERE RetailOrderID='R4'");
 
             DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2", "R3", "R4"), true, Para);
             DataRow[] rows = back.Rows.Cast<DataRow>().OrderBy(r => r["RetailOrderID"]).ToArray();
@@ -131,9 +131,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store("X1", 23, new[] { "R1", "H100", "张三", "138", "", "北京市" }, new[] { "R2", "P2", "李四", "139", "", "上海市" },
                 new[] { "R3", "P8,P9", "王五", "137", "", "广州市" }, new[] { "R6", "P6", "孙八", "133", "", "南京市" });
             Store("K1", 39, new[] { "R5", "P5", "钱七", "135", "", "杭州市" });
-            TestDb.Exec("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R2'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R2'");
             // R6 holds ciphertext of another shop: the platform answers empty fields
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R6'", Cipher("X2", "孙八"));
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R6'", Cipher("X2", "孙八"));
 
             Assert.Empty(XiaoHongShuSafeController.DecryptReceiverInfo(Caller(), true, Para).Rows);
             DataTable other = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R2", "39", "a" });

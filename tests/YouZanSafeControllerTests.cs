@@ -45,7 +45,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
             foreach (DataRow r in enc.Rows)
-                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                foreach (string f in ReceiverFields.Where(f => r[f].ToString() != ""))
                 {
                     string index = PlatformCipher.Index("Central20", r[f].ToString());
                     Assert.Matches("^\\$" + System.Text.RegularExpressions.Regex.Escape(index) + PlatformCipher.SealedPattern + "\\$1\\$$", r[f + "Encrypt"].ToString());
@@ -56,7 +56,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable back = Blank(t);
             Y.DecryptDataTableReceiverInfo(back);
             Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
-            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+            Assert.Equal(new[] { PlainValue(0, "1002"), PlainValue(1, "1002"), PlainValue(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][ReceiverFields[f]].ToString()));
         }
 
         [Fact]
@@ -66,7 +66,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("YZ1", 20);
             Shop("YZ2", 20);
             DataRow stored = Y.EncryptReceiverInfo(Make("YZ1", "1001")).Rows[0];
-            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverMobile = P(1, "1001") };
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverMobile = PlainValue(1, "1001") };
 
             foreach (orderSensitiveInfo i in new[] { Y.EncryptReceiverInfo("YZ1", q), Y.EncryptReceiverInfo(" ", q) })
             {
@@ -89,8 +89,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal(101, TestDb.Query("SELECT 1 FROM KS2_RetailOrder WHERE ReceiverAddressEncrypt LIKE '$%$1$'").Rows.Count);
             Y.DecryptDataTableReceiverInfo(t);
             // the extension is added once, also for an order of the first batch
-            Assert.Equal(P(0, "1001") + "[1234]", t.Rows[0]["ReceiverName"]);
-            Assert.Equal(P(3, "1001") + "[1234]", t.Rows[0]["ReceiverAddress"]);
+            Assert.Equal(PlainValue(0, "1001") + "[1234]", t.Rows[0]["ReceiverName"]);
+            Assert.Equal(PlainValue(3, "1001") + "[1234]", t.Rows[0]["ReceiverAddress"]);
             t.Rows.RemoveAt(0);
             AssertPlain(t);
         }
@@ -106,13 +106,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store(Y.EncryptReceiverInfo(t));
             t = Blank(t);
             // plain text in the cipher column, and a cipher of another shop the service cannot open
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverPhone='010-1', ReceiverPhoneEncrypt='010-1', ReceiverName='张*', ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R1001'",
-                Y.EncryptReceiverInfo("YZ2", new orderSensitiveInfo { ReceiverName = P(0, "1001") }).ReceiverName);
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverPhone='010-1', ReceiverPhoneEncrypt='010-1', ReceiverName='张*', ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R1001'",
+                Y.EncryptReceiverInfo("YZ2", new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001") }).ReceiverName);
 
             Y.DecryptDataTableReceiverInfo(t);
 
-            Assert.Equal(new[] { "张*", P(1, "1001"), "010-1", P(3, "1001") }, F.Select(f => t.Rows[0][f].ToString()));
-            Assert.Equal(new[] { P(0, "1002") + "[1234]", "13800001002-1234", P(2, "1002"), P(3, "1002") + "[1234]" }, F.Select(f => t.Rows[1][f].ToString()));
+            Assert.Equal(new[] { "张*", PlainValue(1, "1001"), "010-1", PlainValue(3, "1001") }, ReceiverFields.Select(f => t.Rows[0][f].ToString()));
+            Assert.Equal(new[] { PlainValue(0, "1002") + "[1234]", "13800001002-1234", PlainValue(2, "1002"), PlainValue(3, "1002") + "[1234]" }, ReceiverFields.Select(f => t.Rows[1][f].ToString()));
         }
 
         [Fact]
@@ -128,7 +128,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             DataTable enc = Y.EncryptReceiverInfo(t);
 
-            Assert.Equal(new[] { true, false, true, false }, F.Select(f => Y.isEncryptData(enc.Rows[0][f + "Encrypt"].ToString())));
+            Assert.Equal(new[] { true, false, true, false }, ReceiverFields.Select(f => Y.isEncryptData(enc.Rows[0][f + "Encrypt"].ToString())));
         }
 
         [Fact]
@@ -147,7 +147,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Empty(Y.EncryptReceiverInfo(empty).Rows);
             Assert.Equal("", Y.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
 
-            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='YZ1'");
+            TestDb.Execute("DELETE FROM KS2_Customer WHERE KSCustomer_ID='YZ1'");
             Assert.Null(Y.EncryptReceiverInfo("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
         }
     }

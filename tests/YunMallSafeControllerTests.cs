@@ -33,12 +33,12 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertPlain(d, 3);
             Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
 
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='已有' WHERE RetailOrderID='R1001'");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='已有' WHERE RetailOrderID='R1001'");
             DataTable s = M.DecryptReceiverInfo(e, true, null);
-            Assert.Equal(new[] { "已有", P(0, "1002") }, s.AsEnumerable().Select(r => r["ReceiverName"].ToString()));
-            Assert.Equal(P(1, "1001"), s.Rows[0]["ReceiverMobile"]);
+            Assert.Equal(new[] { "已有", PlainValue(0, "1002") }, s.AsEnumerable().Select(r => r["ReceiverName"].ToString()));
+            Assert.Equal(PlainValue(1, "1001"), s.Rows[0]["ReceiverMobile"]);
             M.DecryptDataTableReceiverInfo(f, false, true, new Dictionary<string, object>());
-            Assert.Equal(P(3, "1002"), f.Rows[1]["ReceiverAddress"]);
+            Assert.Equal(PlainValue(3, "1002"), f.Rows[1]["ReceiverAddress"]);
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
             foreach (DataRow r in enc.Rows)
-                foreach (string f in F.Where(f => r[f].ToString() != ""))
+                foreach (string f in ReceiverFields.Where(f => r[f].ToString() != ""))
                 {
                     string index = PlatformCipher.Index("Central42", r[f].ToString());
                     Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(index) + PlatformCipher.SealedPattern + "$", r[f + "Encrypt"].ToString());
@@ -64,7 +64,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable back = Blank(t);
             M.DecryptDataTableReceiverInfo(back, false, false, null);
             Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
-            Assert.Equal(new[] { P(0, "1002"), P(1, "1002"), P(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][F[f]].ToString()));
+            Assert.Equal(new[] { PlainValue(0, "1002"), PlainValue(1, "1002"), PlainValue(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][ReceiverFields[f]].ToString()));
         }
 
         [Fact]
@@ -74,7 +74,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("YM1", 42);
             Shop("YM2", 42);
             DataRow stored = M.EncryptReceiverInfo(Make("YM1", "1001")).Rows[0];
-            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = P(0, "1001"), ReceiverAddress = P(3, "1001") };
+            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverAddress = PlainValue(3, "1001") };
 
             foreach (orderSensitiveInfo i in new[] { M.EncryptReceiverInfo("YM1", q), M.EncryptReceiverInfo("", q) })
             {
@@ -83,7 +83,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             }
             Assert.NotEqual(stored["ReceiverNameEncrypt"], M.EncryptReceiverInfo("YM2", q).ReceiverName);
             Assert.True(M.isEncryptData(stored["ReceiverMobileEncrypt"].ToString()));
-            Assert.Equal(new[] { false, false, false, false }, new[] { "", "13800138000", "QUJDREVG", P(3, "1001") + "88888888888888888888" }.Select(M.isEncryptData));
+            Assert.Equal(new[] { false, false, false, false }, new[] { "", "13800138000", "QUJDREVG", PlainValue(3, "1001") + "88888888888888888888" }.Select(M.isEncryptData));
         }
 
         [Fact]
@@ -110,16 +110,16 @@ namespace Torvoza.Kingshop.SafeController.Tests
             t.Rows[0]["IsOriginalReceiverName"] = "1";
             t.Rows[0]["IsOriginalAddress"] = "true";
             DataTable enc = M.EncryptReceiverInfo(t);
-            Assert.Equal(new[] { false, true, true, false }, F.Select(f => M.isEncryptData(enc.Rows[0][f + "Encrypt"].ToString())));
+            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => M.isEncryptData(enc.Rows[0][f + "Encrypt"].ToString())));
             Store(enc);
             // plain text in the cipher column, and a cipher of another shop the service cannot open
-            TestDb.Exec("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='张1001', ReceiverAddress='北京*', ReceiverAddressEncrypt=@p0 WHERE RetailOrderID='R1001'",
-                M.EncryptReceiverInfo("YM2", new orderSensitiveInfo { ReceiverAddress = P(3, "1001") }).ReceiverAddress);
+            TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='张1001', ReceiverAddress='北京*', ReceiverAddressEncrypt=@p0 WHERE RetailOrderID='R1001'",
+                M.EncryptReceiverInfo("YM2", new orderSensitiveInfo { ReceiverAddress = PlainValue(3, "1001") }).ReceiverAddress);
             t = Blank(t);
 
             M.DecryptDataTableReceiverInfo(t, false, false, null);
 
-            Assert.Equal(new[] { "张*", P(1, "1001"), P(2, "1001"), "北京*" }, F.Select(f => t.Rows[0][f].ToString()));
+            Assert.Equal(new[] { "张*", PlainValue(1, "1001"), PlainValue(2, "1001"), "北京*" }, ReceiverFields.Select(f => t.Rows[0][f].ToString()));
         }
 
         [Fact]
@@ -138,7 +138,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Empty(M.EncryptReceiverInfo(empty).Rows);
             Assert.Equal("", M.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
 
-            TestDb.Exec("DELETE FROM KS2_Customer WHERE KSCustomer_ID='YM1'");
+            TestDb.Execute("DELETE FROM KS2_Customer WHERE KSCustomer_ID='YM1'");
             Assert.Null(M.EncryptReceiverInfo("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
         }
     }

@@ -12,7 +12,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         /// <summary>An order as stored: masked receiver, the 1688 caid in OAID.</summary>
         private static void Order(string rid, string eOrderID, string caid, string name, int manual = 0)
         {
-            TestDb.Exec("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OAID, IsManualUpdateReceiverInfo, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress)"
+            TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OAID, IsManualUpdateReceiverInfo, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress)"
                 + " VALUES (@p0, 'AL1', @p1, @p2, @p3, @p4, '138****0000', '', '浙江省****')", rid, eOrderID, caid, manual, name);
         }
 
@@ -24,7 +24,7 @@ namespace Torvoza.Kingshop.SafeController.Tests
         private static void Shop()
         {
             TestDb.Fresh();
-            TestDb.Exec("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('AL1', 14)");
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('AL1', 14)");
         }
 
         private static DataTable Caller(string platformID, params string[] rids)
