@@ -9,24 +9,24 @@ namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class AiKuCunSafeControllerTests
     {
-        private static readonly string[] Fields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly string[] ReceiverFields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
 
-        private static string Cipher(string shop, string plain)
+        private static string Cipher(string ksCustomerID, string plainText)
         {
-            return "#" + PlatformCipher.Index("AiKuCun", plain) + "#" + PlatformCipher.Seal("AiKuCun", shop, plain) + "#";
+            return "#" + PlatformCipher.Index("AiKuCun", plainText) + "#" + PlatformCipher.Seal("AiKuCun", ksCustomerID, plainText) + "#";
         }
 
         /// <summary>An AiKuCun order: ciphertext of the name/mobile/address (sealed under sealShop) and masked plain columns.</summary>
-        private static void Order(string rid, string eOrderID, string name, string mobile, string address, int status = 1, int orderType = 0, string oldEOrderID = null, string sealShop = "AKC1")
+        private static void Order(string retailOrderID, string eOrderID, string name, string mobile, string address, int status = 1, int orderType = 0, string oldEOrderID = null, string sealShop = "AKC1")
         {
             TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OldEOrderID, OrderType, OrderStatusID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                 + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverAddressEncrypt) VALUES (@p0, 'AKC1', @p1, @p2, @p3, @p4, '*', '***', '', '**', @p5, @p6, @p7)",
-                rid, eOrderID, oldEOrderID, orderType, status, Cipher(sealShop, name), Cipher(sealShop, mobile), Cipher(sealShop, address));
+                retailOrderID, eOrderID, oldEOrderID, orderType, status, Cipher(sealShop, name), Cipher(sealShop, mobile), Cipher(sealShop, address));
         }
 
-        private static DataTable Caller(params string[] rids)
+        private static DataTable Caller(params string[] retailOrderIDs)
         {
-            return TestDb.Orders(new[] { "PlatformID" }.Concat(Fields).ToArray(), rids.Select(r => new object[] { r, "30", "", "", "", "" }).ToArray());
+            return TestDb.Orders(new[] { "PlatformID" }.Concat(ReceiverFields).ToArray(), retailOrderIDs.Select(r => new object[] { r, "30", "", "", "", "" }).ToArray());
         }
 
         private static void Shop()
@@ -61,19 +61,19 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void Decrypt_MoreThanOneBatchOfTwenty_AllRowsDecrypted()
         {
             Shop();
-            string[] rids = Enumerable.Range(1, 45).Select(i => "R" + i).ToArray();
-            foreach (string rid in rids)
+            string[] retailOrderIDs = Enumerable.Range(1, 45).Select(i => "R" + i).ToArray();
+            foreach (string retailOrderID in retailOrderIDs)
             {
-                Order(rid, "E" + rid.Substring(1), "姓名" + rid, "1380000" + rid.Substring(1).PadLeft(4, '0'), "地址" + rid);
+                Order(retailOrderID, "E" + retailOrderID.Substring(1), "姓名" + retailOrderID, "1380000" + retailOrderID.Substring(1).PadLeft(4, '0'), "地址" + retailOrderID);
             }
-            DataTable orders = Caller(rids);
+            DataTable orders = Caller(retailOrderIDs);
             AiKuCunSafeController.DecryptDataTableReceiverInfo(orders, false, null);
             foreach (DataRow row in orders.Rows)
             {
-                string rid = row["RetailOrderID"].ToString();
-                Assert.Equal("姓名" + rid, row["ReceiverName"]);
-                Assert.Equal("1380000" + rid.Substring(1).PadLeft(4, '0'), row["ReceiverMobile"]);
-                Assert.Equal("地址" + rid, row["ReceiverAddress"]);
+                string retailOrderID = row["RetailOrderID"].ToString();
+                Assert.Equal("姓名" + retailOrderID, row["ReceiverName"]);
+                Assert.Equal("1380000" + retailOrderID.Substring(1).PadLeft(4, '0'), row["ReceiverMobile"]);
+                Assert.Equal("地址" + retailOrderID, row["ReceiverAddress"]);
             }
         }
 
@@ -99,9 +99,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Assert.Equal(new object[] { "R5", "30", "*", "***", "", "**" }, orders.Rows[3].ItemArray);
 
             // a table whose rows are all of another platform is left alone
-            DataTable other = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R1", "39", "x" });
-            AiKuCunSafeController.DecryptDataTableReceiverInfo(other, false, null);
-            Assert.Equal("x", other.Rows[0]["ReceiverName"]);
+            DataTable otherPlatformOrders = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R1", "39", "x" });
+            AiKuCunSafeController.DecryptDataTableReceiverInfo(otherPlatformOrders, false, null);
+            Assert.Equal("x", otherPlatformOrders.Rows[0]["ReceiverName"]);
         }
 
         [Fact]

@@ -15,38 +15,38 @@ namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class PDDSafeControllerTests
     {
-        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly string[] ReceiverFields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
 
-        private static void Shop(string id, string key, int platform = 29)
+        private static void Shop(string ksCustomerID, string sessionKey, int platformID = 29)
         {
-            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SellerNo) VALUES (@p0, @p1, @p2, @p3)", id, platform, key, "nick-" + id);
+            TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, SellerNo) VALUES (@p0, @p1, @p2, @p3)", ksCustomerID, platformID, sessionKey, "nick-" + ksCustomerID);
         }
 
         /// <summary>Encrypts {RetailOrderID, EOrderID, name, mobile, phone, address} through the controller and stores the orders (plain columns masked "*").</summary>
-        private static DataTable Store(string shop, string key, params string[][] orders)
+        private static DataTable Store(string ksCustomerID, string sessionKey, params string[][] orders)
         {
-            DataTable t = TestDb.Orders(F, orders.Select(o => new object[] { o[0], o[2], o[3], o[4], o[5] }).ToArray());
-            PDDSafeController.EncryptReceiverInfo(key, t);
+            DataTable retailOrderData = TestDb.Orders(ReceiverFields, orders.Select(o => new object[] { o[0], o[2], o[3], o[4], o[5] }).ToArray());
+            PDDSafeController.EncryptReceiverInfo(sessionKey, retailOrderData);
             for (int i = 0; i < orders.Length; i++)
             {
-                DataRow r = t.Rows[i];
+                DataRow dr = retailOrderData.Rows[i];
                 TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex, ReceiverMobileStringIndex,"
                     + " ReceiverPhoneStringIndex, ReceiverAddressStringIndex) VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
-                    orders[i][0], shop, orders[i][1], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"],
-                    r["ReceiverNameStringIndex"], r["ReceiverMobileStringIndex"], r["ReceiverPhoneStringIndex"], r["ReceiverAddressStringIndex"]);
+                    orders[i][0], ksCustomerID, orders[i][1], dr["ReceiverNameEncrypt"], dr["ReceiverMobileEncrypt"], dr["ReceiverPhoneEncrypt"], dr["ReceiverAddressEncrypt"],
+                    dr["ReceiverNameStringIndex"], dr["ReceiverMobileStringIndex"], dr["ReceiverPhoneStringIndex"], dr["ReceiverAddressStringIndex"]);
             }
-            return t;
+            return retailOrderData;
         }
 
-        private static DataTable Caller(params string[] ids)
+        private static DataTable Caller(params string[] retailOrderIDs)
         {
-            return TestDb.Orders(F, ids.Select(id => new object[] { id, "", "", "", "" }).ToArray());
+            return TestDb.Orders(ReceiverFields, retailOrderIDs.Select(id => new object[] { id, "", "", "", "" }).ToArray());
         }
 
-        private static void AssertRow(DataRow r, params string[] values)
+        private static void AssertRow(DataRow dr, params string[] values)
         {
-            Assert.Equal(values, F.Select(f => r[f].ToString()).ToArray());
+            Assert.Equal(values, ReceiverFields.Select(f => dr[f].ToString()).ToArray());
         }
 
         private static List<(List<string> orders, int type, string key)> Reports()
@@ -61,9 +61,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
         private static string OwnLog()
         {
-            string log = Path.Combine(Path.GetTempPath(), "pdd-test-" + Guid.NewGuid().ToString("N") + ".log");
-            Environment.SetEnvironmentVariable("KINGSHOP_LOG", log);
-            return log;
+            string logPath = Path.Combine(Path.GetTempPath(), "pdd-test-" + Guid.NewGuid().ToString("N") + ".log");
+            Environment.SetEnvironmentVariable("KINGSHOP_LOG", logPath);
+            return logPath;
         }
 
         [Fact]
@@ -74,10 +74,10 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
                 new[] { "R2", "E2", "李四", "13900139000", "", "上海市浦东新区世纪大道100号" });
 
-            DataTable t = Caller("R1", "R2");
-            PDDSafeController.DecryptDataTableReceiverInfo(t);
-            AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
-            AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
+            DataTable retailOrderData = Caller("R1", "R2");
+            PDDSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            AssertRow(retailOrderData.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
+            AssertRow(retailOrderData.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
             var report = Assert.Single(Reports());
             Assert.Equal(new[] { "E1", "E2" }, report.orders);
             Assert.Equal(99, report.type);
@@ -85,9 +85,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
 
             TestDb.InTransaction((db, conn, trans) =>
             {
-                DataTable t2 = Caller("R1");
-                PDDSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
-                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable transactionData = Caller("R1");
+                PDDSafeController.DecryptDataTableReceiverInfo(transactionData, true, db, conn, trans);
+                AssertRow(transactionData.Rows[0], "张三", "13800138000", "010-88886666", "");
                 DataTable back = PDDSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
                 Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
             });
@@ -98,17 +98,17 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("S1", "K1");
-            DataTable t = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市朝阳区建国路88号" });
-            DataRow r = t.Rows[0];
-            Assert.Equal(DBNull.Value, r["ReceiverName"]);
-            Assert.Equal("", r["ReceiverPhone"]);
-            Assert.Equal(DBNull.Value, r["ReceiverPhoneEncrypt"]);
-            Assert.Matches("^#[A-Za-z0-9+/]{16}#[A-Za-z0-9+/=]{44,}#1##$", r["ReceiverNameEncrypt"].ToString());
-            Assert.Matches("^\\$[A-Za-z0-9+/]{16}\\$[A-Za-z0-9+/=]{44,}\\$1\\$\\$$", r["ReceiverMobileEncrypt"].ToString());
-            Assert.StartsWith(r["ReceiverAddressStringIndex"].ToString(), r["ReceiverAddressEncrypt"].ToString());
+            DataTable retailOrderData = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市朝阳区建国路88号" });
+            DataRow dr = retailOrderData.Rows[0];
+            Assert.Equal(DBNull.Value, dr["ReceiverName"]);
+            Assert.Equal("", dr["ReceiverPhone"]);
+            Assert.Equal(DBNull.Value, dr["ReceiverPhoneEncrypt"]);
+            Assert.Matches("^#[A-Za-z0-9+/]{16}#[A-Za-z0-9+/=]{44,}#1##$", dr["ReceiverNameEncrypt"].ToString());
+            Assert.Matches("^\\$[A-Za-z0-9+/]{16}\\$[A-Za-z0-9+/=]{44,}\\$1\\$\\$$", dr["ReceiverMobileEncrypt"].ToString());
+            Assert.StartsWith(dr["ReceiverAddressStringIndex"].ToString(), dr["ReceiverAddressEncrypt"].ToString());
             orderSensitiveInfo index = PDDSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_name = "张三", receiver_mobile = "13800138000" });
-            Assert.Equal(index.receiver_name, r["ReceiverNameStringIndex"]);
-            Assert.Equal(index.receiver_mobile, r["ReceiverMobileStringIndex"]);
+            Assert.Equal(index.receiver_name, dr["ReceiverNameStringIndex"]);
+            Assert.Equal(index.receiver_mobile, dr["ReceiverMobileStringIndex"]);
 
             DataTable back = Caller("R1");
             PDDSafeController.DecryptDataTableReceiverInfo(back);
@@ -121,24 +121,25 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("S1", "K1");
             Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2", "李四", "13900139000", "", "上海市" });
-            orderSensitiveInfo q = PDDSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000", receiver_address = "上海市" });
-            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", q.receiver_mobile));
-            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverAddressStringIndex=@p0", q.receiver_address));
-            Assert.True(string.IsNullOrEmpty(q.receiver_name));
+            orderSensitiveInfo query = PDDSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000", receiver_address = "上海市" });
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", query.receiver_mobile));
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverAddressStringIndex=@p0", query.receiver_address));
+            Assert.True(string.IsNullOrEmpty(query.receiver_name));
         }
 
         [Fact]
         public void CipherShapeHelpers_ReadEncryptedValue()
         {
             TestDb.Fresh();
-            DataTable t = TestDb.Orders(new[] { "ReceiverName", "ReceiverMobile" }, new object[] { "R1", "张三", "13800138000" });
-            PDDSafeController.EncryptReceiverInfo("K1", t);
-            string name = t.Rows[0]["ReceiverNameEncrypt"].ToString(), mobile = t.Rows[0]["ReceiverMobileEncrypt"].ToString();
+            DataTable retailOrderData = TestDb.Orders(new[] { "ReceiverName", "ReceiverMobile" }, new object[] { "R1", "张三", "13800138000" });
+            PDDSafeController.EncryptReceiverInfo("K1", retailOrderData);
+            string name = retailOrderData.Rows[0]["ReceiverNameEncrypt"].ToString();
+            string mobile = retailOrderData.Rows[0]["ReceiverMobileEncrypt"].ToString();
             string[] parts = name.Split('#');
             Assert.True(PDDSafeController.isEncryptData(name));
             Assert.True(PDDSafeController.isEncryptData(mobile));
             Assert.Equal("#" + parts[1] + "#", PDDSafeController.GetIndexData(name, 1));
-            Assert.Equal(t.Rows[0]["ReceiverMobileStringIndex"], PDDSafeController.GetIndexData(mobile, 0));
+            Assert.Equal(retailOrderData.Rows[0]["ReceiverMobileStringIndex"], PDDSafeController.GetIndexData(mobile, 0));
             Assert.Equal(parts[1], PDDSafeController.GetEncryptData(name, 1));
             Assert.Equal(parts[2], PDDSafeController.GetEncryptData(name, 0));
         }
@@ -147,20 +148,21 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void CipherShapes_FollowTheRules()
         {
             TestDb.Fresh();
-            string i = PlatformCipher.Index("pdd", "张三"), s = PlatformCipher.Seal("pdd", "K1", "张三");
+            string index = PlatformCipher.Index("pdd", "张三");
+            string cipher = PlatformCipher.Seal("pdd", "K1", "张三");
             // three segments with doubled final delimiter, '#' and '$'
-            Assert.True(PDDSafeController.isEncryptData("#" + i + "#" + s + "#1##"));
-            Assert.True(PDDSafeController.isEncryptData("$" + i + "$" + s + "$1$$"));
-            Assert.Equal("$" + i + "$", PDDSafeController.GetIndexData("$" + i + "$" + s + "$1$$", 0));
+            Assert.True(PDDSafeController.isEncryptData("#" + index + "#" + cipher + "#1##"));
+            Assert.True(PDDSafeController.isEncryptData("$" + index + "$" + cipher + "$1$$"));
+            Assert.Equal("$" + index + "$", PDDSafeController.GetIndexData("$" + index + "$" + cipher + "$1$$", 0));
             // two segments: accepted, but no index
-            Assert.True(PDDSafeController.isEncryptData("#" + s + "#1#"));
-            Assert.Equal("", PDDSafeController.GetIndexData("#" + s + "#1#", 1));
+            Assert.True(PDDSafeController.isEncryptData("#" + cipher + "#1#"));
+            Assert.Equal("", PDDSafeController.GetIndexData("#" + cipher + "#1#", 1));
             // '~' form: long part first, index is the bare second segment
-            Assert.True(PDDSafeController.isEncryptData("~" + s + "~" + i + "~1~~"));
-            Assert.Equal(i, PDDSafeController.GetIndexData("~" + s + "~" + i + "~1~~", 1));
-            Assert.False(PDDSafeController.isEncryptData("~" + i + "~" + s + "~1~~"));
+            Assert.True(PDDSafeController.isEncryptData("~" + cipher + "~" + index + "~1~~"));
+            Assert.Equal(index, PDDSafeController.GetIndexData("~" + cipher + "~" + index + "~1~~", 1));
+            Assert.False(PDDSafeController.isEncryptData("~" + index + "~" + cipher + "~1~~"));
             // too short, mismatched ends, non-numeric tail, plain (non-base64) body, null
-            foreach (string bad in new[] { "#" + i + "#1##", "#" + i + "#" + s + "#1#$", "#" + i + "#" + s + "#x##", "#" + string.Concat(Enumerable.Repeat("北京市朝阳区", 8)) + "#1#", null })
+            foreach (string bad in new[] { "#" + index + "#1##", "#" + index + "#" + cipher + "#1#$", "#" + index + "#" + cipher + "#x##", "#" + string.Concat(Enumerable.Repeat("北京市朝阳区", 8)) + "#1#", null })
             {
                 Assert.False(PDDSafeController.isEncryptData(bad));
                 Assert.Equal("", PDDSafeController.GetIndexData(bad, 1));
@@ -173,24 +175,24 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
             Shop("S1", "K1");
-            DataTable t = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
+            DataTable retailOrderData = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
                 new[] { "R2", "E2", "李四", "13900139000", "", "上海市" }, new[] { "R3", "E3", "王五", "13700137000", "", "广州市" });
             TestDb.Execute("UPDATE KS2_RetailOrder SET Warehouse_No='W1', PaymentAmount=88, ReceiverState='北京', ReceiverCity='北京市' WHERE RetailOrderID='R1'");
             TestDb.Execute("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R1','B1',2,10), ('R1','B2',1,5), ('R2','B3',1,1), ('R3','B4',3,2)");
 
             PDDSafeController.DoSendWms(Caller("R1"));
-            var w = Assert.Single(Pushes());
+            var request = Assert.Single(Pushes());
             Assert.Equal(new object[] { "R1", "E1", "29", "nick-S1", "W1", "2", 88, "K1", "C100" },
-                new object[] { w.delivery_order_code, w.source_order_code, w.source_platform_code, w.shop_nick, w.warehouse_code, w.warehouse_type, w.total_amount, w.token, w.customerId });
-            DataRow r = t.Rows[0];
-            Assert.Equal(new[] { r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"] },
-                new object[] { w.receiverInfo.name, w.receiverInfo.mobile, w.receiverInfo.phone, w.receiverInfo.address.detail });
-            Assert.Equal("北京", w.receiverInfo.address.province);
-            Assert.Equal(new[] { "B1:2", "B2:1" }, w.order_line_list.Select(l => l.item_id + ":" + l.item_quantity).OrderBy(x => x).ToArray());
+                new object[] { request.delivery_order_code, request.source_order_code, request.source_platform_code, request.shop_nick, request.warehouse_code, request.warehouse_type, request.total_amount, request.token, request.customerId });
+            DataRow dr = retailOrderData.Rows[0];
+            Assert.Equal(new[] { dr["ReceiverNameEncrypt"], dr["ReceiverMobileEncrypt"], dr["ReceiverPhoneEncrypt"], dr["ReceiverAddressEncrypt"] },
+                new object[] { request.receiverInfo.name, request.receiverInfo.mobile, request.receiverInfo.phone, request.receiverInfo.address.detail });
+            Assert.Equal("北京", request.receiverInfo.address.province);
+            Assert.Equal(new[] { "B1:2", "B2:1" }, request.order_line_list.Select(l => l.item_id + ":" + l.item_quantity).OrderBy(x => x).ToArray());
             Assert.Equal(new[] { "E1" }, Assert.Single(Reports()).orders);
-            DataTable idx = TestDb.Query("SELECT * FROM KS2_RetailOrderSendIndex");
-            Assert.Equal(new[] { "R1", r["ReceiverNameStringIndex"], r["ReceiverPhoneStringIndex"], r["ReceiverMobileStringIndex"], r["ReceiverAddressStringIndex"] },
-                new[] { idx.Rows[0]["RetailOrderID"], idx.Rows[0]["ReceiverNameStringIndex"], idx.Rows[0]["ReceiverPhoneStringIndex"], idx.Rows[0]["ReceiverMobileStringIndex"], idx.Rows[0]["ReceiverAddressStringIndex"] });
+            DataTable sendIndex = TestDb.Query("SELECT * FROM KS2_RetailOrderSendIndex");
+            Assert.Equal(new[] { "R1", dr["ReceiverNameStringIndex"], dr["ReceiverPhoneStringIndex"], dr["ReceiverMobileStringIndex"], dr["ReceiverAddressStringIndex"] },
+                new[] { sendIndex.Rows[0]["RetailOrderID"], sendIndex.Rows[0]["ReceiverNameStringIndex"], sendIndex.Rows[0]["ReceiverPhoneStringIndex"], sendIndex.Rows[0]["ReceiverMobileStringIndex"], sendIndex.Rows[0]["ReceiverAddressStringIndex"] });
 
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
@@ -236,22 +238,22 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("S1", "K1");
-            DataTable enc = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
+            DataTable encrypted = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
             TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverAddress) VALUES ('R2','S1','E2','李四','139','上海市')");
 
-            DataTable t = TestDb.Orders(new string[0], new object[] { "R1" }, new object[] { "R2" });
-            Assert.Same(t, PDDSafeController.GetOrderInfo(t));
-            Assert.Equal(enc.Rows[0]["ReceiverNameEncrypt"], t.Rows[0]["ReceiverName"]);
-            Assert.Equal(enc.Rows[0]["ReceiverMobileEncrypt"], t.Rows[0]["ReceiverMobile"]);
-            Assert.Equal("*", t.Rows[0]["ReceiverPhone"]);
-            AssertRow(t.Rows[1], "李四", "139", "", "上海市");
+            DataTable retailOrderData = TestDb.Orders(new string[0], new object[] { "R1" }, new object[] { "R2" });
+            Assert.Same(retailOrderData, PDDSafeController.GetOrderInfo(retailOrderData));
+            Assert.Equal(encrypted.Rows[0]["ReceiverNameEncrypt"], retailOrderData.Rows[0]["ReceiverName"]);
+            Assert.Equal(encrypted.Rows[0]["ReceiverMobileEncrypt"], retailOrderData.Rows[0]["ReceiverMobile"]);
+            Assert.Equal("*", retailOrderData.Rows[0]["ReceiverPhone"]);
+            AssertRow(retailOrderData.Rows[1], "李四", "139", "", "上海市");
 
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                DataTable t2 = PDDSafeController.GetOrderInfo(TestDb.Orders(F, new object[] { "R2", "x", "x", "x", "x" }), db, conn, null);
-                AssertRow(t2.Rows[0], "李四", "139", "", "上海市");
+                DataTable orderInfo = PDDSafeController.GetOrderInfo(TestDb.Orders(ReceiverFields, new object[] { "R2", "x", "x", "x", "x" }), db, conn, null);
+                AssertRow(orderInfo.Rows[0], "李四", "139", "", "上海市");
             }
         }
 
@@ -261,16 +263,16 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("S1", "K1");
             string[][] orders = Enumerable.Range(1, 45).Select(n => new[] { "R" + n, "E" + n, "收件人" + n, "138" + n.ToString("D8"), "", "地址" + n }).ToArray();
-            DataTable enc = Store("S1", "K1", orders);
-            Assert.All(enc.Rows.Cast<DataRow>(), r => Assert.True(PDDSafeController.isEncryptData(r["ReceiverNameEncrypt"].ToString())));
+            DataTable encrypted = Store("S1", "K1", orders);
+            Assert.All(encrypted.Rows.Cast<DataRow>(), r => Assert.True(PDDSafeController.isEncryptData(r["ReceiverNameEncrypt"].ToString())));
 
-            DataTable t = Caller(orders.Select(o => o[0]).ToArray());
-            PDDSafeController.DecryptDataTableReceiverInfo(t);
+            DataTable retailOrderData = Caller(orders.Select(o => o[0]).ToArray());
+            PDDSafeController.DecryptDataTableReceiverInfo(retailOrderData);
             Assert.Equal(new[] { 20, 20, 5 }, Reports().Select(r => r.orders.Count).ToArray());
             Assert.Equal("E45", Reports()[2].orders.Last());
-            for (int n = 0; n < 45; n++)
+            for (int i = 0; i < 45; i++)
             {
-                AssertRow(t.Rows[n], orders[n][2], orders[n][3], "*", orders[n][5]);
+                AssertRow(retailOrderData.Rows[i], orders[i][2], orders[i][3], "*", orders[i][5]);
             }
         }
 
@@ -280,23 +282,23 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             TestDb.Execute("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('', 'SystemCustomerID', 'C100')");
             Shop("S1", "K1");
-            DataTable enc = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" },
+            DataTable encrypted = Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" },
                 new[] { "R2", "E2-new", "李四", "13900139000", "", "上海市" }, new[] { "R3", "E7,E1", "王五", "13700137000", "", "广州市" });
             TestDb.Execute("UPDATE KS2_RetailOrder SET OldEOrderID='E9', OrderType=1 WHERE RetailOrderID='R2'");
             TestDb.Execute("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Quantity, DiscountPrice) VALUES ('R2','B1',1,1), ('R3','B1',1,1)");
 
-            DataTable t = Caller("R2", "R3");
-            PDDSafeController.DecryptDataTableReceiverInfo(t);
+            DataTable retailOrderData = Caller("R2", "R3");
+            PDDSafeController.DecryptDataTableReceiverInfo(retailOrderData);
             // exchange order: its own cipher, reported under the old platform number
-            AssertRow(t.Rows[0], "李四", "13900139000", "*", "上海市");
+            AssertRow(retailOrderData.Rows[0], "李四", "13900139000", "*", "上海市");
             // merged order: the first listed number with its own row (E1 -> R1) supplies the cipher
-            AssertRow(t.Rows[1], "张三", "13800138000", "*", "北京市");
+            AssertRow(retailOrderData.Rows[1], "张三", "13800138000", "*", "北京市");
             Assert.Equal(new[] { "E9", "E1" }, Assert.Single(Reports()).orders);
 
             PDDSafeController.DoSendWms(Caller("R2", "R3"));
             var push = Pushes();
             Assert.Equal(new[] { "E9", "E1" }, push.Select(p => p.source_order_code).ToArray());
-            Assert.Equal(enc.Rows[0]["ReceiverNameEncrypt"], push[1].receiverInfo.name);
+            Assert.Equal(encrypted.Rows[0]["ReceiverNameEncrypt"], push[1].receiverInfo.name);
         }
 
         [Fact]
@@ -313,15 +315,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Execute("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
 
             Assert.Empty(PDDSafeController.DecryptReceiverInfo(Caller(), null, null, null).Rows);
-            DataTable t = TestDb.Orders(F, new object[] { "R2", "a", "a", "a", "a" }, new object[] { "R3", "b", "b", "b", "b" },
+            DataTable retailOrderData = TestDb.Orders(ReceiverFields, new object[] { "R2", "a", "a", "a", "a" }, new object[] { "R3", "b", "b", "b", "b" },
                 new object[] { "R4", "c", "c", "c", "c" }, new object[] { "R5", "d", "d", "d", "d" });
-            PDDSafeController.DecryptDataTableReceiverInfo(t);
+            PDDSafeController.DecryptDataTableReceiverInfo(retailOrderData);
             // O-prefixed, manual and key-less orders keep the stored (masked) value; other platforms are not touched
-            foreach (int n in new[] { 0, 1, 2 })
+            foreach (int rowIndex in new[] { 0, 1, 2 })
             {
-                AssertRow(t.Rows[n], "*", "*", "*", "*");
+                AssertRow(retailOrderData.Rows[rowIndex], "*", "*", "*", "*");
             }
-            AssertRow(t.Rows[3], "d", "d", "d", "d");
+            AssertRow(retailOrderData.Rows[3], "d", "d", "d", "d");
             Assert.Empty(Reports());
 
             DataTable plain = TestDb.Orders(new[] { "ReceiverName" }, new object[] { "R9", "张三" });
@@ -337,9 +339,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("S1", "K1");
             Store("S1", "K1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
             TestDb.Execute("UPDATE KS2_Customer SET SessionKey='K2' WHERE KSCustomer_ID='S1'");
-            DataTable t = Caller("R1");
-            PDDSafeController.DecryptDataTableReceiverInfo(t);
-            AssertRow(t.Rows[0], "*", "*", "*", "*");
+            DataTable retailOrderData = Caller("R1");
+            PDDSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            AssertRow(retailOrderData.Rows[0], "*", "*", "*", "*");
             Assert.Equal("K2", Assert.Single(Reports()).key);
         }
     }

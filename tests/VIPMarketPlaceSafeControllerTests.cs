@@ -8,39 +8,39 @@ namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class VIPMarketPlaceSafeControllerTests
     {
-        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly string[] ReceiverFields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
 
-        private static void Shop(string id, string key, int platform = 35)
+        private static void Shop(string ksCustomerID, string sessionKey, int platformID = 35)
         {
             TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID, SessionKey, KS2_VIPMarketPlaceAppKey, KS2_VIPMarketPlaceAppSecret, KS2_VIPMarketPlaceServiceUrl)"
-                + " VALUES (@p0, @p1, @p2, 'vk', 'vs', 'https://vip.example/api')", id, platform, key);
+                + " VALUES (@p0, @p1, @p2, 'vk', 'vs', 'https://vip.example/api')", ksCustomerID, platformID, sessionKey);
         }
 
         /// <summary>Encrypts {RetailOrderID, EOrderID, name, mobile, phone, address} through the controller and stores the orders (plain columns masked "*").</summary>
-        private static DataTable Store(string shop, string key, params string[][] orders)
+        private static DataTable Store(string ksCustomerID, string sessionKey, params string[][] orders)
         {
-            DataTable t = TestDb.Orders(F, orders.Select(o => new object[] { o[0], o[2], o[3], o[4], o[5] }).ToArray());
-            VIPMarketPlaceSafeController.EncryptReceiverInfo(key, t);
+            DataTable retailOrderData = TestDb.Orders(ReceiverFields, orders.Select(o => new object[] { o[0], o[2], o[3], o[4], o[5] }).ToArray());
+            VIPMarketPlaceSafeController.EncryptReceiverInfo(sessionKey, retailOrderData);
             for (int i = 0; i < orders.Length; i++)
             {
-                DataRow r = t.Rows[i];
+                DataRow dr = retailOrderData.Rows[i];
                 TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex, ReceiverMobileStringIndex)"
                     + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7, @p8)",
-                    orders[i][0], shop, orders[i][1], r["ReceiverNameEncrypt"], r["ReceiverMobileEncrypt"], r["ReceiverPhoneEncrypt"], r["ReceiverAddressEncrypt"],
-                    r["ReceiverNameStringIndex"], r["ReceiverMobileStringIndex"]);
+                    orders[i][0], ksCustomerID, orders[i][1], dr["ReceiverNameEncrypt"], dr["ReceiverMobileEncrypt"], dr["ReceiverPhoneEncrypt"], dr["ReceiverAddressEncrypt"],
+                    dr["ReceiverNameStringIndex"], dr["ReceiverMobileStringIndex"]);
             }
-            return t;
+            return retailOrderData;
         }
 
-        private static DataTable Caller(params string[] ids)
+        private static DataTable Caller(params string[] retailOrderIDs)
         {
-            return TestDb.Orders(F, ids.Select(id => new object[] { id, "", "", "", "" }).ToArray());
+            return TestDb.Orders(ReceiverFields, retailOrderIDs.Select(id => new object[] { id, "", "", "", "" }).ToArray());
         }
 
-        private static void AssertRow(DataRow r, params string[] values)
+        private static void AssertRow(DataRow dr, params string[] values)
         {
-            Assert.Equal(values, F.Select(f => r[f].ToString()).ToArray());
+            Assert.Equal(values, ReceiverFields.Select(f => dr[f].ToString()).ToArray());
         }
 
         [Fact]
@@ -51,16 +51,16 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" },
                 new[] { "R2", "E2", "李四", "13900139000", "", "上海市浦东新区世纪大道100号" });
 
-            DataTable t = Caller("R1", "R2");
-            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
-            AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
-            AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
+            DataTable retailOrderData = Caller("R1", "R2");
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            AssertRow(retailOrderData.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
+            AssertRow(retailOrderData.Rows[1], "李四", "13900139000", "*", "上海市浦东新区世纪大道100号");
 
             TestDb.InTransaction((db, conn, trans) =>
             {
-                DataTable t2 = Caller("R1");
-                VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t2, true, db, conn, trans);
-                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable transactionData = Caller("R1");
+                VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(transactionData, true, db, conn, trans);
+                AssertRow(transactionData.Rows[0], "张三", "13800138000", "010-88886666", "");
                 DataTable back = VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller("R2"), db, conn, trans);
                 Assert.Equal("李四", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverName"]);
             });
@@ -71,15 +71,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("V1", "VK1");
-            DataTable t = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市朝阳区建国路88号" });
-            DataRow r = t.Rows[0];
-            Assert.Equal(DBNull.Value, r["ReceiverName"]);
-            Assert.Equal("", r["ReceiverPhone"]);
-            Assert.Equal(DBNull.Value, r["ReceiverPhoneEncrypt"]);
-            Assert.Matches("^~[A-Za-z0-9+/]{16}~[A-Za-z0-9+/=]{44,}~$", r["ReceiverAddressEncrypt"].ToString());
-            orderSensitiveInfo q = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_name = "张三", receiver_mobile = "13800138000" });
-            Assert.Equal(q.receiver_name, r["ReceiverNameStringIndex"]);
-            Assert.Equal(q.receiver_mobile, r["ReceiverMobileStringIndex"]);
+            DataTable encrypted = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市朝阳区建国路88号" });
+            DataRow dr = encrypted.Rows[0];
+            Assert.Equal(DBNull.Value, dr["ReceiverName"]);
+            Assert.Equal("", dr["ReceiverPhone"]);
+            Assert.Equal(DBNull.Value, dr["ReceiverPhoneEncrypt"]);
+            Assert.Matches("^~[A-Za-z0-9+/]{16}~[A-Za-z0-9+/=]{44,}~$", dr["ReceiverAddressEncrypt"].ToString());
+            orderSensitiveInfo stringIndex = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_name = "张三", receiver_mobile = "13800138000" });
+            Assert.Equal(stringIndex.receiver_name, dr["ReceiverNameStringIndex"]);
+            Assert.Equal(stringIndex.receiver_mobile, dr["ReceiverMobileStringIndex"]);
 
             DataTable back = Caller("R1");
             VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(back);
@@ -92,20 +92,20 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("V0", " ");
             Shop("V1", "VK1");
-            DataTable t = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2", "李四", "13900139000", "", "上海市" });
-            string cipher = t.Rows[1]["ReceiverMobileEncrypt"].ToString();
+            DataTable encrypted = Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "E2", "李四", "13900139000", "", "上海市" });
+            string cipher = encrypted.Rows[1]["ReceiverMobileEncrypt"].ToString();
             Assert.True(VIPMarketPlaceSafeController.isEncryptData(cipher));
             Assert.Equal(cipher.Split('~')[1], VIPMarketPlaceSafeController.GetIndexData(cipher));
-            foreach (string bad in new[] { "13900139000", "#" + cipher.Trim('~').Replace('~', '#') + "#", null })
+            foreach (string notCipher in new[] { "13900139000", "#" + cipher.Trim('~').Replace('~', '#') + "#", null })
             {
-                Assert.False(VIPMarketPlaceSafeController.isEncryptData(bad));
-                Assert.Equal("", VIPMarketPlaceSafeController.GetIndexData(bad));
+                Assert.False(VIPMarketPlaceSafeController.isEncryptData(notCipher));
+                Assert.Equal("", VIPMarketPlaceSafeController.GetIndexData(notCipher));
             }
 
             // the first shop with a session key answers; the blank-key shop V0 is passed over
-            orderSensitiveInfo q = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000" }, "vk", "vs", "");
-            Assert.Equal(VIPMarketPlaceSafeController.GetIndexData(cipher), q.receiver_mobile);
-            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", q.receiver_mobile));
+            orderSensitiveInfo stringIndex = VIPMarketPlaceSafeController.CalculateStringIndex(new orderSensitiveInfo { receiver_mobile = "13900139000" }, "vk", "vs", "");
+            Assert.Equal(VIPMarketPlaceSafeController.GetIndexData(cipher), stringIndex.receiver_mobile);
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverMobileStringIndex=@p0", stringIndex.receiver_mobile));
 
             // no shop of the platform with a session key: empty answer
             TestDb.Execute("UPDATE KS2_Customer SET SessionKey=NULL");
@@ -118,14 +118,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("V1", "VK1");
             string[][] orders = Enumerable.Range(1, 205).Select(n => new[] { "R" + n, "E" + n, "收件人" + n, "138" + n.ToString("D8"), "", "地址" + n }).ToArray();
-            DataTable enc = Store("V1", "VK1", orders);
-            Assert.All(enc.Rows.Cast<DataRow>(), r => Assert.True(VIPMarketPlaceSafeController.isEncryptData(r["ReceiverNameEncrypt"].ToString())));
+            DataTable encrypted = Store("V1", "VK1", orders);
+            Assert.All(encrypted.Rows.Cast<DataRow>(), r => Assert.True(VIPMarketPlaceSafeController.isEncryptData(r["ReceiverNameEncrypt"].ToString())));
 
-            DataTable t = Caller(orders.Select(o => o[0]).ToArray());
-            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
-            for (int n = 0; n < orders.Length; n++)
+            DataTable retailOrderData = Caller(orders.Select(o => o[0]).ToArray());
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            for (int i = 0; i < orders.Length; i++)
             {
-                AssertRow(t.Rows[n], orders[n][2], orders[n][3], "*", orders[n][5]);
+                AssertRow(retailOrderData.Rows[i], orders[i][2], orders[i][3], "*", orders[i][5]);
             }
         }
 
@@ -161,15 +161,15 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Execute("UPDATE KS2_RetailOrder SET IsManual=1 WHERE RetailOrderID='R3'");
 
             Assert.Empty(VIPMarketPlaceSafeController.DecryptReceiverInfo(Caller(), null, null, null).Rows);
-            DataTable t = TestDb.Orders(F, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
+            DataTable retailOrderData = TestDb.Orders(ReceiverFields, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
                 new object[] { "R3", "a", "a", "a", "a" }, new object[] { "R4", "a", "a", "a", "a" }, new object[] { "R5", "d", "d", "d", "d" });
-            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(retailOrderData);
             // H/O-prefixed, manual and key-less orders keep the stored (masked) value; other platforms are not touched
-            for (int n = 0; n < 4; n++)
+            for (int i = 0; i < 4; i++)
             {
-                AssertRow(t.Rows[n], "*", "*", "*", "*");
+                AssertRow(retailOrderData.Rows[i], "*", "*", "*", "*");
             }
-            AssertRow(t.Rows[4], "d", "d", "d", "d");
+            AssertRow(retailOrderData.Rows[4], "d", "d", "d", "d");
 
             DataTable plain = TestDb.Orders(new[] { "ReceiverName" }, new object[] { "R9", "张三" });
             VIPMarketPlaceSafeController.EncryptReceiverInfo("", plain);
@@ -185,9 +185,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             Shop("V1", "VK1");
             Store("V1", "VK1", new[] { "R1", "E1", "张三", "13800138000", "", "北京市" });
             TestDb.Execute("UPDATE KS2_Customer SET SessionKey='VK2'");
-            DataTable t = Caller("R1");
-            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(t);
-            AssertRow(t.Rows[0], "*", "*", "*", "*");
+            DataTable retailOrderData = Caller("R1");
+            VIPMarketPlaceSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            AssertRow(retailOrderData.Rows[0], "*", "*", "*", "*");
         }
     }
 }

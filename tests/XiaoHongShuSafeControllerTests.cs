@@ -10,36 +10,36 @@ namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class XiaoHongShuSafeControllerTests
     {
-        private static readonly string[] F = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly string[] ReceiverFields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
         private static readonly Dictionary<string, object> Para = new Dictionary<string, object> { { "ACTIONTYPE", "1" }, { "appUserId", "u1" } };
 
-        private static string Cipher(string key, string plain)
+        private static string Cipher(string key, string plainText)
         {
-            return "#" + PlatformCipher.Index("XiaoHongShu", plain) + "#" + PlatformCipher.Seal("XiaoHongShu", key, plain) + "#";
+            return "#" + PlatformCipher.Index("XiaoHongShu", plainText) + "#" + PlatformCipher.Seal("XiaoHongShu", key, plainText) + "#";
         }
 
         /// <summary>Stores {RetailOrderID, EOrderID, name, mobile, phone, address} of the shop as XiaoHongShu ciphertext keyed by the shop id (plain columns masked "*").</summary>
-        private static void Store(string shop, int platform, params string[][] orders)
+        private static void Store(string ksCustomerID, int platformID, params string[][] orders)
         {
-            TestDb.Execute("INSERT OR IGNORE INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES (@p0, @p1)", shop, platform);
-            foreach (string[] o in orders)
+            TestDb.Execute("INSERT OR IGNORE INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES (@p0, @p1)", ksCustomerID, platformID);
+            foreach (string[] order in orders)
             {
-                string[] c = o.Skip(2).Select(v => v == "" ? null : Cipher(shop, v)).ToArray();
+                string[] encrypted = order.Skip(2).Select(v => v == "" ? null : Cipher(ksCustomerID, v)).ToArray();
                 TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress,"
                     + " ReceiverNameEncrypt, ReceiverMobileEncrypt, ReceiverPhoneEncrypt, ReceiverAddressEncrypt, ReceiverNameStringIndex)"
                     + " VALUES (@p0, @p1, @p2, '*', '*', '*', '*', @p3, @p4, @p5, @p6, @p7)",
-                    o[0], shop, o[1], c[0], c[1], c[2], c[3], XiaoHongShuSafeController.GetIndexData(c[0]));
+                    order[0], ksCustomerID, order[1], encrypted[0], encrypted[1], encrypted[2], encrypted[3], XiaoHongShuSafeController.GetIndexData(encrypted[0]));
             }
         }
 
-        private static DataTable Caller(params string[] ids)
+        private static DataTable Caller(params string[] retailOrderIDs)
         {
-            return TestDb.Orders(F, ids.Select(id => new object[] { id, "", "", "", "" }).ToArray());
+            return TestDb.Orders(ReceiverFields, retailOrderIDs.Select(id => new object[] { id, "", "", "", "" }).ToArray());
         }
 
-        private static void AssertRow(DataRow r, params string[] values)
+        private static void AssertRow(DataRow dr, params string[] values)
         {
-            Assert.Equal(values, F.Select(f => r[f].ToString()).ToArray());
+            Assert.Equal(values, ReceiverFields.Select(f => dr[f].ToString()).ToArray());
         }
 
         [Fact]
@@ -48,17 +48,17 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号" }, new[] { "R2", "P2", "李四", "13900139000", "", "上海市" });
 
-            DataTable t = Caller("R1", "R2");
-            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t, false, true, Para);
-            AssertRow(t.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
-            AssertRow(t.Rows[1], "李四", "13900139000", "*", "上海市");
+            DataTable retailOrderData = Caller("R1", "R2");
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, true, Para);
+            AssertRow(retailOrderData.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
+            AssertRow(retailOrderData.Rows[1], "李四", "13900139000", "*", "上海市");
             Assert.Equal("李四", XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), false, null).Rows[0]["ReceiverName"]);
 
             TestDb.InTransaction((db, conn, trans) =>
             {
-                DataTable t2 = Caller("R1");
-                XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t2, true, true, Para, db, conn, trans);
-                AssertRow(t2.Rows[0], "张三", "13800138000", "010-88886666", "");
+                DataTable noAddressData = Caller("R1");
+                XiaoHongShuSafeController.DecryptDataTableReceiverInfo(noAddressData, true, true, Para, db, conn, trans);
+                AssertRow(noAddressData.Rows[0], "张三", "13800138000", "010-88886666", "");
                 DataTable back = XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), true, Para, db, conn, trans);
                 Assert.Equal("上海市", Assert.Single(back.Rows.Cast<DataRow>())["ReceiverAddress"]);
             });
@@ -68,19 +68,19 @@ namespace Torvoza.Kingshop.SafeController.Tests
         public void SingOrderDesensitise_DecryptsWithAccessToken_WrongTokenGivesNothing()
         {
             TestDb.Fresh();
-            OrderDetail d = new OrderDetail
+            OrderDetail orderDetail = new OrderDetail
             {
                 package_id = "P1",
                 receiver_name = Cipher("AT1", "张三"),
                 receiver_phone = "138****8000",
                 receiver_address = Cipher("AT1", "北京市朝阳区建国路88号")
             };
-            OrderDetail plain = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT1", d, Para);
+            OrderDetail plain = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT1", orderDetail, Para);
             Assert.Equal("张三", plain.receiver_name);
             Assert.Equal("北京市朝阳区建国路88号", plain.receiver_address);
             Assert.Null(plain.receiver_phone);
 
-            OrderDetail none = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT2", d, Para);
+            OrderDetail none = XiaoHongShuSafeController.SingOrderDesensitise("app", "secret", "AT2", orderDetail, Para);
             Assert.Null(none.receiver_name);
             Assert.Null(none.receiver_address);
         }
@@ -91,9 +91,9 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Store("X1", 23, new[] { "R1", "P1", "张三", "13800138000", "", "北京市" }, new[] { "R2", "P2", "李四", "13900139000", "", "上海市" });
             DataTable shops = TestDb.Query("SELECT KSCustomer_ID FROM KS2_Customer");
-            orderSensitiveInfo q = XiaoHongShuSafeController.CalculateStringIndex(new orderSensitiveInfo { ReceiverName = "李四" }, shops);
-            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverNameStringIndex=@p0", q.ReceiverName));
-            Assert.Null(q.ReceiverMobile);
+            orderSensitiveInfo queryInfo = XiaoHongShuSafeController.CalculateStringIndex(new orderSensitiveInfo { ReceiverName = "李四" }, shops);
+            Assert.Equal("R2", TestDb.Scalar("SELECT RetailOrderID FROM KS2_RetailOrder WHERE ReceiverNameStringIndex=@p0", queryInfo.ReceiverName));
+            Assert.Null(queryInfo.ReceiverMobile);
 
             string cipher = Cipher("X1", "李四");
             Assert.True(XiaoHongShuSafeController.IsEncryptData(cipher));
@@ -136,20 +136,20 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverNameEncrypt=@p0 WHERE RetailOrderID='R6'", Cipher("X2", "孙八"));
 
             Assert.Empty(XiaoHongShuSafeController.DecryptReceiverInfo(Caller(), true, Para).Rows);
-            DataTable other = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R2", "39", "a" });
-            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(other, false, true, Para);
-            Assert.Equal("a", other.Rows[0]["ReceiverName"]);
+            DataTable otherPlatformOrders = TestDb.Orders(new[] { "PlatformID", "ReceiverName" }, new object[] { "R2", "39", "a" });
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(otherPlatformOrders, false, true, Para);
+            Assert.Equal("a", otherPlatformOrders.Rows[0]["ReceiverName"]);
 
-            DataTable t = TestDb.Orders(F, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
+            DataTable retailOrderData = TestDb.Orders(ReceiverFields, new object[] { "R1", "a", "a", "a", "a" }, new object[] { "R2", "a", "a", "a", "a" },
                 new object[] { "R3", "a", "a", "a", "a" }, new object[] { "R5", "d", "d", "d", "d" }, new object[] { "R6", "a", "a", "a", "a" });
-            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(t, false, true, Para);
+            XiaoHongShuSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, true, Para);
             // H-prefixed, manual and merged orders without a sub-order row keep the stored (masked) value; other platforms are not touched
-            for (int n = 0; n < 3; n++)
+            for (int i = 0; i < 3; i++)
             {
-                AssertRow(t.Rows[n], "*", "*", "*", "*");
+                AssertRow(retailOrderData.Rows[i], "*", "*", "*", "*");
             }
-            AssertRow(t.Rows[3], "d", "d", "d", "d");
-            AssertRow(t.Rows[4], "*", "133", "*", "南京市");
+            AssertRow(retailOrderData.Rows[3], "d", "d", "d", "d");
+            AssertRow(retailOrderData.Rows[4], "*", "133", "*", "南京市");
         }
     }
 }

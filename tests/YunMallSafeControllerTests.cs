@@ -5,40 +5,50 @@ using PlatformStubs;
 using Torvoza.Kingshop.Api.CentralSafe;
 using Xunit;
 using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
-using M = Torvoza.Kingshop.SafeController.YunMallSafeController;
 
 namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class YunMallSafeControllerTests
     {
-        private static DataTable Make(string shop, params string[] eOrderIds) => CentralOrders.Make("42", shop, eOrderIds);
+        private static DataTable Make(string ksCustomerID, params string[] eOrderIDs)
+        {
+            return CentralOrders.Make("42", ksCustomerID, eOrderIDs);
+        }
 
-        private static DataTable Seed(string shop, params string[] eOrderIds) => CentralOrders.Seed("42", M.EncryptReceiverInfo, shop, eOrderIds);
+        private static DataTable Seed(string ksCustomerID, params string[] eOrderIDs)
+        {
+            return CentralOrders.Seed("42", YunMallSafeController.EncryptReceiverInfo, ksCustomerID, eOrderIDs);
+        }
 
         [Fact]
         public void Decrypt_AllOverloads_SensitiveModeOnlyAsksForEmptyFields()
         {
             TestDb.Fresh();
             Shop("YM1", 42);
-            DataTable a = Seed("YM1", "1001", "1002"), b = a.Copy(), c = a.Copy(), d = a.Copy(), e = a.Copy(), f = a.Copy();
+            DataTable retailOrderData = Seed("YM1", "1001", "1002");
+            DataTable receiverData = retailOrderData.Copy();
+            DataTable transData = retailOrderData.Copy();
+            DataTable noAddressData = retailOrderData.Copy();
+            DataTable sensitiveData = retailOrderData.Copy();
+            DataTable sensitiveTableData = retailOrderData.Copy();
 
-            M.DecryptDataTableReceiverInfo(a, false, false, null);
-            AssertPlain(a);
-            AssertPlain(M.DecryptReceiverInfo(b, false, null));
+            YunMallSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, false, null);
+            AssertPlain(retailOrderData);
+            AssertPlain(YunMallSafeController.DecryptReceiverInfo(receiverData, false, null));
             TestDb.InTransaction((db, conn, trans) =>
             {
-                AssertPlain(M.DecryptReceiverInfo(c, false, null, db, conn, trans));
-                M.DecryptDataTableReceiverInfo(d, true, false, null, db, conn, trans);
+                AssertPlain(YunMallSafeController.DecryptReceiverInfo(transData, false, null, db, conn, trans));
+                YunMallSafeController.DecryptDataTableReceiverInfo(noAddressData, true, false, null, db, conn, trans);
             });
-            AssertPlain(d, 3);
-            Assert.All(d.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
+            AssertPlain(noAddressData, 3);
+            Assert.All(noAddressData.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
 
             TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='已有' WHERE RetailOrderID='R1001'");
-            DataTable s = M.DecryptReceiverInfo(e, true, null);
-            Assert.Equal(new[] { "已有", PlainValue(0, "1002") }, s.AsEnumerable().Select(r => r["ReceiverName"].ToString()));
-            Assert.Equal(PlainValue(1, "1001"), s.Rows[0]["ReceiverMobile"]);
-            M.DecryptDataTableReceiverInfo(f, false, true, new Dictionary<string, object>());
-            Assert.Equal(PlainValue(3, "1002"), f.Rows[1]["ReceiverAddress"]);
+            DataTable decrypted = YunMallSafeController.DecryptReceiverInfo(sensitiveData, true, null);
+            Assert.Equal(new[] { "已有", PlainValue(0, "1002") }, decrypted.AsEnumerable().Select(r => r["ReceiverName"].ToString()));
+            Assert.Equal(PlainValue(1, "1001"), decrypted.Rows[0]["ReceiverMobile"]);
+            YunMallSafeController.DecryptDataTableReceiverInfo(sensitiveTableData, false, true, new Dictionary<string, object>());
+            Assert.Equal(PlainValue(3, "1002"), sensitiveTableData.Rows[1]["ReceiverAddress"]);
         }
 
         [Fact]
@@ -46,24 +56,26 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("YM1", 42);
-            DataTable t = Make("YM1", "1001", "1002");
-            t.Rows[1]["ReceiverPhone"] = "";
+            DataTable retailOrderData = Make("YM1", "1001", "1002");
+            retailOrderData.Rows[1]["ReceiverPhone"] = "";
 
-            DataTable enc = M.EncryptReceiverInfo(t);
+            DataTable encryptDt = YunMallSafeController.EncryptReceiverInfo(retailOrderData);
 
-            Assert.All(t.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
-            foreach (DataRow r in enc.Rows)
-                foreach (string f in ReceiverFields.Where(f => r[f].ToString() != ""))
+            Assert.All(retailOrderData.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
+            foreach (DataRow dr in encryptDt.Rows)
+            {
+                foreach (string fieldName in ReceiverFields.Where(f => dr[f].ToString() != ""))
                 {
-                    string index = PlatformCipher.Index("Central42", r[f].ToString());
-                    Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(index) + PlatformCipher.SealedPattern + "$", r[f + "Encrypt"].ToString());
-                    Assert.Equal(r[f + "Encrypt"], r[f + "StringIndex"]);
+                    string index = PlatformCipher.Index("Central42", dr[fieldName].ToString());
+                    Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(index) + PlatformCipher.SealedPattern + "$", dr[fieldName + "Encrypt"].ToString());
+                    Assert.Equal(dr[fieldName + "Encrypt"], dr[fieldName + "StringIndex"]);
                 }
-            Assert.Equal("", enc.Rows[1]["ReceiverPhoneEncrypt"].ToString());
-            Store(enc);
-            DataTable back = Blank(t);
-            M.DecryptDataTableReceiverInfo(back, false, false, null);
-            Assert.Equal(t.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
+            }
+            Assert.Equal("", encryptDt.Rows[1]["ReceiverPhoneEncrypt"].ToString());
+            Store(encryptDt);
+            DataTable back = Blank(retailOrderData);
+            YunMallSafeController.DecryptDataTableReceiverInfo(back, false, false, null);
+            Assert.Equal(retailOrderData.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
             Assert.Equal(new[] { PlainValue(0, "1002"), PlainValue(1, "1002"), PlainValue(3, "1002") }, new[] { 0, 1, 3 }.Select(f => back.Rows[1][ReceiverFields[f]].ToString()));
         }
 
@@ -73,17 +85,17 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("YM1", 42);
             Shop("YM2", 42);
-            DataRow stored = M.EncryptReceiverInfo(Make("YM1", "1001")).Rows[0];
-            orderSensitiveInfo q = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverAddress = PlainValue(3, "1001") };
+            DataRow stored = YunMallSafeController.EncryptReceiverInfo(Make("YM1", "1001")).Rows[0];
+            orderSensitiveInfo queryInfo = new orderSensitiveInfo { ReceiverName = PlainValue(0, "1001"), ReceiverAddress = PlainValue(3, "1001") };
 
-            foreach (orderSensitiveInfo i in new[] { M.EncryptReceiverInfo("YM1", q), M.EncryptReceiverInfo("", q) })
+            foreach (orderSensitiveInfo encrypted in new[] { YunMallSafeController.EncryptReceiverInfo("YM1", queryInfo), YunMallSafeController.EncryptReceiverInfo("", queryInfo) })
             {
-                Assert.Equal(stored["ReceiverNameEncrypt"], i.ReceiverName);
-                Assert.Equal(stored["ReceiverAddressEncrypt"], i.ReceiverAddress);
+                Assert.Equal(stored["ReceiverNameEncrypt"], encrypted.ReceiverName);
+                Assert.Equal(stored["ReceiverAddressEncrypt"], encrypted.ReceiverAddress);
             }
-            Assert.NotEqual(stored["ReceiverNameEncrypt"], M.EncryptReceiverInfo("YM2", q).ReceiverName);
-            Assert.True(M.isEncryptData(stored["ReceiverMobileEncrypt"].ToString()));
-            Assert.Equal(new[] { false, false, false, false }, new[] { "", "13800138000", "QUJDREVG", PlainValue(3, "1001") + "88888888888888888888" }.Select(M.isEncryptData));
+            Assert.NotEqual(stored["ReceiverNameEncrypt"], YunMallSafeController.EncryptReceiverInfo("YM2", queryInfo).ReceiverName);
+            Assert.True(YunMallSafeController.isEncryptData(stored["ReceiverMobileEncrypt"].ToString()));
+            Assert.Equal(new[] { false, false, false, false }, new[] { "", "13800138000", "QUJDREVG", PlainValue(3, "1001") + "88888888888888888888" }.Select(YunMallSafeController.isEncryptData));
         }
 
         [Fact]
@@ -91,11 +103,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("YM1", 42);
-            DataTable t = Seed("YM1", Enumerable.Range(1001, 101).Select(i => i.ToString()).ToArray());
+            DataTable retailOrderData = Seed("YM1", Enumerable.Range(1001, 101).Select(i => i.ToString()).ToArray());
 
             Assert.Equal(101, TestDb.Query("SELECT 1 FROM KS2_RetailOrder WHERE LENGTH(ReceiverAddressEncrypt) > 60").Rows.Count);
-            M.DecryptDataTableReceiverInfo(t, false, false, null);
-            AssertPlain(t);
+            YunMallSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, false, null);
+            AssertPlain(retailOrderData);
         }
 
         [Fact]
@@ -104,22 +116,22 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("YM1", 42);
             Shop("YM2", 42);
-            DataTable t = Make("YM1", "1001");
-            t.Columns.Add("IsOriginalReceiverName");
-            t.Columns.Add("IsOriginalAddress");
-            t.Rows[0]["IsOriginalReceiverName"] = "1";
-            t.Rows[0]["IsOriginalAddress"] = "true";
-            DataTable enc = M.EncryptReceiverInfo(t);
-            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => M.isEncryptData(enc.Rows[0][f + "Encrypt"].ToString())));
-            Store(enc);
+            DataTable retailOrderData = Make("YM1", "1001");
+            retailOrderData.Columns.Add("IsOriginalReceiverName");
+            retailOrderData.Columns.Add("IsOriginalAddress");
+            retailOrderData.Rows[0]["IsOriginalReceiverName"] = "1";
+            retailOrderData.Rows[0]["IsOriginalAddress"] = "true";
+            DataTable encryptDt = YunMallSafeController.EncryptReceiverInfo(retailOrderData);
+            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => YunMallSafeController.isEncryptData(encryptDt.Rows[0][f + "Encrypt"].ToString())));
+            Store(encryptDt);
             // plain text in the cipher column, and a cipher of another shop the service cannot open
             TestDb.Execute("UPDATE KS2_RetailOrder SET ReceiverName='张*', ReceiverNameEncrypt='张1001', ReceiverAddress='北京*', ReceiverAddressEncrypt=@p0 WHERE RetailOrderID='R1001'",
-                M.EncryptReceiverInfo("YM2", new orderSensitiveInfo { ReceiverAddress = PlainValue(3, "1001") }).ReceiverAddress);
-            t = Blank(t);
+                YunMallSafeController.EncryptReceiverInfo("YM2", new orderSensitiveInfo { ReceiverAddress = PlainValue(3, "1001") }).ReceiverAddress);
+            retailOrderData = Blank(retailOrderData);
 
-            M.DecryptDataTableReceiverInfo(t, false, false, null);
+            YunMallSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, false, null);
 
-            Assert.Equal(new[] { "张*", PlainValue(1, "1001"), PlainValue(2, "1001"), "北京*" }, ReceiverFields.Select(f => t.Rows[0][f].ToString()));
+            Assert.Equal(new[] { "张*", PlainValue(1, "1001"), PlainValue(2, "1001"), "北京*" }, ReceiverFields.Select(f => retailOrderData.Rows[0][f].ToString()));
         }
 
         [Fact]
@@ -128,18 +140,18 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Fresh();
             Shop("YM1", 42);
             Shop("KS1", 39);
-            DataTable t = Seed("YM1", "1001");
-            t.Rows[0]["PlatformID"] = "39";
-            M.DecryptDataTableReceiverInfo(t, false, false, null);
-            Assert.Equal("", t.Rows[0]["ReceiverName"]);
+            DataTable retailOrderData = Seed("YM1", "1001");
+            retailOrderData.Rows[0]["PlatformID"] = "39";
+            YunMallSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, false, null);
+            Assert.Equal("", retailOrderData.Rows[0]["ReceiverName"]);
 
             DataTable empty = Make("YM1");
-            M.DecryptDataTableReceiverInfo(empty, false, false, null);
-            Assert.Empty(M.EncryptReceiverInfo(empty).Rows);
-            Assert.Equal("", M.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
+            YunMallSafeController.DecryptDataTableReceiverInfo(empty, false, false, null);
+            Assert.Empty(YunMallSafeController.EncryptReceiverInfo(empty).Rows);
+            Assert.Equal("", YunMallSafeController.EncryptReceiverInfo(Make("KS1", "1002")).Rows[0]["ReceiverNameEncrypt"].ToString());
 
             TestDb.Execute("DELETE FROM KS2_Customer WHERE KSCustomer_ID='YM1'");
-            Assert.Null(M.EncryptReceiverInfo("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
+            Assert.Null(YunMallSafeController.EncryptReceiverInfo("", new orderSensitiveInfo { ReceiverName = "张三" }).ReceiverName);
         }
     }
 }

@@ -7,13 +7,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
 {
     public class _1688SafeControllerTests
     {
-        private static readonly string[] Fields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
+        private static readonly string[] ReceiverFields = { "ReceiverName", "ReceiverMobile", "ReceiverPhone", "ReceiverAddress" };
 
         /// <summary>An order as stored: masked receiver, the 1688 caid in OAID.</summary>
-        private static void Order(string rid, string eOrderID, string caid, string name, int manual = 0)
+        private static void Order(string retailOrderID, string eOrderID, string caid, string name, int manual = 0)
         {
             TestDb.Execute("INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, EOrderID, OAID, IsManualUpdateReceiverInfo, ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress)"
-                + " VALUES (@p0, 'AL1', @p1, @p2, @p3, @p4, '138****0000', '', '浙江省****')", rid, eOrderID, caid, manual, name);
+                + " VALUES (@p0, 'AL1', @p1, @p2, @p3, @p4, '138****0000', '', '浙江省****')", retailOrderID, eOrderID, caid, manual, name);
         }
 
         private static void Platform(string orderNo, string caid, string name, string mobile, string address)
@@ -27,14 +27,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             TestDb.Execute("INSERT INTO KS2_Customer (KSCustomer_ID, PlatformID) VALUES ('AL1', 14)");
         }
 
-        private static DataTable Caller(string platformID, params string[] rids)
+        private static DataTable Caller(string platformID, params string[] retailOrderIDs)
         {
-            return TestDb.Orders(new[] { "PlatformID" }.Concat(Fields).ToArray(), rids.Select(r => new object[] { r, platformID, "x*", "138****0000", "", "浙江省****" }).ToArray());
+            return TestDb.Orders(new[] { "PlatformID" }.Concat(ReceiverFields).ToArray(), retailOrderIDs.Select(r => new object[] { r, platformID, "x*", "138****0000", "", "浙江省****" }).ToArray());
         }
 
-        private static object[] Row(DataTable t, int i)
+        private static object[] Row(DataTable retailOrderData, int rowIndex)
         {
-            return Fields.Select(f => t.Rows[i][f]).ToArray();
+            return ReceiverFields.Select(f => retailOrderData.Rows[rowIndex][f]).ToArray();
         }
 
         [Fact]
