@@ -678,7 +678,7 @@ namespace Torvoza.Kingshop.SafeController
                                         }
                                     }
                                 }
-                                else if (isExchangeOaidDecrypt && !(arrQueryInfo.Count(s => s.OrderType == 1) < 20)) //补寄订单加密方法单做处理
+                                else if (isExchangeOaidDecrypt && !(arrQueryInfo.Count(s => s.OrderType == 1) < 1)) //补寄订单加密方法单做处理
                                 {
                                     var lstExchangeReplenishmentOrder = arrQueryInfo.Where(s => s.OrderType == 1).ToList();
                                     lsGetDecryptRsp = convert.EncryptValueByOAID(strSessionKey, strSellerNo, lstExchangeReplenishmentOrder, ref lsOuterFields, guid);

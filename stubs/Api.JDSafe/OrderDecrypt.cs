@@ -69,11 +69,12 @@ namespace Torvoza.Kingshop.Api.JDSafe
         }
 
         /// <summary>
-        /// 抖音手机号加密：cipher text keyed by the app credentials and the session key.
+        /// 抖音手机号加密：the mobile as cipher text under the shop's session key, as the platform
+        /// stores it on the shop's orders.
         /// </summary>
         public string EncryptMobileNum(string mobile, string appKey, string appSecret, string sessionKey, string sellerNo)
         {
-            return TDEClient.Encrypt(appKey + "|" + appSecret + "|" + sessionKey, mobile);
+            return TDEClient.Encrypt(sessionKey, mobile);
         }
 
         /// <summary>

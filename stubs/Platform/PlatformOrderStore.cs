@@ -1,6 +1,6 @@
 // Stand-in: the marketplaces' own order databases cannot be reached from here. This store holds
-// the orders "placed on the platform" that the platform stand-ins answer from; the example and
-// the tests fill it through Add, and everything a stand-in receives as a report or push is kept
+// the orders "placed on the platform" that the platform stand-ins answer from; the tests fill
+// it through Add, and everything a stand-in receives as a report or push is kept
 // in Received.
 using System;
 using System.Collections.Generic;
