@@ -24,21 +24,21 @@ namespace Torvoza.Kingshop.SafeController.Tests
         {
             TestDb.Fresh();
             Shop("KS1", 39);
-            DataTable inPlace = Seed("KS1", "1001", "1002");
-            DataTable returned = inPlace.Copy();
-            DataTable returnedInTransaction = inPlace.Copy();
-            DataTable noAddress = inPlace.Copy();
+            DataTable retailOrderData = Seed("KS1", "1001", "1002");
+            DataTable receiverData = retailOrderData.Copy();
+            DataTable transData = retailOrderData.Copy();
+            DataTable noAddressData = retailOrderData.Copy();
 
-            KuaiShouSafeController.DecryptDataTableReceiverInfo(inPlace);
-            AssertPlain(inPlace);
-            AssertPlain(KuaiShouSafeController.DecryptReceiverInfo(returned));
+            KuaiShouSafeController.DecryptDataTableReceiverInfo(retailOrderData);
+            AssertPlain(retailOrderData);
+            AssertPlain(KuaiShouSafeController.DecryptReceiverInfo(receiverData));
             TestDb.InTransaction((db, conn, trans) =>
             {
-                AssertPlain(KuaiShouSafeController.DecryptReceiverInfo(returnedInTransaction, db, conn, trans));
-                KuaiShouSafeController.DecryptDataTableReceiverInfo(noAddress, true, db, conn, trans);
+                AssertPlain(KuaiShouSafeController.DecryptReceiverInfo(transData, db, conn, trans));
+                KuaiShouSafeController.DecryptDataTableReceiverInfo(noAddressData, true, db, conn, trans);
             });
-            AssertPlain(noAddress, 3);
-            Assert.All(noAddress.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
+            AssertPlain(noAddressData, 3);
+            Assert.All(noAddressData.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
         }
 
         [Fact]
@@ -49,10 +49,10 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable retailOrderData = Make("KS1", "1001", "1002");
             retailOrderData.Rows[1]["ReceiverPhone"] = "";
 
-            DataTable encrypted = KuaiShouSafeController.EncryptReceiverInfo(retailOrderData);
+            DataTable encryptDt = KuaiShouSafeController.EncryptReceiverInfo(retailOrderData);
 
             Assert.All(retailOrderData.AsEnumerable(), r => Assert.Equal("", r["ReceiverNameEncrypt"].ToString()));
-            foreach (DataRow dr in encrypted.Rows)
+            foreach (DataRow dr in encryptDt.Rows)
             {
                 foreach (string fieldName in ReceiverFields.Where(f => dr[f].ToString() != ""))
                 {
@@ -61,8 +61,8 @@ namespace Torvoza.Kingshop.SafeController.Tests
                     Assert.Equal(index, dr[fieldName + "StringIndex"]);
                 }
             }
-            Assert.Equal("", encrypted.Rows[1]["ReceiverPhoneEncrypt"].ToString());
-            Store(encrypted);
+            Assert.Equal("", encryptDt.Rows[1]["ReceiverPhoneEncrypt"].ToString());
+            Store(encryptDt);
             DataTable back = Blank(retailOrderData);
             KuaiShouSafeController.DecryptDataTableReceiverInfo(back);
             Assert.Equal(retailOrderData.Rows[0]["ReceiverPhone"], back.Rows[0]["ReceiverPhone"]);
@@ -130,10 +130,10 @@ namespace Torvoza.Kingshop.SafeController.Tests
             retailOrderData.Rows[0]["IsOriginalReceiverName"] = "1";
             retailOrderData.Rows[0]["IsOriginalAddress"] = "true";
 
-            DataTable encrypted = KuaiShouSafeController.EncryptReceiverInfo(retailOrderData);
+            DataTable encryptDt = KuaiShouSafeController.EncryptReceiverInfo(retailOrderData);
 
-            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => encrypted.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
-            Assert.All(ReceiverFields, f => Assert.Equal("", encrypted.Rows[1][f + "Encrypt"].ToString()));
+            Assert.Equal(new[] { false, true, true, false }, ReceiverFields.Select(f => encryptDt.Rows[0][f + "Encrypt"].ToString().StartsWith("#")));
+            Assert.All(ReceiverFields, f => Assert.Equal("", encryptDt.Rows[1][f + "Encrypt"].ToString()));
         }
 
         [Fact]
