@@ -63,15 +63,15 @@ namespace Torvoza.Kingshop.SafeController
             char[] chr = mobile.ToCharArray();
 
             // 判断是否1开头11位与4位(#|-)的手机转座机情况
-            var isShouJiZhuangZuoJi = Regex.IsMatch(mobile, "(1[0-9]{10})(-|#)([0-9]{4})");
+            var isShouJiZhuangZuoJi = Regex.Match(mobile, "(1[0-9]{10})(-|#)([0-9]{4})");
             // 如果满足上述规则
-            if (isShouJiZhuangZuoJi)
+            if (isShouJiZhuangZuoJi.Success)
             {
                 // 只隐藏11位号码的第4到第7位
-                for (int i = 3; i < 7; i++)
+                for (int i = isShouJiZhuangZuoJi.Index + 3; i < isShouJiZhuangZuoJi.Index + 7; i++)
                 {
-                    // For a number such as 13812345678-1234 this gives 138****5678-1234; the mask
-                    // assumes the match starts at index 0, while the regex is not anchored.
+                    // For a number such as 13812345678-1234 this gives 138****5678-1234; a prefix
+                    // before the 11-digit mobile stays as it is.
                     chr[i] = '*';
                 }
             }

@@ -174,11 +174,11 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             string[] eorderid = EOrderId.Split(new char[] { ',' },StringSplitOptions.RemoveEmptyEntries);
                             // With a manual receiver update the RetailOrderID stands in as the
-                            // EOrderID and no lookup is done; such an entry is never added to
-                            // lsinfos, so it is not sent for decryption.
+                            // EOrderID and no lookup is done.
                             if (UstomConvert.ToBool(drone["IsManualUpdateReceiverInfo"], false)) //手动改地址(慎用)
                             {
                                 decryptBase.EOrderID = orderRid;
+                                lsinfos.Add(decryptBase);
                             }
                             else
                             {
@@ -262,10 +262,8 @@ namespace Torvoza.Kingshop.SafeController
 
                                             if (log != null)
                                             {
-                                                // Replaces the log parameters with just this order,
-                                                // so only the last queued order per log entry is
-                                                // kept.
-                                                log.Parameter = new List<ApiParameterModel> { new ApiParameterModel { EOrderID = EOrderId, KSCustomer_ID = groupOrder.Key, PlatformID = PlatformID.ToString(), RetailOrderID = orderRid } };
+                                                // Adds this order to the log's parameters.
+                                                (log.Parameter ??= new List<ApiParameterModel>()).Add(new ApiParameterModel { EOrderID = EOrderId, KSCustomer_ID = groupOrder.Key, PlatformID = PlatformID.ToString(), RetailOrderID = orderRid });
                                             }
                                             #endregion
                                             break;

@@ -396,7 +396,7 @@ namespace Torvoza.Kingshop.SafeController
                                                 }
                                                 if (apilog != null)
                                                 {
-                                                    apilog.Parameter = new List<ApiParameterModel>();
+                                                    apilog.Parameter ??= new List<ApiParameterModel>();
                                                     apilog.Parameter.Add(new ApiParameterModel
                                                     {
                                                         EOrderID = eOrderId,

@@ -462,9 +462,8 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             if (apiLogs != null)
                             {
-                                // The parameter list is replaced for each order, so only the
-                                // latest order is kept on that log.
-                                apiLogs.Parameter = new List<ApiParameterModel>();
+                                // Each order is added to that log's parameter list.
+                                apiLogs.Parameter ??= new List<ApiParameterModel>();
                                 apiLogs.Parameter.Add(new ApiParameterModel
                                 {
                                     EOrderID = sinfo.eorderid,
@@ -526,8 +525,7 @@ namespace Torvoza.Kingshop.SafeController
                         try
                         {
                             order.WaybillTypeReport(lsNeedDecrptyOrders, 99, sessionkey);
-                            // The remainder batch passes an empty URL instead of serviceUrl.
-                            lsGetDecryptRsp = order.DecryptValue(lsGetDecryptReq, sessionkey, guid, "");
+                            lsGetDecryptRsp = order.DecryptValue(lsGetDecryptReq, sessionkey, guid, serviceUrl);
                         }
                         catch (Exception e)
                         {

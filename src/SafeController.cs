@@ -528,9 +528,8 @@ namespace Torvoza.Kingshop.SafeController
 
                             if (logApi != null)
                             {
-                                // The parameter list is replaced for every row, so the log keeps
-                                // only the last order handled.
-                                logApi.Parameter = new List<ApiParameterModel>();
+                                // Each row's order is added to the log's parameter list.
+                                logApi.Parameter ??= new List<ApiParameterModel>();
                                 logApi.Parameter.Add(new ApiParameterModel()
                                 {
                                     EOrderID = strEOrderID,

@@ -611,7 +611,7 @@ namespace Torvoza.Kingshop.SafeController
                                 queryInfo.SecretNoDays = 1;
                             }
                             arrQueryInfo.Add(queryInfo);
-                            // The shared API log entry gets only this order's parameters. If no
+                            // This order's parameters are added to the shared API log entry. If no
                             // log matched the current id, a new one is created, and isnotAddApi
                             // makes the shared list get cleared after writing.
                             var apiLogModel = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
@@ -622,7 +622,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             if (apiLogModel != null)
                             {
-                                apiLogModel.Parameter = new List<ApiParameterModel>();
+                                apiLogModel.Parameter ??= new List<ApiParameterModel>();
                                 apiLogModel.Parameter.Add(new ApiParameterModel() { EOrderID = eOrderId, KSCustomer_ID = group.Key.KSCustomer_ID, PlatformID = platformID.ToString(), RetailOrderID = strRetailOrderID });
                             }
 

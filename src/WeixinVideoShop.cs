@@ -224,9 +224,8 @@ namespace Torvoza.Kingshop.SafeController
 
                                 if (apiLognew != null)
                                 {
-                                    // Each call replaces the entry's parameter list with a single
-                                    // item, so only the latest call per entry is recorded.
-                                    apiLognew.Parameter = new List<ApiParameterModel>(){
+                                    // Each call is added to the entry's parameter list.
+                                    (apiLognew.Parameter ??= new List<ApiParameterModel>()).Add(
                             new ApiParameterModel{
                             EOrderID = encryptId,
                             KSCustomer_ID = gitem.Key,
@@ -237,8 +236,7 @@ namespace Torvoza.Kingshop.SafeController
                             RequestParam = "{\"order_id\":\""+ encryptId + "\"}",
                             Result = result.ToJson(),
                             ThirdApiName = "channels/ec/order/sensitiveinfo/decode"
-                            },
-                            };
+                            });
                                 }
 
                                 if (result != null)

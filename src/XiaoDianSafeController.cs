@@ -282,6 +282,7 @@ namespace Torvoza.Kingshop.SafeController
                                 // If the receiver was edited by hand, the retail order ID stands
                                 // in as EOrderID and no parent lookup happens.
                                 info.EOrderID = retailOrderId;
+                                lsGetDecryptRq.Add(info);
                             }
                             else
                             {
@@ -393,9 +394,8 @@ namespace Torvoza.Kingshop.SafeController
                                             }
                                             if (apiLog != null)
                                             {
-                                                // Parameter is replaced, not appended to, so the log
-                                                // only ever holds the last order queued.
-                                                apiLog.Parameter = new List<ApiParameterModel>();
+                                                // Each queued order is appended to Parameter.
+                                                apiLog.Parameter ??= new List<ApiParameterModel>();
                                                 apiLog.Parameter.Add(new ApiParameterModel()
                                                 {
                                                     EOrderID = eorderId,

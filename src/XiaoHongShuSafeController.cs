@@ -148,12 +148,11 @@ namespace Torvoza.Kingshop.SafeController
                             //合单EOrderID取值
                             var lsStrEOrderID = eorderId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             // A manually edited receiver is decrypted under the RetailOrderID, and
-                            // no sub-order lookup is done. In that case nothing in this method
-                            // adds the request to oeSensitiveRequest, so no decrypt call is made
-                            // for this row.
+                            // no sub-order lookup is done.
                             if (UstomConvert.ToBool<object>(dr["IsManualUpdateReceiverInfo"], false)) //只解密RetailOrderID
                             {
                                 orderSensitiveInfo.EOrderID = retailOrderId;
+                                oeSensitiveRequest.Add(orderSensitiveInfo);
                             }
                             else
                             {
@@ -231,8 +230,7 @@ namespace Torvoza.Kingshop.SafeController
                                                 // when present. Only a log created here sets
                                                 // hasNewApiLog, so the shared ApiLogs list is
                                                 // cleared only when this method added to it. Each
-                                                // order replaces Parameter, so the log keeps only
-                                                // the last order.
+                                                // order is added to Parameter.
                                                 var log = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
                                                 if (log == null)
                                                 {
@@ -240,7 +238,7 @@ namespace Torvoza.Kingshop.SafeController
                                                     hasNewApiLog = true;
                                                 }
                                                 if (log != null)
-                                                    log.Parameter = new List<ApiParameterModel>() { new ApiParameterModel() { EOrderID = eorderId, KSCustomer_ID = groupShopOne.Key, PlatformID = PlatformID.ToString(), RetailOrderID = retailOrderId } };
+                                                    (log.Parameter ??= new List<ApiParameterModel>()).Add(new ApiParameterModel() { EOrderID = eorderId, KSCustomer_ID = groupShopOne.Key, PlatformID = PlatformID.ToString(), RetailOrderID = retailOrderId });
                                                 break;
                                             }
                                         }

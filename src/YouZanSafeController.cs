@@ -269,9 +269,8 @@ namespace Torvoza.Kingshop.SafeController
 
                             #region 日志添加
                             // When no shared log entry exists, one is created here and marked new
-                            // so the shared log list is cleared after writing. Parameter is
-                            // replaced for each order, so only the latest order's parameters
-                            // remain.
+                            // so the shared log list is cleared after writing. Each order is
+                            // added to Parameter.
                             Torvoza.Kingshop.Commons.ApiLogModel apiLog = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
                             if (apiLog == null)
                             {
@@ -280,7 +279,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             if (apiLog != null)
                             {
-                                apiLog.Parameter = new List<Commons.ApiParameterModel>();
+                                apiLog.Parameter ??= new List<Commons.ApiParameterModel>();
                                 apiLog.Parameter.Add(new Commons.ApiParameterModel()
                                 {
                                     EOrderID = orderId,

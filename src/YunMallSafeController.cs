@@ -288,7 +288,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             if (apiLog != null)
                             {
-                                apiLog.Parameter = new List<ApiParameterModel>();
+                                apiLog.Parameter ??= new List<ApiParameterModel>();
                                 apiLog.Parameter.Add(new ApiParameterModel
                                 {
                                     EOrderID = eOrderID,

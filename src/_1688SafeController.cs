@@ -203,10 +203,8 @@ namespace Torvoza.Kingshop.SafeController
                             }
                             if (apiLogModel != null)
                             {
-                                // Parameter is replaced on every request, so only the last
-                                // attempted EOrderID of the run stays in the log entry that is
-                                // written.
-                                apiLogModel.Parameter = new List<ApiParameterModel>();
+                                // Every request is added to Parameter.
+                                apiLogModel.Parameter ??= new List<ApiParameterModel>();
                                 apiLogModel.Parameter.Add(new ApiParameterModel
                                 {
                                     EOrderID = item3,
@@ -225,9 +223,9 @@ namespace Torvoza.Kingshop.SafeController
                             {
                                 item2["ReceiverMobile"] = model.Mobile;
                                 item2["ReceiverPhone"] = model.Phone;
-                                // When Area is blank the address is taken as is; otherwise Town is
-                                // prefixed, and Area itself is never written.
-                                item2["ReceiverAddress"] = string.IsNullOrWhiteSpace(model.Area) ? model.Address : model.Town + model.Address;
+                                // When Area is blank the address is taken as is; otherwise Area and
+                                // Town are prefixed.
+                                item2["ReceiverAddress"] = string.IsNullOrWhiteSpace(model.Area) ? model.Address : model.Area + model.Town + model.Address;
                                 item2["ReceiverName"] = model.ContactPerson;
                                 break;
                             }

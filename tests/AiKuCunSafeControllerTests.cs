@@ -55,6 +55,11 @@ namespace Torvoza.Kingshop.SafeController.Tests
                 Assert.Equal("13800138000", result.Rows[0]["ReceiverMobile"]);
             });
             Assert.Equal("张三", AiKuCunSafeController.DecryptReceiverInfo(Caller("R1"), null).Rows[0]["ReceiverName"]);
+
+            // a receiver changed by hand is decrypted under its RetailOrderID
+            Order("R2", "1002", "李四", "13900139000", "上海市");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManualUpdateReceiverInfo=1 WHERE RetailOrderID='R2'");
+            Assert.Equal("李四", AiKuCunSafeController.DecryptReceiverInfo(Caller("R2"), null).Rows[0]["ReceiverName"]);
         }
 
         [Fact]

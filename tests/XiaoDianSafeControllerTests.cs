@@ -60,6 +60,12 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertPlain(noAddressData, 3);
             Assert.All(noAddressData.AsEnumerable(), r => Assert.Equal("", r["ReceiverAddress"]));
             Assert.Equal(2, Reports().Count);
+
+            // a receiver changed by hand is decrypted under its RetailOrderID
+            DataTable manualData = Seed("XD1", "1003");
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManualUpdateReceiverInfo=1 WHERE RetailOrderID='R1003'");
+            XiaoDianSafeController.DecryptDataTableReceiverInfo(manualData);
+            AssertPlain(manualData);
         }
 
         [Fact]

@@ -53,6 +53,10 @@ namespace Torvoza.Kingshop.SafeController.Tests
             AssertRow(retailOrderData.Rows[0], "张三", "13800138000", "010-88886666", "北京市朝阳区建国路88号");
             AssertRow(retailOrderData.Rows[1], "李四", "13900139000", "*", "上海市");
             Assert.Equal("李四", XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R2"), false, null).Rows[0]["ReceiverName"]);
+            // a receiver changed by hand is decrypted under its RetailOrderID
+            Store("X1", 23, new[] { "R3", "P3", "王五", "13700137000", "", "广州市" });
+            TestDb.Execute("UPDATE KS2_RetailOrder SET IsManualUpdateReceiverInfo=1 WHERE RetailOrderID='R3'");
+            Assert.Equal("王五", XiaoHongShuSafeController.DecryptReceiverInfo(Caller("R3"), false, null).Rows[0]["ReceiverName"]);
 
             TestDb.InTransaction((db, conn, trans) =>
             {

@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using PlatformStubs;
 using Torvoza.Kingshop.Api.CentralSafe;
+using Torvoza.Kingshop.Commons;
 using Xunit;
 using static Torvoza.Kingshop.SafeController.Tests.CentralOrders;
 
@@ -32,8 +34,14 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable sensitiveData = retailOrderData.Copy();
             DataTable sensitiveTableData = retailOrderData.Copy();
 
+            // the caller's API log gets every order of the group, each tagged with its batch's guid
+            ApiLogModel callerLog = new ApiLogModel { ID = SingleInstanceVariable.ApiGuID };
+            SingleInstanceVariable.ApiLogs.Insert(0, callerLog);
             YunMallSafeController.DecryptDataTableReceiverInfo(retailOrderData, false, false, null);
+            SingleInstanceVariable.ApiLogs.Remove(callerLog);
             AssertPlain(retailOrderData);
+            Assert.Equal(new[] { "R1001", "R1002" }, callerLog.Parameter.Select(p => p.RetailOrderID));
+            Assert.All(callerLog.Parameter, p => Assert.NotEqual(Guid.Empty, p.guid));
             AssertPlain(YunMallSafeController.DecryptReceiverInfo(receiverData, false, null));
             TestDb.InTransaction((db, conn, trans) =>
             {

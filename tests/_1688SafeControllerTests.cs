@@ -91,6 +91,13 @@ namespace Torvoza.Kingshop.SafeController.Tests
             DataTable noColumn = TestDb.Orders(new[] { "ReceiverName" }, new object[] { "R4", "" });
             _1688SafeController.DecryptDataTableReceiverInfo(noColumn);
             Assert.Equal("赵六", noColumn.Rows[0]["ReceiverName"]);
+
+            // district and town, answered apart from the address, stand before it
+            Order("R5", "A5005", "caid5", "钱*");
+            PlatformOrderStore.Add(new PlatformOrder { PlatformID = 14, OrderNo = "A5005", Oaid = "caid5", KSCustomerID = "AL1", ReceiverAddress = "文三路1号", ReceiverArea = "西湖区", ReceiverTown = "文新街道" });
+            DataTable withArea = Caller("14", "R5");
+            _1688SafeController.DecryptDataTableReceiverInfo(withArea);
+            Assert.Equal("西湖区文新街道文三路1号", withArea.Rows[0]["ReceiverAddress"]);
         }
     }
 }

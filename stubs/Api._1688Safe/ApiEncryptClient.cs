@@ -20,7 +20,7 @@ namespace Torvoza.Kingshop.Api._1688Safe
 
         /// <summary>
         /// 按订单号和 caid 解密收件人；本店没有这笔带该 caid 的订单时返回 null。
-        /// 地址整段放在 Address，Area、Town 为空（给出虚拟号时手机为虚拟号）
+        /// 平台订单的地址在 Address，区、镇在 Area、Town（未给出时为空；给出虚拟号时手机为虚拟号）
         /// </summary>
         public OrderModel EncryptValueByCaid(string eOrderID, string caid)
         {
@@ -35,8 +35,8 @@ namespace Torvoza.Kingshop.Api._1688Safe
                 Mobile = string.IsNullOrWhiteSpace(order.VirtualMobile) ? order.ReceiverMobile : order.VirtualMobile,
                 Phone = order.ReceiverPhone,
                 Address = order.ReceiverAddress,
-                Area = "",
-                Town = ""
+                Area = order.ReceiverArea ?? "",
+                Town = order.ReceiverTown ?? ""
             };
         }
     }

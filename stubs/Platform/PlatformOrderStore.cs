@@ -24,6 +24,9 @@ namespace PlatformStubs
         public string ReceiverMobile { get; set; }
         public string ReceiverPhone { get; set; }
         public string ReceiverAddress { get; set; }
+        /// <summary>District and town that 1688 answers apart from the address; blank when not given.</summary>
+        public string ReceiverArea { get; set; }
+        public string ReceiverTown { get; set; }
         /// <summary>Virtual (privacy) mobile "1xxxxxxxxxx-1234" given out instead of the real one.</summary>
         public string VirtualMobile { get; set; }
         /// <summary>Trade status, for example TRADE_FINISHED.</summary>
