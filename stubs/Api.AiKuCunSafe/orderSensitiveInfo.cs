@@ -1,5 +1,5 @@
 // Stand-in: the request/response item of the AiKuCun (爱库存, 30) decryption service, which cannot
-// be reached from here. Shape taken from Controller.AiKuCun.cs.
+// be reached from here. Shape taken from AiKuCunSafeController.cs.
 namespace Torvoza.Kingshop.Api.AiKuCunSafe
 {
     /// <summary>
