@@ -165,7 +165,7 @@ namespace Torvoza.Kingshop.SafeController
                             // order sharing one OrderId, so the original transaction number from
                             // OldEOrderID is used instead; only its first comma-separated value is
                             // taken.
-                            if (UstomConvert.ToInt32(drone["OrderType"], 0) == (int)KSJZordertype.整单退款转货单) //整单退款转换的会话单，合并订单情况下 系统合并相同OrderId的订单进行拆分，所以需要在解密真实交易号 避免第二次解密导致 改地址出现问题
+                            if (CustomConvert.ToInt32(drone["OrderType"], 0) == (int)KSJZordertype.整单退款转货单) //整单退款转换的会话单，合并订单情况下 系统合并相同OrderId的订单进行拆分，所以需要在解密真实交易号 避免第二次解密导致 改地址出现问题
                             {
                                 if (!string.IsNullOrEmpty(drone["OldEOrderID"]?.ToString()))
                                 {
@@ -175,7 +175,7 @@ namespace Torvoza.Kingshop.SafeController
                             string[] eorderid = EOrderId.Split(new char[] { ',' },StringSplitOptions.RemoveEmptyEntries);
                             // With a manual receiver update the RetailOrderID stands in as the
                             // EOrderID and no lookup is done.
-                            if (UstomConvert.ToBool(drone["IsManualUpdateReceiverInfo"], false)) //手动改地址(慎用)
+                            if (CustomConvert.ToBool(drone["IsManualUpdateReceiverInfo"], false)) //手动改地址(慎用)
                             {
                                 decryptBase.EOrderID = orderRid;
                                 lsinfos.Add(decryptBase);

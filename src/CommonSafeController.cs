@@ -216,7 +216,7 @@ namespace Torvoza.Kingshop.SafeController
             string regexStr = "(1[0-9]{10})([-|#|转])([0-9]{4})";
 
             // 1 修改联系人信息，筛选出带虚拟号的
-            var tableData = table.AsEnumerable().Where(s => Regex.IsMatch(UstomConvert.ToString(s["ReceiverMobile"]), regexStr));
+            var tableData = table.AsEnumerable().Where(s => Regex.IsMatch(CustomConvert.ToString(s["ReceiverMobile"]), regexStr));
             foreach (var item in tableData)
             {
                 // 指定订单来源与平台的组合跳过
@@ -231,7 +231,7 @@ namespace Torvoza.Kingshop.SafeController
                     (eOrderType.Trim().Equals("16", StringComparison.OrdinalIgnoreCase) && item["PlatformID"].ToInt32() == 20))
                     continue;
 
-                string storeMobile = UstomConvert.ToString(item["ReceiverMobile"]);
+                string storeMobile = CustomConvert.ToString(item["ReceiverMobile"]);
                 // A 4-character tail is the extension; for example "13812345678#1234" yields
                 // "1234".
                 string suffix = storeMobile.Split('-', '#', '转').LastOrDefault();
@@ -243,29 +243,29 @@ namespace Torvoza.Kingshop.SafeController
                         // Only order sources "2" and "4" strip the extension from the phone
                         // fields; other sources keep it in ReceiverMobile.
                         item["ReceiverMobile"] = storeMobile.Split('-', '#', '转').FirstOrDefault();
-                        item["ReceiverPhone"] = UstomConvert.ToString(item["ReceiverPhone"]).Split('-', '#', '转').FirstOrDefault();
+                        item["ReceiverPhone"] = CustomConvert.ToString(item["ReceiverPhone"]).Split('-', '#', '转').FirstOrDefault();
                     }
 
                     // 联系人姓名追加分机号（见 [8]）
-                    if (!UstomConvert.ToString(item["ReceiverName"]).EndsWith("[" + suffix + "]"))
+                    if (!CustomConvert.ToString(item["ReceiverName"]).EndsWith("[" + suffix + "]"))
                     {
                         // The EndsWith check keeps repeated calls from appending the same
                         // extension twice.
-                        item["ReceiverName"] = UstomConvert.ToString(item["ReceiverName"]) + "[" + suffix + "]";
+                        item["ReceiverName"] = CustomConvert.ToString(item["ReceiverName"]) + "[" + suffix + "]";
                     }
 
                     // 联系人地址末尾已带分机号时, 去除最后6位
-                    if (UstomConvert.ToString(item["ReceiverAddress"]).EndsWith("[" + suffix + "]"))
+                    if (CustomConvert.ToString(item["ReceiverAddress"]).EndsWith("[" + suffix + "]"))
                     {
                         // Removes the 6 characters of "[" plus 4 digits plus "]"; it applies only
                         // when the address ends with that exact bracket.
-                        item["ReceiverAddress"] = UstomConvert.ToString(item["ReceiverAddress"]).Remove(UstomConvert.ToString(item["ReceiverAddress"]).Length - 6, 6);
+                        item["ReceiverAddress"] = CustomConvert.ToString(item["ReceiverAddress"]).Remove(CustomConvert.ToString(item["ReceiverAddress"]).Length - 6, 6);
                     }
 
                     // The note rewrites "-" and "#" as "转", e.g. "13812345678-1234" becomes
                     // "[配送请拨打电话13812345678转1234]"; repeated calls add this note again because the
                     // check above only strips a bare extension.
-                    item["ReceiverAddress"] = UstomConvert.ToString(item["ReceiverAddress"]) + "[配送请拨打电话" + storeMobile.Replace("-", "转").Replace("#", "转") + "]";
+                    item["ReceiverAddress"] = CustomConvert.ToString(item["ReceiverAddress"]) + "[配送请拨打电话" + storeMobile.Replace("-", "转").Replace("#", "转") + "]";
                 }
             }
         }

@@ -309,7 +309,7 @@ namespace Torvoza.Kingshop.SafeController
                                 p.OrderNo = retailOrderId;
                                 // For OrderType 1 with an OldEOrderID, the lookup uses the first
                                 // id of that comma list instead of the row's own EOrderID.
-                                if (UstomConvert.ToInt32(order["OrderType"], 0) == 1 && !string.IsNullOrEmpty(order["OldEOrderID"]?.ToString()))
+                                if (CustomConvert.ToInt32(order["OrderType"], 0) == 1 && !string.IsNullOrEmpty(order["OldEOrderID"]?.ToString()))
                                 {
                                     eOrderId = order["OldEOrderID"].ToString().Split(',')[0];
                                 }
@@ -525,7 +525,7 @@ namespace Torvoza.Kingshop.SafeController
                             };
                             // A field is encrypted only when its IsOriginal* flag is false or
                             // absent. The flag name for the address is IsOriginalAddress.
-                            if (!UstomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverName"), false))
+                            if (!CustomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverName"), false))
                             {
                                 if (dtOrder.Columns.Contains("ReceiverName"))
                                 {
@@ -533,7 +533,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasEncryptData = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverMobile"), false))
+                            if (!CustomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverMobile"), false))
                             {
                                 if (dtOrder.Columns.Contains("ReceiverMobile"))
                                 {
@@ -542,7 +542,7 @@ namespace Torvoza.Kingshop.SafeController
                                 }
                             }
 
-                            if (!UstomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverPhone"), false))
+                            if (!CustomConvert.ToBool(r.DataRowGetColValue("IsOriginalReceiverPhone"), false))
                             {
                                 if (dtOrder.Columns.Contains("ReceiverPhone"))
                                 {
@@ -551,7 +551,7 @@ namespace Torvoza.Kingshop.SafeController
                                 }
                             }
 
-                            if (!UstomConvert.ToBool(r.DataRowGetColValue("IsOriginalAddress"), false))
+                            if (!CustomConvert.ToBool(r.DataRowGetColValue("IsOriginalAddress"), false))
                             {
                                 if (dtOrder.Columns.Contains("ReceiverAddress"))
                                 {

@@ -445,9 +445,9 @@ namespace Torvoza.Kingshop.SafeController
                         if (bNotDecryptCase)
                         {
                             //判断是否需要拆分
-                            bool IsSplit = UstomConvert.ToBool<object>(item["IsSplit"], false);
+                            bool IsSplit = CustomConvert.ToBool<object>(item["IsSplit"], false);
                             //订单类型
-                            int OrderType = UstomConvert.ToInt32<object>(item["OrderType"], 0);
+                            int OrderType = CustomConvert.ToInt32<object>(item["OrderType"], 0);
 
                             //  判断拆分订单平台订单号是否是拆分父订单 平台操作
                             if (OrderType == 1 && !string.IsNullOrEmpty(item["OldEOrderID"]?.ToString()))

@@ -162,16 +162,16 @@ namespace Torvoza.Kingshop.SafeController
             // fieldName and isOaidDecrypt come from the parameter dictionary. A missing
             // isOaidDecrypt means false here, while the direct overloads default to true.
             string strFieldName = para.GetDicValueCaseInsensitive("fieldName", "");
-            bool isOaidDecrypt = UstomConvert.ToBool(para.GetDicValueCaseInsensitive("isOaidDecrypt", "0"), false);
+            bool isOaidDecrypt = CustomConvert.ToBool(para.GetDicValueCaseInsensitive("isOaidDecrypt", "0"), false);
             return DecryptReceiverInfo(retailOrderData, db, conn, trans, strFieldName, isOaidDecrypt, para);
         }
         public static void DecryptDataTableReceiverInfo(System.Data.DataTable retailOrderData, Dictionary<string, string> para, Database db = null, DbConnection conn = null, DbTransaction trans = null)
         {
             string fieldName = para.GetDicValueCaseInsensitive<string>("fieldName", null);
             // A takeNum that does not convert becomes null, meaning no limit.
-            int? takeNum = UstomConvert.ToInt32OrNull(para.GetDicValueCaseInsensitive("takeNum", ""), null);
-            bool isOaidDecrypt = UstomConvert.ToBool(para.GetDicValueCaseInsensitive("isOaidDecrypt", "0"), false);
-            bool notProcessAddress = UstomConvert.ToBool(para.GetDicValueCaseInsensitive("notProcessAddress", "0"), false);
+            int? takeNum = CustomConvert.ToInt32OrNull(para.GetDicValueCaseInsensitive("takeNum", ""), null);
+            bool isOaidDecrypt = CustomConvert.ToBool(para.GetDicValueCaseInsensitive("isOaidDecrypt", "0"), false);
+            bool notProcessAddress = CustomConvert.ToBool(para.GetDicValueCaseInsensitive("notProcessAddress", "0"), false);
             DecryptDataTableReceiverInfo(retailOrderData, notProcessAddress, db, conn, trans, fieldName, takeNum, isOaidDecrypt, para);
         }
         //最终解密
@@ -333,7 +333,7 @@ namespace Torvoza.Kingshop.SafeController
             bool notGetOAID = !hasFieldName || arrfieldName.Contains(fieldName.ToLower()) ? isOaidDecrypt ?? true : false;
             // Resend orders can reach the OAID path even when notGetOAID is false. This assumes
             // para is a dictionary the extension accepts; the overloads pass null.
-            bool isExchangeOaidDecrypt = UstomConvert.ToBool(para.GetDicValueCaseInsensitive("isExchangeOaidDecrypt", "0"), false);//是否换货补寄
+            bool isExchangeOaidDecrypt = CustomConvert.ToBool(para.GetDicValueCaseInsensitive("isExchangeOaidDecrypt", "0"), false);//是否换货补寄
             DataTable dt = new DataTable();//解密后的数据
             // Without both a database and a connection, the lookup runs on the default connection
             // and ignores any transaction.
@@ -449,11 +449,11 @@ namespace Torvoza.Kingshop.SafeController
                         var eOrderId = orderInfo["EOrderID"].ToString();
                         bool hasReceiverChanged = false;
                         bool notGetOAIDfield = false;
-                        var isManualUpdateReceiverInfo = UstomConvert.ToBool(orderInfo["IsManualUpdateReceiverInfo"], false);
-                        var isSplit = UstomConvert.ToBool(orderInfo["IsSplit"], false);
-                        var isMerge = UstomConvert.ToBool(orderInfo["IsMerge"], false);
-                        var orderType = UstomConvert.ToInt32(orderInfo["OrderType"], 0);//订单类型 0-正常订单 1-换货订单
-                        var strOrderStatusID = UstomConvert.ToInt32(orderInfo["OrderStatusID"], 0);
+                        var isManualUpdateReceiverInfo = CustomConvert.ToBool(orderInfo["IsManualUpdateReceiverInfo"], false);
+                        var isSplit = CustomConvert.ToBool(orderInfo["IsSplit"], false);
+                        var isMerge = CustomConvert.ToBool(orderInfo["IsMerge"], false);
+                        var orderType = CustomConvert.ToInt32(orderInfo["OrderType"], 0);//订单类型 0-正常订单 1-换货订单
+                        var strOrderStatusID = CustomConvert.ToInt32(orderInfo["OrderStatusID"], 0);
                         var strRetailOrderID = orderInfo["RetailOrderID"].ToString();
                         var isManual= ConvertService.ConvertToBool(orderInfo["IsManual"]);
                         var queryInfo = new orderSensitiveInfo();
@@ -1046,7 +1046,7 @@ namespace Torvoza.Kingshop.SafeController
                         {
                             // A field counts as edited unless its IsOriginal flag is true. A
                             // missing flag column, read through DataRowGetColValue, means edited.
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverName"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverName"), false))
                             {
                                 if (sendData.Columns.Contains("ReceiverName"))
                                 {
@@ -1054,7 +1054,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverMobile"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverMobile"), false))
                             {
                                 if (sendData.Columns.Contains("ReceiverMobile"))
                                 {
@@ -1062,7 +1062,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverPhone"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalReceiverPhone"), false))
                             {
                                 if (sendData.Columns.Contains("ReceiverPhone"))
                                 {
@@ -1070,7 +1070,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalAddress"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalAddress"), false))
                             {
                                 if (sendData.Columns.Contains("ReceiverAddress"))
                                 {
@@ -1078,7 +1078,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerNo"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerNo"), false))
                             {
                                 if (sendData.Columns.Contains("BuyerNo"))
                                 {
@@ -1086,7 +1086,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerAlipayNo"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerAlipayNo"), false))
                             {
                                 if (sendData.Columns.Contains("BuyerAlipayNo"))
                                 {
@@ -1094,7 +1094,7 @@ namespace Torvoza.Kingshop.SafeController
                                     hasReceiverChanged = true;
                                 }
                             }
-                            if (!UstomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerEmail"), false))
+                            if (!CustomConvert.ToBool(orderInfo.DataRowGetColValue("IsOriginalBuyerEmail"), false))
                             {
                                 if (sendData.Columns.Contains("BuyerEmail"))
                                 {

@@ -230,7 +230,7 @@ namespace Torvoza.Kingshop.SafeController
                             EOrderID = encryptId,
                             KSCustomer_ID = gitem.Key,
                             PlatformID =  PlatformID.ToString(),
-                            RetailOrderID = UstomConvert.ToString(RetailOrder["RetailOrderID"], null),
+                            RetailOrderID = CustomConvert.ToString(RetailOrder["RetailOrderID"], null),
                             IsSuccess = result == null ? false : true,
                             RequestDateTime = DateTime.Now,
                             RequestParam = "{\"order_id\":\""+ encryptId + "\"}",

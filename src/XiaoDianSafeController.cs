@@ -177,7 +177,7 @@ namespace Torvoza.Kingshop.SafeController
         {
             SafeRetailOrder safeOrder = new SafeRetailOrder();
             // A missing IsRealDecrypt is treated as "1", i.e. true.
-            var IsRealDecrypt = UstomConvert.ToBool(para.GetDicValueCaseInsensitive("IsRealDecrypt", "1"), true);
+            var IsRealDecrypt = CustomConvert.ToBool(para.GetDicValueCaseInsensitive("IsRealDecrypt", "1"), true);
             DataTable dtOrderEncryptInfo = new DataTable();
 
             // The external connection is used only when both db and conn are supplied; otherwise
@@ -256,7 +256,7 @@ namespace Torvoza.Kingshop.SafeController
                             info.OrderNo = retailOrderId;
 
                             // 如果是订单补发查询上一笔订单
-                            if (UstomConvert.ToInt32(dr["OrderType"], 0) == (int)SendOrderTypeEnum.ReDistribution && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
+                            if (CustomConvert.ToInt32(dr["OrderType"], 0) == (int)SendOrderTypeEnum.ReDistribution && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
                             {
                                 // A purely numeric OldEOrderID is used whole. Otherwise only the
                                 // part before the first comma is kept, so "111,222" becomes "111".
@@ -277,7 +277,7 @@ namespace Torvoza.Kingshop.SafeController
                             // in order.
                             string[] array = eorderId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             ////查小电父订单信息
-                            if (UstomConvert.ToBool(dr["IsManualUpdateReceiverInfo"], false))
+                            if (CustomConvert.ToBool(dr["IsManualUpdateReceiverInfo"], false))
                             {
                                 // If the receiver was edited by hand, the retail order ID stands
                                 // in as EOrderID and no parent lookup happens.
@@ -315,7 +315,7 @@ namespace Torvoza.Kingshop.SafeController
                                             continue;
                                         }
                                         // 补发子单首次查询时直接使用当前父订单信息
-                                        if (UstomConvert.ToInt32(dr["OrderType"], 0) != (int)SendOrderTypeEnum.XiaoDianRepair || array[0] != dr["EOrderID"].ToString())
+                                        if (CustomConvert.ToInt32(dr["OrderType"], 0) != (int)SendOrderTypeEnum.XiaoDianRepair || array[0] != dr["EOrderID"].ToString())
                                         {
                                             string oldEOrderID = dtParent.Rows[0]["OldEOrderID"].ToString();
                                             if (!string.IsNullOrEmpty(oldEOrderID) && Extension.IsMatch(oldEOrderID, "^[0-9]+$"))
@@ -549,10 +549,10 @@ namespace Torvoza.Kingshop.SafeController
                         // An order with a non-empty SplitRetailOrderID is not sent for encryption.
                         // Instead, its encrypted and index columns are blanked for each field that
                         // has a value.
-                        var isEmptyIndex = UstomConvert.ToBool(Torvoza.Common.Dal.Commons.GetScalar(@"SELECT 1 FROM KS2_RetailOrder  WITH(NOLOCK) WHERE RetailOrderID=@RetailOrderID AND ISNULL(SplitRetailOrderID,'')<>'' ", new Dictionary<string, string> { { "RetailOrderID", info.OrderNo } }), false);
+                        var isEmptyIndex = CustomConvert.ToBool(Torvoza.Common.Dal.Commons.GetScalar(@"SELECT 1 FROM KS2_RetailOrder  WITH(NOLOCK) WHERE RetailOrderID=@RetailOrderID AND ISNULL(SplitRetailOrderID,'')<>'' ", new Dictionary<string, string> { { "RetailOrderID", info.OrderNo } }), false);
                         // Fields flagged IsOriginal* already hold ciphertext and are left out of
                         // the request. A missing flag counts as false.
-                        if (!(UstomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverName"), false)))
+                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverName"), false)))
                         {
                             if (dtInfo.Columns.Contains("ReceiverName"))
                             {
@@ -561,7 +561,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
 
                         }
-                        if (!(UstomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverMobile"), false)))
+                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverMobile"), false)))
                         {
                             if (dtInfo.Columns.Contains("ReceiverMobile"))
                             {
@@ -569,7 +569,7 @@ namespace Torvoza.Kingshop.SafeController
                                 isHavePswd = true;
                             }
                         }
-                        if (!(UstomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverPhone"), false)))
+                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverPhone"), false)))
                         {
                             if (dtInfo.Columns.Contains("ReceiverPhone"))
                             {
@@ -578,7 +578,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                         }
 
-                        if (!(UstomConvert.ToBool(dr.DataRowGetColValue("IsOriginalAddress"), false)))
+                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalAddress"), false)))
                         {
                             if (dtInfo.Columns.Contains("ReceiverAddress"))
                             {

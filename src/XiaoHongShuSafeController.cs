@@ -139,7 +139,7 @@ namespace Torvoza.Kingshop.SafeController
                         if (IsEncrypt)
                         {
                             orderSensitiveInfo.OrderNo = retailOrderId;
-                            if (UstomConvert.ToInt32<object>(dr["OrderType"], 0) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
+                            if (CustomConvert.ToInt32<object>(dr["OrderType"], 0) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
                             {
                                 // For OrderType 1 with an OldEOrderID set, only the first ID of
                                 // that comma list is used as the starting EOrderID.
@@ -149,7 +149,7 @@ namespace Torvoza.Kingshop.SafeController
                             var lsStrEOrderID = eorderId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             // A manually edited receiver is decrypted under the RetailOrderID, and
                             // no sub-order lookup is done.
-                            if (UstomConvert.ToBool<object>(dr["IsManualUpdateReceiverInfo"], false)) //只解密RetailOrderID
+                            if (CustomConvert.ToBool<object>(dr["IsManualUpdateReceiverInfo"], false)) //只解密RetailOrderID
                             {
                                 orderSensitiveInfo.EOrderID = retailOrderId;
                                 oeSensitiveRequest.Add(orderSensitiveInfo);

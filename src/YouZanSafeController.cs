@@ -392,7 +392,7 @@ namespace Torvoza.Kingshop.SafeController
 
                         // A field flagged as original is left out; a missing flag column counts as
                         // false, so the field is encrypted whenever its column exists.
-                        if (!Commons.UstomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverName"), false))
+                        if (!Commons.CustomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverName"), false))
                         {
                             if (dataTable.Columns.Contains("ReceiverName"))
                             {
@@ -400,7 +400,7 @@ namespace Torvoza.Kingshop.SafeController
                                 isValues = true;
                             }
                         }
-                        if (!Commons.UstomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverMobile"), false))
+                        if (!Commons.CustomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverMobile"), false))
                         {
                             if (dataTable.Columns.Contains("ReceiverMobile"))
                             {
@@ -408,7 +408,7 @@ namespace Torvoza.Kingshop.SafeController
                                 isValues = true;
                             }
                         }
-                        if (!Commons.UstomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverPhone"), false))
+                        if (!Commons.CustomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalReceiverPhone"), false))
                         {
                             if (dataTable.Columns.Contains("ReceiverPhone"))
                             {
@@ -417,7 +417,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                         }
 
-                        if (!Commons.UstomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalAddress"), false))
+                        if (!Commons.CustomConvert.ToBool(Commons.Extension.DataRowGetColValue(dr, "IsOriginalAddress"), false))
                         {
                             if (dataTable.Columns.Contains("ReceiverAddress"))
                             {

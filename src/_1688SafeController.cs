@@ -210,11 +210,11 @@ namespace Torvoza.Kingshop.SafeController
                                     EOrderID = item3,
                                     KSCustomer_ID = item.Key,
                                     PlatformID = "14",
-                                    RetailOrderID = UstomConvert.ToString(item2["RetailOrderID"]),
+                                    RetailOrderID = CustomConvert.ToString(item2["RetailOrderID"]),
                                     IsSuccess = model != null,
                                     RequestDateTime = DateTime.Now,
                                     RequestParam = "{\"orderId\":\"" + item3 + "\",\"caid\":\"" + oaid + "\"}",
-                                    Result = UstomConvert.ToJson(model),
+                                    Result = CustomConvert.ToJson(model),
                                     ThirdApiName = "param2/1/com.alibaba.logistics/alibaba.trade.logisticsRecevier.decrypt/"
                                 });
                             }

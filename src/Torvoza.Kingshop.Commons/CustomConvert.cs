@@ -7,7 +7,7 @@ namespace Torvoza.Kingshop.Commons
     /// <summary>
     /// 带默认值的类型转换
     /// </summary>
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// 转为 bool："1"、1、true、"true" 为 true，"0"、0、false、"false" 为 false（不分大小写），其它（null、DBNull、空白、无法识别）返回默认值
