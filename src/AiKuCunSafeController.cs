@@ -104,10 +104,8 @@ namespace Torvoza.Kingshop.SafeController
             bool isClearLog = false;
             if (dtOrderDecryptInfoResult != null && dtOrderDecryptInfoResult.Rows.Count > 0)
             {
-                var orderResultData =
-                    from c in dtOrderDecryptInfoResult.AsEnumerable() select c;
                 var orderRealData =
-                        from q in orderResultData
+                        from q in dtOrderDecryptInfoResult.AsEnumerable()
                         group q by ConvertService.ConvertToString(q["KSCustomer_ID"]).Trim();
 
                 foreach (var groupOrder in orderRealData)

@@ -64,7 +64,7 @@ namespace Torvoza.Kingshop.SafeController
             if ((drow = dt.FirstRow("ID='Keyword'")) != null)
             {
                 string strData = ConvertService.ConvertToString(drow["Data"]);
-                string strIndex = TDEClient.CalculateStringIndex(Encoding.UTF8.GetBytes((strData)), Encoding.UTF8.GetBytes(_encryptKey));
+                string strIndex = TDEClient.CalculateStringIndex(Encoding.UTF8.GetBytes(strData), Encoding.UTF8.GetBytes(_encryptKey));
 
                 dt.Rows.Add("KeywordIndex", strIndex, 0);
             }
@@ -445,9 +445,9 @@ namespace Torvoza.Kingshop.SafeController
                         if (bNotDecryptCase)
                         {
                             //判断是否需要拆分
-                            bool IsSplit = CustomConvert.ToBool<object>(item["IsSplit"], false);
+                            bool IsSplit = CustomConvert.ToBool(item["IsSplit"], false);
                             //订单类型
-                            int OrderType = CustomConvert.ToInt32<object>(item["OrderType"], 0);
+                            int OrderType = CustomConvert.ToInt32(item["OrderType"], 0);
 
                             //  判断拆分订单平台订单号是否是拆分父订单 平台操作
                             if (OrderType == 1 && !string.IsNullOrEmpty(item["OldEOrderID"]?.ToString()))

@@ -733,7 +733,7 @@ namespace Torvoza.Kingshop.SafeController
                                 // Responses are matched to rows by RetailOrderID through OrderNo.
                                 // Only non-blank values are written back, so a field the platform
                                 // did not return keeps its current value.
-                                SetReceiverInfo(group, lsGetDecryptRsp, ("RetailOrderID"));
+                                SetReceiverInfo(group, lsGetDecryptRsp, "RetailOrderID");
                                 //写入敏感信息隐私增强表
                                 SaveOrderSecretInfo(lsGetDecryptRsp);
                                 arrQueryInfo.Clear();
@@ -841,7 +841,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                         }
 
-                        SetReceiverInfo(group, lsGetDecryptRsp, ("RetailOrderID"));
+                        SetReceiverInfo(group, lsGetDecryptRsp, "RetailOrderID");
                         //写入敏感信息隐私增强表
                         SaveOrderSecretInfo(lsGetDecryptRsp);
                     }

@@ -231,7 +231,7 @@ namespace Torvoza.Kingshop.SafeController
                             KSCustomer_ID = gitem.Key,
                             PlatformID =  PlatformID.ToString(),
                             RetailOrderID = CustomConvert.ToString(RetailOrder["RetailOrderID"], null),
-                            IsSuccess = result == null ? false : true,
+                            IsSuccess = result != null,
                             RequestDateTime = DateTime.Now,
                             RequestParam = "{\"order_id\":\""+ encryptId + "\"}",
                             Result = result.ToJson(),

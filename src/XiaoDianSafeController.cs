@@ -12,7 +12,6 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Text.RegularExpressions;
-using R2 = Torvoza.Kingshop.Api.CentralSafe;
 using Torvoza.Kingshop.NewDal;
 using Torvoza.Kingshop.NewDal.Safe;
 using Torvoza.Kingshop.Api;
@@ -195,7 +194,7 @@ namespace Torvoza.Kingshop.SafeController
 
             if (dtOrderEncryptInfo != null && dtOrderEncryptInfo.Rows.Count > 0)
             {
-                R2.OrderDecrypt dataSecurity = new R2.OrderDecrypt();
+                OrderDecrypt dataSecurity = new OrderDecrypt();
                 //根据消费者ID进行分组
                 var groupOrderEncryptInfo = dtOrderEncryptInfo.AsEnumerable()
                            .GroupBy(a => ConvertService.ConvertToString(a["KSCustomer_ID"]).Trim());
@@ -219,7 +218,7 @@ namespace Torvoza.Kingshop.SafeController
                     foreach (DataRow dr in groupOrder)
                     {
                         string eorderId = dr["EOrderID"].ToString();
-                        string retailOrderId = dr["RetailOrderID"].ToString(); ;
+                        string retailOrderId = dr["RetailOrderID"].ToString();
                         string receiverNameEncrypt = dr["ReceiverNameEncrypt"].ToString();
                         string receiverMobileEncrypt = dr["ReceiverMobileEncrypt"].ToString();
                         string receiverPhoneEncrypt = dr["ReceiverPhoneEncrypt"].ToString();
@@ -552,7 +551,7 @@ namespace Torvoza.Kingshop.SafeController
                         var isEmptyIndex = CustomConvert.ToBool(Torvoza.Common.Dal.Commons.GetScalar(@"SELECT 1 FROM KS2_RetailOrder  WITH(NOLOCK) WHERE RetailOrderID=@RetailOrderID AND ISNULL(SplitRetailOrderID,'')<>'' ", new Dictionary<string, string> { { "RetailOrderID", info.OrderNo } }), false);
                         // Fields flagged IsOriginal* already hold ciphertext and are left out of
                         // the request. A missing flag counts as false.
-                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverName"), false)))
+                        if (!CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverName"), false))
                         {
                             if (dtInfo.Columns.Contains("ReceiverName"))
                             {
@@ -561,7 +560,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
 
                         }
-                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverMobile"), false)))
+                        if (!CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverMobile"), false))
                         {
                             if (dtInfo.Columns.Contains("ReceiverMobile"))
                             {
@@ -569,7 +568,7 @@ namespace Torvoza.Kingshop.SafeController
                                 isHavePswd = true;
                             }
                         }
-                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverPhone"), false)))
+                        if (!CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalReceiverPhone"), false))
                         {
                             if (dtInfo.Columns.Contains("ReceiverPhone"))
                             {
@@ -578,7 +577,7 @@ namespace Torvoza.Kingshop.SafeController
                             }
                         }
 
-                        if (!(CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalAddress"), false)))
+                        if (!CustomConvert.ToBool(dr.DataRowGetColValue("IsOriginalAddress"), false))
                         {
                             if (dtInfo.Columns.Contains("ReceiverAddress"))
                             {

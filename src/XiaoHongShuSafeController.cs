@@ -71,8 +71,8 @@ namespace Torvoza.Kingshop.SafeController
             var dal = new SafeRetailOrder();
             // The defaults when para doesn't supply a value are actionType "4" and appUserId
             // "SYSTEM".
-            string actionType = (string)para.GetDicValueCaseInsensitive("actionType", (object)"4");
-            string appUserID = (string)para.GetDicValueCaseInsensitive("appUserId", (object)"SYSTEM");
+            string actionType = (string)para.GetDicValueCaseInsensitive("actionType", "4");
+            string appUserID = (string)para.GetDicValueCaseInsensitive("appUserId", "SYSTEM");
             DataTable dt;
             // The caller's connection and transaction are used only when both db and conn are
             // given. Otherwise the DAL opens its own.
@@ -139,7 +139,7 @@ namespace Torvoza.Kingshop.SafeController
                         if (IsEncrypt)
                         {
                             orderSensitiveInfo.OrderNo = retailOrderId;
-                            if (CustomConvert.ToInt32<object>(dr["OrderType"], 0) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
+                            if (CustomConvert.ToInt32(dr["OrderType"], 0) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
                             {
                                 // For OrderType 1 with an OldEOrderID set, only the first ID of
                                 // that comma list is used as the starting EOrderID.
@@ -149,7 +149,7 @@ namespace Torvoza.Kingshop.SafeController
                             var lsStrEOrderID = eorderId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             // A manually edited receiver is decrypted under the RetailOrderID, and
                             // no sub-order lookup is done.
-                            if (CustomConvert.ToBool<object>(dr["IsManualUpdateReceiverInfo"], false)) //只解密RetailOrderID
+                            if (CustomConvert.ToBool(dr["IsManualUpdateReceiverInfo"], false)) //只解密RetailOrderID
                             {
                                 orderSensitiveInfo.EOrderID = retailOrderId;
                                 oeSensitiveRequest.Add(orderSensitiveInfo);
@@ -309,7 +309,7 @@ namespace Torvoza.Kingshop.SafeController
             string strEOrderID = orderDetail.package_id;
             string receiverNamesEncrypt = orderDetail.receiver_name;
             string receiverPhonesEncrypt = orderDetail.receiver_phone;
-            string receiverAddresssEncrypt = orderDetail.receiver_address; ;
+            string receiverAddresssEncrypt = orderDetail.receiver_address;
             orderSensitiveInfo orderSensitiveInfo = new orderSensitiveInfo();
             //明文则不需要解密
             if (!string.IsNullOrWhiteSpace(receiverNamesEncrypt) && IsEncryptData(receiverNamesEncrypt))

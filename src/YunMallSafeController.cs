@@ -98,7 +98,7 @@ namespace Torvoza.Kingshop.SafeController
             {
                 // int.TryParse on one character succeeds only for digits. This includes Unicode
                 // decimal digits, such as full-width ones.
-                addressNew[i] = (int.TryParse(addressNew[i].ToString(), out int _) == true ? '*' : addressNew[i]);
+                addressNew[i] = (int.TryParse(addressNew[i].ToString(), out int _) ? '*' : addressNew[i]);
             }
 
 
