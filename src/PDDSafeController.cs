@@ -83,48 +83,48 @@ namespace Torvoza.Kingshop.SafeController
                 return string.Empty;
             }
 
-            char[] char1 = new char[] { data[0] };
+            char[] separators = new char[] { data[0] };
 
             // RemoveEmptyEntries drops the empty pieces made by the leading delimiter and the
             // doubled trailing one. For example, "#A#B#7##" splits into A, B and 7.
-            string[] array1 = data.Split(char1, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = data.Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
             long n;
             // The last segment must parse as a long. A value whose tail is not numeric is never
             // treated as encrypted.
-            if (array1 == null || array1.Length < 2 || !long.TryParse(array1[array1.Length - 1], out n))
+            if (parts == null || parts.Length < 2 || !long.TryParse(parts[parts.Length - 1], out n))
             {
                 return string.Empty;
             }
 
-            if (char1[0] == begin1 || char1[0] == begin2)
+            if (separators[0] == begin1 || separators[0] == begin2)
             {
                 // A doubled final delimiter marks the three-segment form that carries an index
                 // segment.
                 if (data[0] == data[data.Length - 2])
                 {
-                    if (array1.Length == 3)
+                    if (parts.Length == 3)
                     {
-                        bool isMatch1 = Regex.IsMatch(array1[0], base64Pattern);
-                        bool isMatch2 = Regex.IsMatch(array1[1], base64Pattern);
-                        if (isMatch1 && isMatch2 && array1[1].Length >= 44)
+                        bool isMatch1 = Regex.IsMatch(parts[0], base64Pattern);
+                        bool isMatch2 = Regex.IsMatch(parts[1], base64Pattern);
+                        if (isMatch1 && isMatch2 && parts[1].Length >= 44)
                         {
-                            return data[0].ToString() + array1[0] + data[0].ToString();
+                            return data[0].ToString() + parts[0] + data[0].ToString();
                         }
                     }
                 }
             }
-            else if (char1[0] == begin3)
+            else if (separators[0] == begin3)
             {
                 if (data[0] == data[data.Length - 2])
                 {
-                    if (array1.Length == 3)
+                    if (parts.Length == 3)
                     {
-                        bool isMatch1 = Regex.IsMatch(array1[0], base64Pattern);
-                        bool isMatch2 = Regex.IsMatch(array1[1], base64Pattern);
-                        if (isMatch1 && isMatch2 && array1[0].Length >= 44)
+                        bool isMatch1 = Regex.IsMatch(parts[0], base64Pattern);
+                        bool isMatch2 = Regex.IsMatch(parts[1], base64Pattern);
+                        if (isMatch1 && isMatch2 && parts[0].Length >= 44)
                         {
-                            return array1[1];
+                            return parts[1];
                         }
                     }
                 }
@@ -143,16 +143,16 @@ namespace Torvoza.Kingshop.SafeController
             char begin1 = '#';
             char begin2 = '$';
             char begin3 = '~';
-            char[] char1 = new char[] { begin1, begin2, begin3 };
+            char[] separators = new char[] { begin1, begin2, begin3 };
 
-            string[] array1 = data.Split(char1, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = data.Split(separators, StringSplitOptions.RemoveEmptyEntries);
             if (type == 1)
             {
-                return array1[0];
+                return parts[0];
             }
             else
             {
-                return array1[1];
+                return parts[1];
             }
         }
 
@@ -176,52 +176,52 @@ namespace Torvoza.Kingshop.SafeController
                 return false;
             }
 
-            char[] char1 = new char[] { data[0] };
+            char[] separators = new char[] { data[0] };
 
-            string[] array1 = data.Split(char1, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = data.Split(separators, StringSplitOptions.RemoveEmptyEntries);
             long n;
-            if (array1 == null || array1.Length < 2 || !long.TryParse(array1[array1.Length - 1], out n))
+            if (parts == null || parts.Length < 2 || !long.TryParse(parts[parts.Length - 1], out n))
             {
                 return false;
             }
             // '#' and '$' share a layout. '~' puts the long base64 part first.
-            if (char1[0] == begin1 || char1[0] == begin2)
+            if (separators[0] == begin1 || separators[0] == begin2)
             {
                 if (data[0] == data[data.Length - 2])
                 {
-                    if (array1.Length != 3)
+                    if (parts.Length != 3)
                     {
                         return false;
                     }
-                    return Regex.IsMatch(array1[0], base64Pattern) && Regex.IsMatch(array1[1], base64Pattern) && array1[1].Length >= 44;
+                    return Regex.IsMatch(parts[0], base64Pattern) && Regex.IsMatch(parts[1], base64Pattern) && parts[1].Length >= 44;
                 }
                 else
                 {
-                    if (array1.Length != 2)
+                    if (parts.Length != 2)
                     {
                         return false;
                     }
-                    return Regex.IsMatch(array1[0], base64Pattern) && array1[0].Length >= 44;
+                    return Regex.IsMatch(parts[0], base64Pattern) && parts[0].Length >= 44;
                 }
 
             }
-            else if (char1[0] == begin3)
+            else if (separators[0] == begin3)
             {
                 if (data[0] == data[data.Length - 2])
                 {
-                    if (array1.Length != 3)
+                    if (parts.Length != 3)
                     {
                         return false;
                     }
-                    return Regex.IsMatch(array1[0], base64Pattern) && Regex.IsMatch(array1[1], base64Pattern) && array1[0].Length >= 44;
+                    return Regex.IsMatch(parts[0], base64Pattern) && Regex.IsMatch(parts[1], base64Pattern) && parts[0].Length >= 44;
                 }
                 else
                 {
-                    if (array1.Length != 2)
+                    if (parts.Length != 2)
                     {
                         return false;
                     }
-                    return Regex.IsMatch(array1[0], base64Pattern) && array1[0].Length >= 44;
+                    return Regex.IsMatch(parts[0], base64Pattern) && parts[0].Length >= 44;
                 }
             }
             else

@@ -453,7 +453,7 @@ namespace Torvoza.Kingshop.SafeController
                         var isSplit = CustomConvert.ToBool(orderInfo["IsSplit"], false);
                         var isMerge = CustomConvert.ToBool(orderInfo["IsMerge"], false);
                         var orderType = CustomConvert.ToInt32(orderInfo["OrderType"], 0);//订单类型 0-正常订单 1-换货订单
-                        var strOrderStatusID = CustomConvert.ToInt32(orderInfo["OrderStatusID"], 0);
+                        var orderStatusID = CustomConvert.ToInt32(orderInfo["OrderStatusID"], 0);
                         var strRetailOrderID = orderInfo["RetailOrderID"].ToString();
                         var isManual= ConvertService.ConvertToBool(orderInfo["IsManual"]);
                         var queryInfo = new orderSensitiveInfo();
@@ -605,7 +605,7 @@ namespace Torvoza.Kingshop.SafeController
                             queryInfo.SecretNoDays = ConvertService.ConvertToInt(para.GetDicValueCaseInsensitive("SecretNoDays", "30"));
                             // Order statuses 8 and 9 switch to scene "2001" with a one-day number.
                             // Example: SecretNoDays falls from the default 30 to 1.
-                            if (new[] { 8, 9 }.Contains(strOrderStatusID))
+                            if (new[] { 8, 9 }.Contains(orderStatusID))
                             {
                                 queryInfo.Scene = "2001";
                                 queryInfo.SecretNoDays = 1;

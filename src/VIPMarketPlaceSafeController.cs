@@ -25,7 +25,7 @@ namespace Torvoza.Kingshop.SafeController {
         /// <param name="newVIPMarketPlaceServiceUrl"></param>
         /// <returns></returns>
         public static orderSensitiveInfo CalculateStringIndex(orderSensitiveInfo queryInfo, string newVIPMarketPlaceAppKey = "", string newVIPMarketPlaceAppSecret = "", string newVIPMarketPlaceServiceUrl = "") {
-            OrderDecrypt testservice = new OrderDecrypt(newVIPMarketPlaceAppKey, newVIPMarketPlaceAppSecret, newVIPMarketPlaceServiceUrl);
+            OrderDecrypt orderDecrypt = new OrderDecrypt(newVIPMarketPlaceAppKey, newVIPMarketPlaceAppSecret, newVIPMarketPlaceServiceUrl);
             List<orderSensitiveInfo> ls = new List<orderSensitiveInfo>();
             try {
                 string sessionKey = string.Empty;
@@ -41,7 +41,7 @@ namespace Torvoza.Kingshop.SafeController {
 
                 // Without a session key nothing is sent and an empty result is returned.
                 if (!string.IsNullOrWhiteSpace(sessionKey)) {
-                    ls = testservice.CalculateStringIndex(sessionKey, new List<orderSensitiveInfo>() { queryInfo });
+                    ls = orderDecrypt.CalculateStringIndex(sessionKey, new List<orderSensitiveInfo>() { queryInfo });
                 }
                 else {
                     return new orderSensitiveInfo();
@@ -161,7 +161,7 @@ namespace Torvoza.Kingshop.SafeController {
                 var strAppSecret = dt.Rows[0]["KS2_VIPMarketPlaceAppSecret"].ToString();
                 var strServiceUrl = dt.Rows[0]["KS2_VIPMarketPlaceServiceUrl"].ToString();
 
-                OrderDecrypt testservice = new OrderDecrypt(strAppKey, strAppSecret, strServiceUrl);
+                OrderDecrypt orderDecrypt = new OrderDecrypt(strAppKey, strAppSecret, strServiceUrl);
 
                 foreach (var order in orderGroups) {
                     if (string.IsNullOrWhiteSpace(order.Key)) {
@@ -177,7 +177,7 @@ namespace Torvoza.Kingshop.SafeController {
                     if (platformID != 35) {
                         continue;
                     }
-                    List<orderSensitiveInfo> files2 = new List<orderSensitiveInfo>();
+                    List<orderSensitiveInfo> requestList = new List<orderSensitiveInfo>();
                     foreach (DataRow row in order) {
                         string strEOrderID = ConvertService.ConvertToString(row["EOrderID"]);
                         string strOldEOrderID = ConvertService.ConvertToString(row["OldEOrderID"]);
@@ -289,31 +289,31 @@ namespace Torvoza.Kingshop.SafeController {
                             // holds RetailOrderID.
                             orderSensitive.eorderid = strEOrderID;
 
-                            files2.Add(orderSensitive);
+                            requestList.Add(orderSensitive);
                         }
 
                         //解密
-                        if (files2.Count > 99) {
+                        if (requestList.Count > 99) {
                             List<orderSensitiveInfo> lsGetDecryptRsp = new List<orderSensitiveInfo>();
                             // A failed call is logged and leaves an empty result, so this batch's
                             // rows keep their current values and the loop goes on.
                             try {
-                                lsGetDecryptRsp = testservice.DecryptValue(sessionKey, files2);
+                                lsGetDecryptRsp = orderDecrypt.DecryptValue(sessionKey, requestList);
                             }
                             catch (Exception err) {
                                 Log.Instance.SaveLog("唯品会MP解密报错", err);
                             }
                             //根据物流ID进行赋值
                             SetReceiverInfo(order, lsGetDecryptRsp, "RetailOrderID");
-                            files2.Clear();
+                            requestList.Clear();
                         }
                     }
 
                     //解密
-                    if (files2.Count > 0) {
+                    if (requestList.Count > 0) {
                         List<orderSensitiveInfo> lsGetDecryptRsp = new List<orderSensitiveInfo>();
                         try {
-                            lsGetDecryptRsp = testservice.DecryptValue(sessionKey, files2);
+                            lsGetDecryptRsp = orderDecrypt.DecryptValue(sessionKey, requestList);
                         }
                         catch (Exception err) {
                             Log.Instance.SaveLog("唯品会MP解密报错", err);
@@ -400,12 +400,12 @@ namespace Torvoza.Kingshop.SafeController {
                 return;
             }
             // Encryption is called with empty credentials, so only the session key is supplied.
-            OrderDecrypt testservice = new OrderDecrypt("", "", "");
+            OrderDecrypt orderDecrypt = new OrderDecrypt("", "", "");
 
             // Plaintext is cleared only in this copy. The original keeps it until the copy-back
             // below confirms a field was encrypted.
             DataTable dtOrder = retailOrderData.Copy();
-            List<orderSensitiveInfo> files2 = new List<orderSensitiveInfo>();
+            List<orderSensitiveInfo> requestList = new List<orderSensitiveInfo>();
             foreach (DataRow row in dtOrder.Rows) {
                 orderSensitiveInfo orderSensitive = new orderSensitiveInfo();
                 orderSensitive.orders_no = row["RetailOrderID"].ToString();
@@ -438,30 +438,30 @@ namespace Torvoza.Kingshop.SafeController {
 
                 // Every row is sent, even one with no sensitive fields, so each batch holds
                 // exactly one item per row.
-                files2.Add(orderSensitive);
+                requestList.Add(orderSensitive);
 
                 //加密
-                if (files2.Count > 99) {
+                if (requestList.Count > 99) {
                     List<orderSensitiveInfo> lsGetDecryptRsp = new List<orderSensitiveInfo>();
                     try {
                         // A failed batch is logged and its rows get no ciphertext, so their
                         // plaintext survives the copy-back.
-                        lsGetDecryptRsp = testservice.EncryptValue(SessionKey, files2);
+                        lsGetDecryptRsp = orderDecrypt.EncryptValue(SessionKey, requestList);
                     }
                     catch (Exception err) {
                         Log.Instance.SaveLog("唯品会MP加密报错", err);
                     }
                     //根据物流ID进行赋值
                     SetEnCryptInfo(dtOrder, lsGetDecryptRsp);
-                    files2.Clear();
+                    requestList.Clear();
                 }
             }
 
             //加密
-            if (files2.Count > 0) {
+            if (requestList.Count > 0) {
                 List<orderSensitiveInfo> lsGetDecryptRsp = new List<orderSensitiveInfo>();
                 try {
-                    lsGetDecryptRsp = testservice.EncryptValue(SessionKey, files2);
+                    lsGetDecryptRsp = orderDecrypt.EncryptValue(SessionKey, requestList);
                 }
                 catch (Exception err) {
                     Log.Instance.SaveLog("唯品会MP加密报错", err);

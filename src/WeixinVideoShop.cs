@@ -117,10 +117,10 @@ namespace Torvoza.Kingshop.SafeController
         public static DataTable DecryptReceiverInfo(DataTable retailOrderData, 
             bool isSensitive, Dictionary<string, object> para, Database db, DbConnection conn, DbTransaction trans)
         {
-            SafeRetailOrder uReg = new SafeRetailOrder();
+            SafeRetailOrder safeRetailOrder = new SafeRetailOrder();
             // The order store is read inside the caller's connection and transaction only when
             // both a database and a connection are given; otherwise its own connection is used.
-            DataTable encryptDt = (db != null && conn != null) ? uReg.GetOrderEncryptInfo(PlatformID, retailOrderData, db,conn,trans) : uReg.GetOrderEncryptInfo(PlatformID, retailOrderData);
+            DataTable encryptDt = (db != null && conn != null) ? safeRetailOrder.GetOrderEncryptInfo(PlatformID, retailOrderData, db,conn,trans) : safeRetailOrder.GetOrderEncryptInfo(PlatformID, retailOrderData);
             bool isClearLog = false;
             if (encryptDt != null && encryptDt.Rows.Count > 0)
             {
@@ -173,7 +173,7 @@ namespace Torvoza.Kingshop.SafeController
                     {
                         if (string.IsNullOrWhiteSpace(gitem.Key))
                             continue;
-                        ApiEncryptClient uApi = new ApiEncryptClient(gitem.Key);
+                        ApiEncryptClient client = new ApiEncryptClient(gitem.Key);
                         #region 解密接口
                         foreach (DataRow RetailOrder in gitem)
                         {
@@ -209,7 +209,7 @@ namespace Torvoza.Kingshop.SafeController
                                 // Each comma-separated encrypted order ID is tried in turn until
                                 // one returns a result; the break after a non-null result means
                                 // later IDs are not called for that row.
-                                var result = uApi.Decrypt(encryptId);                              
+                                var result = client.Decrypt(encryptId);                              
 
                                 // The call is logged into the current shared API log entry when
                                 // one matches the shared GUID; otherwise a fresh entry is made and

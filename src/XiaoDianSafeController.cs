@@ -431,10 +431,10 @@ namespace Torvoza.Kingshop.SafeController
                                 // can be linked to that call.
                                 var guid = Guid.NewGuid();
                                 //序列号页面展示最近请求参数，能关联上列表。非查重接口用---
-                                var md1 = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
-                                if (md1?.Parameter != null)
+                                var apiLog = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
+                                if (apiLog?.Parameter != null)
                                 {
-                                    md1.Parameter.ForEach(s => {
+                                    apiLog.Parameter.ForEach(s => {
                                         if (s.guid == Guid.Empty)
                                             s.guid = guid;
                                     });
@@ -464,10 +464,10 @@ namespace Torvoza.Kingshop.SafeController
                         {
                             var guid = Guid.NewGuid();
                             //序列号页面展示最近请求参数，能关联上列表。非查重接口用---
-                            var md1 = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
-                            if (md1?.Parameter != null)
+                            var apiLog = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
+                            if (apiLog?.Parameter != null)
                             {
-                                md1.Parameter.ForEach(s => {
+                                apiLog.Parameter.ForEach(s => {
                                     if (s.guid == Guid.Empty)
                                         s.guid = guid;
                                 });
@@ -720,7 +720,7 @@ namespace Torvoza.Kingshop.SafeController
         {
             // This matches a masked mobile of eleven digits starting with 1, then "-", then four
             // digits, for example "13800000000-1234".
-            string orderNoRegular = @"(1[0-9]{10})-([0-9]{4})";
+            string mobileRegular = @"(1[0-9]{10})-([0-9]{4})";
             foreach (DataRow dr in groupOrder)
             {
                 var strOrderNo = dr[ColumnName].ToString();
@@ -753,11 +753,11 @@ namespace Torvoza.Kingshop.SafeController
                 {
                     //校验是否为18年后订单
                     string mobileStr = ConvertService.ConvertToString(dr["ReceiverMobile"]);
-                    var isRightOrderNoMatch = Regex.IsMatch(mobileStr, orderNoRegular);
+                    var isMobileMatch = Regex.IsMatch(mobileStr, mobileRegular);
                     // For a mobile such as "13800000000-1234", the suffix "[1234]" is added to a
                     // non-blank name and address that do not end with it yet; the rows of earlier
                     // batches pass here again.
-                    if (isRightOrderNoMatch)
+                    if (isMobileMatch)
                     {
                         string mobileLast = mobileStr.Split(new Char[] { '-' }).LastOrDefault();
                         if (mobileLast.Length == 4)

@@ -99,7 +99,7 @@ namespace Torvoza.Kingshop.SafeController
                     {
                         continue;
                     }
-                    var jdDecrypt = new OrderDecrypt(groupShopOne.Key);
+                    var orderDecrypt = new OrderDecrypt(groupShopOne.Key);
                     List<orderSensitiveInfo> oeSensitiveRequest = new List<orderSensitiveInfo>();
                     foreach (var dr in groupShopOne)
                     {
@@ -262,7 +262,7 @@ namespace Torvoza.Kingshop.SafeController
                                     }
                                 });
                             }
-                            var lsGetDecryptRsp = jdDecrypt.DecryptValue(isSensitive, actionType, appUserID, oeSensitiveRequest, guid);
+                            var lsGetDecryptRsp = orderDecrypt.DecryptValue(isSensitive, actionType, appUserID, oeSensitiveRequest, guid);
                             SetReceiverInfo(groupShopOne, lsGetDecryptRsp, "RetailOrderID");
                             // Clearing the list stops orders that were already decrypted from
                             // being sent again in the next batch or in the final call.
@@ -285,7 +285,7 @@ namespace Torvoza.Kingshop.SafeController
                                 }
                             });
                         }
-                        var lsGetDecryptRsp = jdDecrypt.DecryptValue(isSensitive, actionType, appUserID, oeSensitiveRequest, guid);
+                        var lsGetDecryptRsp = orderDecrypt.DecryptValue(isSensitive, actionType, appUserID, oeSensitiveRequest, guid);
                         SetReceiverInfo(groupShopOne, lsGetDecryptRsp, "RetailOrderID");
                     }
                 }
@@ -304,7 +304,7 @@ namespace Torvoza.Kingshop.SafeController
         /// </summary>
         public static Entity.XiaoHongShu.OrderDetail SingOrderDesensitise(string AppId, string AppSecret, string AccessToken, Entity.XiaoHongShu.OrderDetail orderDetail, Dictionary<string, object> para)
         {
-            OrderDecrypt jdDecrypt = new OrderDecrypt(AppId, AppSecret, AccessToken);
+            OrderDecrypt orderDecrypt = new OrderDecrypt(AppId, AppSecret, AccessToken);
             List<orderSensitiveInfo> oeSensitiveRequest = new List<orderSensitiveInfo>();
             string strEOrderID = orderDetail.package_id;
             string receiverNamesEncrypt = orderDetail.receiver_name;
@@ -329,7 +329,7 @@ namespace Torvoza.Kingshop.SafeController
             oeSensitiveRequest.Add(orderSensitiveInfo);
 
             // Always sent as sensitive, with an empty actionType and appUserID.
-            var lsGetDecryptRsp = jdDecrypt.DecryptValue(true, "", "", oeSensitiveRequest, Guid.NewGuid());
+            var lsGetDecryptRsp = orderDecrypt.DecryptValue(true, "", "", oeSensitiveRequest, Guid.NewGuid());
             var receiverInfo = lsGetDecryptRsp.Find(a=>a.OrderNo.Trim() == strEOrderID.Trim());
             Entity.XiaoHongShu.OrderDetail eorder = new Entity.XiaoHongShu.OrderDetail();
             if (receiverInfo != null)
@@ -358,8 +358,8 @@ namespace Torvoza.Kingshop.SafeController
         {
             try
             {
-                OrderDecrypt jdDecrypt = new OrderDecrypt(dtKSCust);
-                var result = jdDecrypt.SearchValue(new List<orderSensitiveInfo>() { queryInfo });
+                OrderDecrypt orderDecrypt = new OrderDecrypt(dtKSCust);
+                var result = orderDecrypt.SearchValue(new List<orderSensitiveInfo>() { queryInfo });
                 if (result.Count > 0)
                 {
                     return result[0];

@@ -149,26 +149,26 @@ namespace Torvoza.Kingshop.SafeController
                     // Quotes in the order id are doubled so the Select filter stays valid; every
                     // row with that order id gets the values.
                     DataRow[] dataRows = retailOrderData.Select("RetailOrderID='" + (retailOrderId ?? string.Empty).Replace("'", "''") + "'");
-                    foreach (DataRow dataRow2 in dataRows)
+                    foreach (DataRow orderRow in dataRows)
                     {
                         if (retailOrderData.Columns.Contains("ReceiverName"))
                         {
-                            dataRow2["ReceiverName"] = dataRow["ReceiverName"];
+                            orderRow["ReceiverName"] = dataRow["ReceiverName"];
                         }
 
                         if (retailOrderData.Columns.Contains("ReceiverMobile"))
                         {
-                            dataRow2["ReceiverMobile"] = dataRow["ReceiverMobile"];
+                            orderRow["ReceiverMobile"] = dataRow["ReceiverMobile"];
                         }
 
                         if (retailOrderData.Columns.Contains("ReceiverPhone"))
                         {
-                            dataRow2["ReceiverPhone"] = dataRow["ReceiverPhone"];
+                            orderRow["ReceiverPhone"] = dataRow["ReceiverPhone"];
                         }
 
                         if (retailOrderData.Columns.Contains("ReceiverAddress") && !notProcessAddress)
                         {
-                            dataRow2["ReceiverAddress"] = dataRow["ReceiverAddress"];
+                            orderRow["ReceiverAddress"] = dataRow["ReceiverAddress"];
                         }
                     }
                 }

@@ -163,33 +163,33 @@ namespace Torvoza.Kingshop.SafeController
                 var retailOrderEnumerableGroup = retailOrderDataEnumerable.GroupBy(a => ConvertService.ConvertToString(a["KSCustomer_ID"]).Trim());
                 // Rows are grouped by trimmed KSCustomer_ID so one API client is built per
                 // customer; rows with a blank ID are skipped and keep their stored values.
-                foreach (var item in retailOrderEnumerableGroup)
+                foreach (var groupOrder in retailOrderEnumerableGroup)
                 {
                     // 如果客户编码空继续
-                    if (string.IsNullOrWhiteSpace(item.Key))
+                    if (string.IsNullOrWhiteSpace(groupOrder.Key))
                         continue;
                     // 实例化
-                    ApiEncryptClient client = new ApiEncryptClient(item.Key);
+                    ApiEncryptClient client = new ApiEncryptClient(groupOrder.Key);
                     // 请求, 组装变更数据
-                    foreach (var item2 in item)
+                    foreach (var order in groupOrder)
                     {
                         // 判断是否手动冲突接口查询收货信息
-                        bool isManualUpdateReceiverInfo = ConvertService.ConvertToBool(item2["IsManualUpdateReceiverInfo"]);
+                        bool isManualUpdateReceiverInfo = ConvertService.ConvertToBool(order["IsManualUpdateReceiverInfo"]);
                         // 如果后台手动更新, 直接不处理
                         if (isManualUpdateReceiverInfo)
                             continue;
 
                         // 获取拆分的EOrderID值
-                        string[] eOrderIDs = ConvertService.ConvertToString(item2["EOrderID"]).Split(',');
+                        string[] eOrderIDs = ConvertService.ConvertToString(order["EOrderID"]).Split(',');
                         // 循环请求
-                        foreach (var item3 in eOrderIDs)
+                        foreach (var eOrderID in eOrderIDs)
                         {
                             // EOrderID may hold several IDs separated by commas; each is tried in
                             // order with the same OAID until one returns a model, then the loop
                             // breaks.
-                            string oaid = ConvertService.ConvertToString(item2["OAID"]);
+                            string oaid = ConvertService.ConvertToString(order["OAID"]);
                             // 请求返回结果
-                            OrderModel model = client.EncryptValueByCaid(item3, oaid);
+                            OrderModel model = client.EncryptValueByCaid(eOrderID, oaid);
 
                             // 日志
                             ApiLogModel apiLogModel = SingleInstanceVariable.ApiLogs.FirstOrDefault(s => s.ID == SingleInstanceVariable.ApiGuID);
@@ -207,13 +207,13 @@ namespace Torvoza.Kingshop.SafeController
                                 apiLogModel.Parameter ??= new List<ApiParameterModel>();
                                 apiLogModel.Parameter.Add(new ApiParameterModel
                                 {
-                                    EOrderID = item3,
-                                    KSCustomer_ID = item.Key,
+                                    EOrderID = eOrderID,
+                                    KSCustomer_ID = groupOrder.Key,
                                     PlatformID = "14",
-                                    RetailOrderID = CustomConvert.ToString(item2["RetailOrderID"]),
+                                    RetailOrderID = CustomConvert.ToString(order["RetailOrderID"]),
                                     IsSuccess = model != null,
                                     RequestDateTime = DateTime.Now,
-                                    RequestParam = "{\"orderId\":\"" + item3 + "\",\"caid\":\"" + oaid + "\"}",
+                                    RequestParam = "{\"orderId\":\"" + eOrderID + "\",\"caid\":\"" + oaid + "\"}",
                                     Result = CustomConvert.ToJson(model),
                                     ThirdApiName = "param2/1/com.alibaba.logistics/alibaba.trade.logisticsRecevier.decrypt/"
                                 });
@@ -221,12 +221,12 @@ namespace Torvoza.Kingshop.SafeController
                             // 如果不等于null, 获取数据
                             if (model != null)
                             {
-                                item2["ReceiverMobile"] = model.Mobile;
-                                item2["ReceiverPhone"] = model.Phone;
+                                order["ReceiverMobile"] = model.Mobile;
+                                order["ReceiverPhone"] = model.Phone;
                                 // When Area is blank the address is taken as is; otherwise Area and
                                 // Town are prefixed.
-                                item2["ReceiverAddress"] = string.IsNullOrWhiteSpace(model.Area) ? model.Address : model.Area + model.Town + model.Address;
-                                item2["ReceiverName"] = model.ContactPerson;
+                                order["ReceiverAddress"] = string.IsNullOrWhiteSpace(model.Area) ? model.Address : model.Area + model.Town + model.Address;
+                                order["ReceiverName"] = model.ContactPerson;
                                 break;
                             }
                         }
