@@ -133,7 +133,7 @@ namespace Torvoza.Kingshop.SafeController
             // trim
             address = address.Trim();
 
-            // 判断是否有[8]
+            // 判断是否有[分机号]
             string suffix = "";
             int length = address.Length;
             if (address.LastIndexOf('[') > 0)
@@ -246,7 +246,7 @@ namespace Torvoza.Kingshop.SafeController
                         item["ReceiverPhone"] = CustomConvert.ToString(item["ReceiverPhone"]).Split('-', '#', '转').FirstOrDefault();
                     }
 
-                    // 联系人姓名追加分机号（见 [8]）
+                    // 联系人姓名追加分机号
                     if (!CustomConvert.ToString(item["ReceiverName"]).EndsWith("[" + suffix + "]"))
                     {
                         // The EndsWith check keeps repeated calls from appending the same
